@@ -16,6 +16,11 @@ namespace ExportIO
             {
                 System.IO.File.Delete(zipFile);
             }
+            using (var gzs = new GZipStream(File.Create(zipFile), CompressionLevel.Optimal))
+            {
+                System.Formats.Tar.TarFile.CreateFromDirectory(folderPath, gzs, false);
+            }
+            statusCode = true;
             return zipFile;
         }
 
@@ -29,13 +34,17 @@ namespace ExportIO
             {
                 System.IO.File.Delete(zipFile);
             }
+            using (var gzs = new GZipStream(File.Create(zipFile), CompressionLevel.Optimal))
+            {
+                System.Formats.Tar.TarFile.CreateFromDirectory(folderPath, gzs, false);
+            }
 
             return zipFile;
         }
 
         /// <summary>
         /// Strips every ".tar.gz" from the name. It empties an existing folder but keeps the folder
-        /// itself.
+        /// itself, then extracts the archive into it.
         /// </summary>
         public static string UnZipFile(string zipFileName)
         {
@@ -45,6 +54,11 @@ namespace ExportIO
             tempInputFile.Replace(".tar.gz", "Temp");
             if (System.IO.Directory.Exists(folderName)) {
                 deleteFolder(folderName);
+            }
+            System.IO.Directory.CreateDirectory(folderName);
+            using (var gzs = new GZipStream(File.OpenRead(zipFileName), CompressionMode.Decompress))
+            {
+                System.Formats.Tar.TarFile.ExtractToDirectory(gzs, folderName, false);
             }
 
             return folderName;

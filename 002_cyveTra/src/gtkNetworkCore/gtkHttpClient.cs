@@ -60,8 +60,7 @@ namespace gtkNetworkCore
         }
 
         /// <summary>
-        /// Sends an authenticated GET and logs the reply. The return value is always 25, whatever
-        /// the status code.
+        /// Sends an authenticated GET, logs the reply and returns its status code.
         /// </summary>
         public static int Update(string url, string token, string appId, string mac)
         {
@@ -96,7 +95,7 @@ namespace gtkNetworkCore
             System.Console.WriteLine("response1.StatusCode = " + r.StatusCode);
             System.Console.WriteLine("response1.IsSuccessStatusCode = " + r.IsSuccessStatusCode);
 
-            int Output = 25;
+            int Output = r.StatusCode;
             return Output;
         }
 
@@ -120,6 +119,7 @@ namespace gtkNetworkCore
                 RequestUri = new Uri(Url, UriKind.Absolute)
             };
 
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Token);
             request.Headers.Add("ApplicationId", AppId);
             request.Headers.Add("MacAddress", MacId);
             request.Headers.Add("Version", "5.4.4");
@@ -163,15 +163,16 @@ namespace gtkNetworkCore
         }
 
         /// <summary>
-        /// Returns an empty string without sending anything.
+        /// Sets Url, Token and AppId and posts through PostHttpClient() with the MacId and Content
+        /// fields as they are.
         /// </summary>
         public string PostHttpClient(string url, string token, string appId)
         {
-
-            return "";
+            Url = url; Token = token; AppId = appId;
+            return PostHttpClient();
         }
         /// <summary>
-        /// Only logs its arguments and returns an empty string. No request is made.
+        /// Logs its arguments, sets the fields and posts through PostHttpClient().
         /// </summary>
         public string PostHttpClient(string url, string token, string appId, string macId, string parameters)
         {
@@ -181,7 +182,8 @@ namespace gtkNetworkCore
             System.Console.WriteLine(" - AppId = " + appId);
             System.Console.WriteLine(" - MacId  = " + macId);
             System.Console.WriteLine(" - Parms  = " + parameters);
-            return "";
+            Url = url; Token = token; AppId = appId; MacId = macId; Content = parameters;
+            return PostHttpClient();
         }
 
         private int Output;
