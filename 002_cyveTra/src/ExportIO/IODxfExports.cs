@@ -24,10 +24,10 @@ namespace ExportIO
 
 
         /// <summary>
-        /// Returns 3 for a spline, 1 for lines, 0 when the file holds none of the three kinds, and
-        /// -1 when loading yields null. Splines win over lines and lines over polylines, and only
-        /// the first spline is read. closed is assigned only in the spline and line branches;
-        /// otherwise it keeps the caller's value.
+        /// Returns 3 for a spline, 2 for a polyline, 1 for lines, 0 when the file holds none of the
+        /// three kinds, and -1 when loading yields null. Splines win over lines and lines over
+        /// polylines, and only the first spline or polyline is read. closed is assigned in the spline,
+        /// line and polyline branches; otherwise it keeps the caller's value.
         /// </summary>
         public static int gtkDxfReader(string fname, out double[] outPts, out double[] outNormals, ref bool closed ) {
             int dxfType = 0;
@@ -108,7 +108,6 @@ namespace ExportIO
                 closed = false;
                 dxfType = 1;
             }
-            // POLYLINE not done.
             else if (countOfPolylines != 0) 
             {
 
@@ -123,8 +122,9 @@ namespace ExportIO
                 //get information about closed.
                 bool isClosed = plines[0].IsClosed;
 
-                outPts = new double[countOfLines * 2];
-                outNormals = new double[3];
+                outPts = ptArr.SelectMany(p => new double[] { p.X, p.Y }).ToArray();
+                outNormals = new double[] { normalPlane[0], normalPlane[1], normalPlane[2] };
+                closed = isClosed;
                 dxfType = 2;
             }
             else 
@@ -186,12 +186,14 @@ namespace ExportIO
 
                 Spline spline1 = new Spline(pointsList);
                 spline1.Normal = new Vector3(inputNormals[0], inputNormals[1], inputNormals[2]);
+                spline1.IsClosed = closed;
                 dxf.AddEntity(spline1);
             }
             dxf.Save(fname);
         }
         public static void gtkDxf3DWriter(string fname, double[] inputPoints, double[] splinePoints, double[] inputNormals, bool closed, int dxfType)
         {
+            gtkDxf2DWriter(fname, dxfType == (int)DXFTYPE.DXF_SPLINE3D ? splinePoints : inputPoints, inputNormals, closed, dxfType);
         }
 
 
