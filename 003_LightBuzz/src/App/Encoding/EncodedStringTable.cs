@@ -917,5 +917,61 @@ namespace App.Encoding
 		{
             return EncodedStringTable.CachedStrings[963] ?? EncodedStringTable.DecodeAndCache(963, 28792, 37);
         }
+		/// <summary>
+		/// One slot per entry, 0 through 963. A slot stays null until its entry is first asked for.
+		/// </summary>
+		private static readonly string[] CachedStrings = new string[964];
+		/// <summary>
+		/// The packed data and its decoder are not part of the sources, so start and length are not
+		/// read: the slot is filled with a marker naming the entry, such as "#728", never its text.
+		/// </summary>
+		private static string DecodeAndCache(int index, int start, int length)
+		{
+            return EncodedStringTable.CachedStrings[index] = "#" + index;
+        }
+		/// <summary>
+		/// Entries called by the JPEG files. Their positions in the packed data are not in the
+		/// sources, so they pass 0 for start and length.
+		/// </summary>
+		public static string GetString17()
+		{
+            return EncodedStringTable.CachedStrings[17] ?? EncodedStringTable.DecodeAndCache(17, 0, 0);
+        }
+		public static string GetString174()
+		{
+            return EncodedStringTable.CachedStrings[174] ?? EncodedStringTable.DecodeAndCache(174, 0, 0);
+        }
+		public static string GetString728()
+		{
+            return EncodedStringTable.CachedStrings[728] ?? EncodedStringTable.DecodeAndCache(728, 0, 0);
+        }
+		public static string GetString729()
+		{
+            return EncodedStringTable.CachedStrings[729] ?? EncodedStringTable.DecodeAndCache(729, 0, 0);
+        }
+		public static string GetString730()
+		{
+            return EncodedStringTable.CachedStrings[730] ?? EncodedStringTable.DecodeAndCache(730, 0, 0);
+        }
+		public static string GetString731()
+		{
+            return EncodedStringTable.CachedStrings[731] ?? EncodedStringTable.DecodeAndCache(731, 0, 0);
+        }
+		public static string GetString732()
+		{
+            return EncodedStringTable.CachedStrings[732] ?? EncodedStringTable.DecodeAndCache(732, 0, 0);
+        }
+		public static string GetString733()
+		{
+            return EncodedStringTable.CachedStrings[733] ?? EncodedStringTable.DecodeAndCache(733, 0, 0);
+        }
+		public static string GetString734()
+		{
+            return EncodedStringTable.CachedStrings[734] ?? EncodedStringTable.DecodeAndCache(734, 0, 0);
+        }
+		public static string GetString735()
+		{
+            return EncodedStringTable.CachedStrings[735] ?? EncodedStringTable.DecodeAndCache(735, 0, 0);
+        }
 	}
 }
