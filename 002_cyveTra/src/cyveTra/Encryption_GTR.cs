@@ -27,8 +27,8 @@ namespace cyveTra {
             }
         }
         public static byte[] Encrypt(byte[] plain, bool keepHeader = false, int from = 0, int to = -1) {
-            byte[] tmp = enlever_header(plain, from, to);
-            byte[] key = GetDefaultKey();
+            byte[] tmp = enlever_headerOLD(ref plain, from, to);
+            byte[] key = GetDefaultKeyOLD();
             byte[] iv = new byte[MAX_IV_SIZE];
             byte[] res = Encrypt(tmp, key, iv);
             if (keepHeader) {
@@ -86,6 +86,33 @@ namespace cyveTra {
                         }
                     }
                 }
+            }
+        }
+
+        public static byte[] Decrypt(byte[] cypher, bool keepHeader = false, int from = 0, int to = -1) {
+            return Decrypt(cypher, keepHeader, from, to, Decrypt);
+        }
+        // Reads what a corrupted file still holds: a bad last block gives the bytes decrypted so far.
+        public static byte[] DecryptSafe(byte[] cypher, bool keepHeader = false, int from = 0, int to = -1) {
+            return Decrypt(cypher, keepHeader, from, to, DecryptSafeUnsafe);
+        }
+        private static byte[] Decrypt(byte[] cypher, bool keepHeader, int from, int to, Func<byte[], byte[], byte[], byte[]> decrypt) {
+            byte[] res = decrypt(enlever_headerOLD(ref cypher, from, to), GetDefaultKeyOLD(), new byte[MAX_IV_SIZE]);
+            if (keepHeader) {
+                byte[] result = new byte[from + res.Length];
+                Buffer.BlockCopy(cypher, 0, result, 0, from);
+                Buffer.BlockCopy(res, 0, result, from, res.Length);
+
+                return result;
+            }
+            else {
+                return res;
+            }
+        }
+        private static byte[] Decrypt(byte[] cipherText, byte[] Key, byte[] IV) {
+            using (var aes = Aes.Create()) {
+                aes.Key = Key;
+                return aes.DecryptCbc(cipherText, IV, PaddingMode.PKCS7);
             }
         }
 

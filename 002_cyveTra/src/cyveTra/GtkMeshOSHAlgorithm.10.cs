@@ -597,6 +597,13 @@ namespace cyveTra
             }
         }
 
+        public static byte[] Int32ToByteArray_fast(int value)
+        {
+            byte[] RES = new byte[4];
+            Int32ToByteArray_fast(value, ref RES, 0);
+            return RES;
+        }
+
         public static unsafe void DoubleToByteArray_fast(double value, ref byte[] RES, int idEcriture)
         {
             fixed (byte* pbyte = RES)
@@ -1091,6 +1098,44 @@ namespace cyveTra
         public static string exportOBJ_content(Vector3[] vertices_in, int[] triangles_in, Vector2[] Uvs_in)
         {
             return exportOBJ_content_private(vertices_in, triangles_in, null, Uvs_in);
+        }
+
+        /// <summary>
+        /// Builds the OBJ text: a "v" line per vertex, with its r g b when there is one colour per
+        /// vertex; with UVs, a "vt" line per vertex and "usemtl _texture", and faces as v/vt; then
+        /// 1-based "f" lines. With _modifRepereUnity the axes and the winding are turned back the
+        /// way ReadObj turns them on reading.
+        /// </summary>
+        private static string exportOBJ_content_private(Vector3[] vertices_in, int[] triangles_in, Color[] couleurs_in, Vector2[] Uvs_in)
+        {
+            System.Text.StringBuilder OBJstringBuilder = new System.Text.StringBuilder();
+            IFormatProvider FLOAT_FORMAT = CultureInfo.InvariantCulture;
+            bool avec_couleurs = couleurs_in != null && couleurs_in.Length == vertices_in.Length;
+            bool avec_uvs = Uvs_in != null && Uvs_in.Length != 0;
+
+            for (int i = 0; i < vertices_in.Length; i++)
+            {
+                Vector3 v = vertices_in[i];
+                string ligne = _modifRepereUnity ? string.Format(FLOAT_FORMAT, "v {0} {1} {2}", -v.z, v.x, v.y) : string.Format(FLOAT_FORMAT, "v {0} {1} {2}", v.x, v.y, v.z);
+                if (avec_couleurs)
+                    ligne += string.Format(FLOAT_FORMAT, " {0} {1} {2}", couleurs_in[i].r, couleurs_in[i].g, couleurs_in[i].b);
+                OBJstringBuilder.AppendLine(ligne);
+            }
+            if (avec_uvs)
+            {
+                for (int i = 0; i < Uvs_in.Length; i++)
+                    OBJstringBuilder.AppendLine(string.Format(FLOAT_FORMAT, "vt {0} {1}", Uvs_in[i].x, Uvs_in[i].y));
+                OBJstringBuilder.AppendLine("usemtl _texture");
+            }
+            string format_face = avec_uvs ? "f {0}/{0} {1}/{1} {2}/{2}" : "f {0} {1} {2}";
+            for (int i = 0; i + 2 < triangles_in.Length; i += 3)
+            {
+                if (_modifRepereUnity)
+                    OBJstringBuilder.AppendLine(string.Format(format_face, triangles_in[i + 2] + 1, triangles_in[i + 1] + 1, triangles_in[i] + 1));
+                else
+                    OBJstringBuilder.AppendLine(string.Format(format_face, triangles_in[i] + 1, triangles_in[i + 1] + 1, triangles_in[i + 2] + 1));
+            }
+            return OBJstringBuilder.ToString();
         }
 
         /// <summary>

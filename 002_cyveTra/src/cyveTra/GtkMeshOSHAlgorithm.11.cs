@@ -107,7 +107,7 @@ namespace cyveTra
 		public static byte[] PlainToOsh2(byte[] plain)
 		{
 			byte[] osh_header = cutHeader(ref plain);
-			byte[] encrypted = GtkMeshOSHAlgorithm.Encryption_GTR.Encrypt(plain, false, 0, -1); // cryptage plain text OSH2
+			byte[] encrypted = Encryption_GTR.Encrypt(plain, false, 0, -1); // cryptage plain text OSH2
 			List<byte> lstb_end = new List<byte>();
 			lstb_end.AddRange(osh_header);
 			lstb_end.AddRange(encoderUTF8.GetBytes("\n"));
@@ -671,6 +671,10 @@ namespace cyveTra
 		/// </summary>
 		private class BaseElement_3mf
 		{
+			public static class Type
+			{
+				public const int objetBase = 0, group = 1, texture = 2, basematerials = 3;
+			}
 			public int id;  // Id global sur le fichier 3mf
 			public int type_element;
 			// liste des composants qui doivent utiliser ce élément 3mf en tant que.

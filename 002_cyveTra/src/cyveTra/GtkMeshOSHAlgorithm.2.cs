@@ -7,9 +7,6 @@ using System.Xml;
 using System.Globalization;
 using System.IO.Compression;
 using System.Xml.Serialization;
-using static gtkDesignPatterns.Producteur;
-using gtkDesignPatterns;
-using gtkOSH;
 using LightBuzz.Jpeg;
 
 namespace cyveTra

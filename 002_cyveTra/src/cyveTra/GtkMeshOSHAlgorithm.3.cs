@@ -3,10 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using UnityEngine;
 
-using static gtkClass;
-using static gtkDelaunay_Script;
-using static gtkMathUtil_cs;
-using static gtkDEBUG_C_sharp;
 
 namespace cyveTra // MANIP OSH
 {

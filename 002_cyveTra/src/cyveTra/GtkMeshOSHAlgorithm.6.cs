@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Xml;
 using UnityEngine;
+using LightBuzz.Jpeg;
 
 namespace cyveTra
 {
@@ -1857,5 +1858,655 @@ namespace cyveTra
 
 			#endregion
 		}
+	        private static int Read3MF_multiple_private(byte[] inputData, out Vector3[][] poly_couches, out int[][] poly_tris,
+            out Vector2[][] poly_uvs, out byte[][] tex, out int[] tex_w, out int[] tex_h,
+            out Color[][] poly_couleurs,
+            out string[] noms_couches, bool chargeVC = true)
+        {
+            nb_octets_forme_lue = inputData.Length;
+
+            List<string> nomsEntries;
+            List<byte[]> dataEntries;
+            unzip(inputData, out nomsEntries, out dataEntries);
+            string nom, ext2;
+            // Le fichier du modèle 3D, aucune forme/texture si nul
+            byte[] protoData = new byte[0];
+        
+            Dictionary<string, byte[]> tex_dico = new Dictionary<string, byte[]>();
+            Dictionary<string, int[]> tex_wh_dico = new Dictionary<string, int[]>();
+            string[] t;
+
+            for (int si = 0; si < nomsEntries.Count; si++)
+            {
+                nom = Path.GetExtension(nomsEntries[si]).ToLowerInvariant();
+                ext2 = Path.GetFileNameWithoutExtension(nomsEntries[si]).ToLowerInvariant();
+
+                //Lire une texture
+                if (Path.GetDirectoryName(nomsEntries[si]).ToLowerInvariant().ToLowerInvariant().Contains("texture"))
+                {
+                    if (nom == ".jpeg" || nom == ".jpg")
+                    {
+                        // Keys are normalised to forward slashes, a singular "texture/" folder, no
+                        // leading slash and lower case, so they can match the names LoadMeshes returns
+                        // in t. BMP entries skip this step and keep their raw entry name.
+                        nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
+                        if ((nomsEntries[si]).Length > 1 && (nomsEntries[si])[0] == '/')
+                            nomsEntries[si] = (nomsEntries[si]).Substring(1);
+                        nomsEntries[si] = (nomsEntries[si]).ToLowerInvariant();
+
+
+                        JpegDecoder jpegDecoder = new JpegDecoder();
+                        byte[] jpegBytes = dataEntries[si];
+                        byte[] bitmapData = null;
+                        int width = -1, height = -1;
+                        try
+                        {
+                            // If JPEG decoding throws, the same bytes are read again as a BMP; a file
+                            // with a .jpg extension that is really a BMP still loads, and a failure in
+                            // the BMP reader is not caught here.
+                            bitmapData = jpegDecoder.Decode(jpegBytes, PixelFormat.RGBA, Flag.NONE, out width, out height);
+                        }
+                        catch
+                        {
+                            UnityEngine.Color32[] uids1;
+                            ImageLoader.BMP.BMPLoader loader = new ImageLoader.BMP.BMPLoader();
+                            ImageLoader.BMP.BMPImage bmpImg = loader.LoadBMP(dataEntries[si]);
+                            uids1 = bmpImg.imageData;
+                            width = bmpImg.info.width;
+                            height = bmpImg.info.height;
+
+                            //Convertir du Unity color32 vers byte[]
+                            bitmapData = new byte[uids1.Length * 4];
+                            int i2 = 0;
+                            for (int i = 0; i < uids1.Length; i++)
+                            {
+                                bitmapData[i2] = uids1[i].r;
+                                i2 += 1;
+                                bitmapData[i2] = uids1[i].g;
+                                i2 += 1;
+                                bitmapData[i2] = uids1[i].b;
+                                i2 += 1;
+                                bitmapData[i2] = uids1[i].a;
+                                i2 += 1;
+                            }
+                        }
+
+                        //Nettoyer ce décodeur de jpeg
+                        try
+                        {
+                            if (jpegDecoder != null)
+                                jpegDecoder.Dispose();
+                        }
+                        catch { }
+
+                        if (bitmapData != null && bitmapData.Length > 0 && width > 0 && height > 0)
+                        {
+                            // Dictionary.Add throws when the key is already present, so two entries
+                            // that normalise to the same path stop the whole load.
+                            tex_dico.Add(nomsEntries[si], bitmapData);
+                            tex_wh_dico.Add(nomsEntries[si], new int[] { width, height });
+                        }
+                    }
+                    else if (nom == ".bmp")
+                    {
+                        byte[] jpegBytes = null;
+                        UnityEngine.Color32[] uids;
+                        ImageLoader.BMP.BMPLoader loader = new ImageLoader.BMP.BMPLoader();
+                        ImageLoader.BMP.BMPImage bmpImg = loader.LoadBMP(dataEntries[si]);
+                        uids = bmpImg.imageData;
+                        int width = bmpImg.info.width;
+                        int height = bmpImg.info.height;
+
+
+                        //Convertir du Unity color32 vers byte[]
+                        jpegBytes = new byte[uids.Length * 4];
+                        int i2 = 0;
+                        for (int i = 0; i < uids.Length; i++)
+                        {
+                            jpegBytes[i2] = uids[i].r;
+                            i2 += 1;
+                            jpegBytes[i2] = uids[i].g;
+                            i2 += 1;
+                            jpegBytes[i2] = uids[i].b;
+                            i2 += 1;
+                            jpegBytes[i2] = uids[i].a;
+                            i2 += 1;
+                        }
+
+                        if (jpegBytes != null && jpegBytes.Length > 0 && width > 0 && height > 0)
+                        {
+                            tex_dico.Add(nomsEntries[si], jpegBytes);
+                            tex_wh_dico.Add(nomsEntries[si], new int[] { width, height });
+                        }
+                    }
+                    else if (nom == ".png")
+                    {
+                        nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
+                        // Unlike the JPEG branch, the length is not checked first, so an empty entry
+                        // name would throw here.
+                        if ((nomsEntries[si])[0] == '/')
+                            nomsEntries[si] = (nomsEntries[si]).Substring(1);
+                        nomsEntries[si] = (nomsEntries[si]).ToLowerInvariant();
+
+                        byte[] jpegBytes = null;
+                        int width = -1, height = -1;
+
+                        // Lire le PNG à cet index et chercher ses dimensions + texels individuels
+                        BigGustave.Png png = BigGustave.Png.Open(dataEntries[si]);
+                        width = (int)png.Width;
+                        height = (int)png.Height;
+                        // The width*height*4 buffer is computed in long first, so a bad header cannot
+                        // overflow int; for example 30000x30000 needs 3.6e9 bytes and that texture is
+                        // skipped.
+                        if (width > 0 && height > 0 && (long)width * height * 4 <= int.MaxValue)
+                        {
+                            jpegBytes = new byte[width * height * 4];
+                            int testCompteur36 = 0;
+                            // Rows are copied from the last one to the first, so the PNG ends up
+                            // bottom row first, the same order as a Unity texture; the BMP path keeps
+                            // whatever order the loader gives.
+                            for (int y = height - 1; y >= 0; y--)
+                            {
+                                for (int x = 0; x < width; x++)
+                                {
+                                    BigGustave.Pixel pix = png.GetPixel(x, y);
+                                    jpegBytes[testCompteur36] = pix.R;
+                                    testCompteur36 += 1;
+                                    jpegBytes[testCompteur36] = pix.G;
+                                    testCompteur36 += 1;
+                                    jpegBytes[testCompteur36] = pix.B;
+                                    testCompteur36 += 1;
+                                    jpegBytes[testCompteur36] = pix.A;
+                                    testCompteur36 += 1;
+                                }
+                            }
+                        }
+
+                        if (jpegBytes != null && jpegBytes.Length > 0 && width > 0 && height > 0)
+                        {
+                            tex_dico.Add(nomsEntries[si], jpegBytes);
+                            tex_wh_dico.Add(nomsEntries[si], new int[] { width, height });
+                        }
+                    }
+
+
+                }
+
+                else if (nom == ".model")
+                {
+                    protoData = dataEntries[si];
+                }
+            }
+
+            // The -1 argument and chargeVC are passed straight through; t gets one texture name per
+            // layer, in the same order as poly_couches.
+            Read3MFModelFile(
+                protoData, out poly_couches, out poly_tris,
+                out poly_uvs, out t, out poly_couleurs,
+                out noms_couches, -1, chargeVC);
+
+
+
+
+            //Extraire les textures L, W, H de la liste en paramètre
+            tex = new byte[poly_couches.Length][];
+            tex_w = new int[poly_couches.Length];
+            tex_h = new int[poly_couches.Length];
+            for (int couche = 0; couche < poly_couches.Length; couche++)
+            {
+                // A layer that names no texture keeps null pixels with width and height 0 and keeps
+                // its UVs, unlike a layer whose named texture is missing.
+                if (string.IsNullOrEmpty(t[couche]) == false)
+                {
+                    if (tex_dico.TryGetValue(t[couche], out byte[] anon) == true)
+                    {
+                        tex[couche] = anon;
+                        int[] anon2 = tex_wh_dico[t[couche]];
+                        tex_w[couche] = anon2[0];
+                        tex_h[couche] = anon2[1];
+                    }
+                    else
+                    {
+                        // The message lists every decoded texture key, but it is only built here and
+                        // not written anywhere, so the layer degrades without any output.
+                        StringBuilder s = new StringBuilder("OSH5_VCA.A() Erreur Couche " + couche + " Texture " + t[couche] +
+                            " à l'index " + tex_dico.Count + " manquante. Liste des textures disponibles:\n");
+                        foreach (KeyValuePair<string, byte[]> ss in tex_dico)
+                        {
+                            s.AppendLine("-" + ss.Key);
+                        }
+                        // A layer whose texture is absent from the package loses its UVs and gets null
+                        // pixels with width and height -1, so callers can test for -1 to tell
+                        // untextured layers apart.
+                        poly_uvs[couche] = new Vector2[] { };
+                        tex[couche] = null;
+                        tex_w[couche] = -1;
+                        tex_h[couche] = -1;
+                    }
+                }
+            }
+
+            // nb_octets_forme_lue was set to the input length at the start and is returned unchanged
+            // by this method.
+            return nb_octets_forme_lue;
+        }
+
+        /// <summary>
+        /// Lit toutes les formes d'un fichier .3mf.
+        /// </summary>
+        public static int Read3MFMultiple ( string path, out Vector3[][] vertices, out int[][] triangles, out Vector2[][] uvs, out byte[][] raw_texture, out int[] width, out int[] height, out Color[][] couleurs, out string[] nomsMaillages, bool duppliquer_vertices )
+        {
+           return Read3MF_multiple_private ( File.ReadAllBytes ( path ), out vertices, out triangles, out uvs, out raw_texture, out width, out height, out couleurs, out nomsMaillages, duppliquer_vertices );
+        }
+
+        public static int Read3MFCombined( string path, out Vector3[] vertices, out int[] triangles, out Vector2[] uvs, out byte[] raw_texture, out int width, out int height, out Color[] couleurs, out int nb_formes, bool duppliquer_vertices, bool forcer_couleur_aux_points )
+        {
+            //--------> toutes les formes sont jointes tout ce qui a de commun dans un tableau unique
+            // Charger l'intégralité du fichier depuis le disque en une fois
+            byte[] donnees = File.ReadAllBytes(path);
+
+
+            int nb_formes_locales = Read3MF_multiple_private(donnees, out Vector3[][] vertices_depuis_zip, out int[][] triangles_depuis_zip, out Vector2[][] uvs_depuis_zip, out byte[][] raw_texture_depuis_zip, out int[] width_depuis_zip, out int[] height_depuis_zip, out Color[][] couleurs_depuis_zip, out string[] nomsMaillages2, duppliquer_vertices);
+            nb_formes = vertices_depuis_zip.Length;
+
+
+
+
+            // Si aucune forme n'a été lue, il faut quitter cette fonction
+            if ( nb_formes == 0 )
+            {
+                vertices = null;
+                triangles = null;
+                uvs = null;
+                raw_texture = null;
+                width = -1;
+                height = -1;
+                couleurs = null;
+                return ( nb_formes_locales );
+            }
+            // Sinon, si fichier composé d'une seule forme, quitter aussi tout de suite mais en piochant dans les tableaux 2D localement déclarés les informations utiles
+            else if (nb_formes==1)
+            {
+                vertices = vertices_depuis_zip[0];
+                triangles = triangles_depuis_zip[0];
+                if (raw_texture_depuis_zip != null && raw_texture_depuis_zip.Length !=0 && raw_texture_depuis_zip[0] !=null)
+                {
+                    if (forcer_couleur_aux_points) {
+                        Color [] toutesLesCouleurs = new Color [ raw_texture_depuis_zip [0].Length / 4];
+                        for (int i = 0; i < raw_texture_depuis_zip[0].Length; i+=4)
+                        {
+                            toutesLesCouleurs[i / 4] = new Color32(raw_texture_depuis_zip[0][i], raw_texture_depuis_zip[0][i +1], raw_texture_depuis_zip[0][i+2], raw_texture_depuis_zip[0][i + 3]);
+                        }
+
+
+                        int u_bb, v_bb;
+                        // When there is no colour array, or it does not match the vertex count, it is
+                        // rebuilt from the texture alone; otherwise the existing colours are blended
+                        // with it.
+                        if (couleurs_depuis_zip[0]==null || couleurs_depuis_zip[0].Length != vertices_depuis_zip[0].Length)
+                        {
+
+                            couleurs_depuis_zip[0] = new Color[vertices_depuis_zip[0].Length];
+
+
+                            for (int i = 0; i< vertices_depuis_zip[0].Length; i++)
+                            {
+
+                                float u = uvs_depuis_zip[0][i].x;
+                                while (u >= 1)
+                                {
+                                    u -= 1;
+                                }
+                                while (u < 0)
+                                {
+                                    u += 1;
+                                }
+                                u_bb = Mathf.FloorToInt(u * width_depuis_zip[0]);
+                                float v = uvs_depuis_zip[0][i].y;
+                                while (v >= 1)
+                                {
+                                    v -= 1;
+                                }
+                                while (v < 0)
+                                {
+                                    v += 1;
+                                }
+                            
+                                v_bb = Mathf.FloorToInt(v * height_depuis_zip[0]);
+                                if (v_bb >= height_depuis_zip[0])
+                                {
+                                    v_bb -= 1;
+                                }
+
+                                int index = (v_bb * width_depuis_zip[0] + u_bb);
+                                // The catch repeats the same reads, so an index out of range throws
+                                // again from inside it.
+                                try
+                                {
+                                    couleurs_depuis_zip[0][i].r = toutesLesCouleurs[index].r;
+                                    couleurs_depuis_zip[0][i].g = toutesLesCouleurs[index].g;
+                                    couleurs_depuis_zip[0][i].b = toutesLesCouleurs[index].b;
+                                    couleurs_depuis_zip[0][i].a = toutesLesCouleurs[index].a;
+                                }
+                                catch
+                                {
+                                    couleurs_depuis_zip[0][i].r = toutesLesCouleurs[index].r;
+                                    couleurs_depuis_zip[0][i].g = toutesLesCouleurs[index].g;
+                                    couleurs_depuis_zip[0][i].b = toutesLesCouleurs[index].b;
+                                    couleurs_depuis_zip[0][i].a = toutesLesCouleurs[index].a;
+                                }
+                            
+
+                            }
+                        }
+                        else
+                        {
+                            for (int i = 0; i < vertices_depuis_zip[0].Length; i++)
+                            {
+                                float u = uvs_depuis_zip[0][i].x;
+                                while (u >= 1)
+                                {
+                                    u -= 1;
+                                }
+                                while (u < 0)
+                                {
+                                    u += 1;
+                                }
+                                u_bb = Mathf.FloorToInt(u * width_depuis_zip[0]);
+                                float v = uvs_depuis_zip[0][i].y;
+                                while (v >= 1)
+                                {
+                                    v -= 1;
+                                }
+                                while (v < 0)
+                                {
+                                    v += 1;
+                                }
+                                v_bb = Mathf.FloorToInt(v * height_depuis_zip[0]);
+                                if (v_bb >= height_depuis_zip[0])
+                                {
+                                    v_bb -= 1;
+                                }
+                                int index = (v_bb * width_depuis_zip[0] + u_bb);
+                                // Opaque black (0, 0, 0, 1) is treated as "no colour" and replaced by
+                                // the texture colour; any other colour is averaged with it, for
+                                // example red + white gives (1, 0.5, 0.5, 1).
+                                if (couleurs_depuis_zip[0][i].r != 0 || couleurs_depuis_zip[0][i].g != 0 || couleurs_depuis_zip[0][i].b != 0 || couleurs_depuis_zip[0][i].a != 1)
+                                {
+                                    couleurs_depuis_zip[0][i].r = (toutesLesCouleurs[index].r + couleurs_depuis_zip[0][i].r )*0.5f;
+                                    couleurs_depuis_zip[0][i].g = (toutesLesCouleurs[index].g + couleurs_depuis_zip[0][i].g) * 0.5f;
+                                    couleurs_depuis_zip[0][i].b = (toutesLesCouleurs[index].b + couleurs_depuis_zip[0][i].b) * 0.5f;
+                                    couleurs_depuis_zip[0][i].a = (toutesLesCouleurs[index].a + couleurs_depuis_zip[0][i].a) * 0.5f;
+
+                                }
+                                else
+                                {
+                                    couleurs_depuis_zip[0][i].r = toutesLesCouleurs[index].r;
+                                    couleurs_depuis_zip[0][i].g = toutesLesCouleurs[index].g;
+                                    couleurs_depuis_zip[0][i].b = toutesLesCouleurs[index].b;
+                                    couleurs_depuis_zip[0][i].a = toutesLesCouleurs[index].a;
+ 
+                                }
+                            
+
+                            }
+
+
+                        }
+
+                        // On efface les données de texture qui ne serviront plus
+                        raw_texture_depuis_zip[0] = null;
+                        uvs_depuis_zip[0] = null;
+                        width_depuis_zip[0] = -1;
+                        height_depuis_zip[0] = -1;
+
+                        raw_texture = null;
+                        width = -1;
+                        height = -1;
+                        uvs = null;
+                        couleurs = couleurs_depuis_zip[0];
+                    }
+                    else
+                    {
+                        uvs = uvs_depuis_zip[0];
+
+                        raw_texture = raw_texture_depuis_zip[0];
+                        width = width_depuis_zip[0];
+                        height = height_depuis_zip[0];
+                        couleurs = couleurs_depuis_zip[0];
+                    }
+                    
+                }
+                else
+                {
+
+                    // A single shape with no texture returns empty arrays and a size of 0, where the
+                    // paths with no shapes return null and -1.
+                    uvs = new Vector2[0];
+                    raw_texture = new byte [0];
+                    width = 0;
+                    height = 0;
+                    couleurs = new Color[0];
+                }
+
+                return ( nb_formes_locales );
+            }
+
+
+            // Plusieurs formes : fusion dans des tableaux uniques (seule la première texture est conservée)
+            int vertices_sum = 0;
+            int couleurs_sum = 0;
+            int triangles_sum = 0;
+            int uvs_sum = 0;
+            int nb_textures = 0;
+            raw_texture = new byte[0];
+            width = -1;
+            height = -1;
+            Vector2 uv_par_defaut = Vector2.zero;
+            for (int i = 0; i < nb_formes; i++)
+            {
+                vertices_sum += vertices_depuis_zip[i].Length;
+                triangles_sum += triangles_depuis_zip[i].Length;
+                // When textures are forced into colours, the uvs are not merged, so the merged result
+                // has no uvs.
+                if (!forcer_couleur_aux_points)
+                {
+                    uvs_sum += uvs_depuis_zip[i].Length;
+                }
+
+                // A texture counts only when it has bytes and a positive size.
+                if (raw_texture_depuis_zip[i] != null && raw_texture_depuis_zip[i].Length != 0 && width_depuis_zip[i] > 0 && height_depuis_zip[i] > 0)
+                {
+                    if (forcer_couleur_aux_points)
+                    {
+                        Color[] toutesLesCouleurs = CouleursDepuisOctets(raw_texture_depuis_zip[i]);
+
+                        // Les couleurs déjà présentes (autres que le noir opaque) sont mélangées à celles de la texture
+                        bool melanger = couleurs_depuis_zip[i] != null && couleurs_depuis_zip[i].Length == vertices_depuis_zip[i].Length;
+                        if (!melanger)
+                        {
+                            couleurs_depuis_zip[i] = new Color[vertices_depuis_zip[i].Length];
+                        }
+                        for (int j = 0; j < vertices_depuis_zip[i].Length; j++)
+                        {
+                            Color couleur_texture = toutesLesCouleurs[IndexPixel(uvs_depuis_zip[i][j], width_depuis_zip[i], height_depuis_zip[i])];
+                            Color couleur = couleurs_depuis_zip[i][j];
+                            if (melanger && (couleur.r != 0 || couleur.g != 0 || couleur.b != 0 || couleur.a != 1))
+                            {
+                                couleurs_depuis_zip[i][j] = (couleur_texture + couleur) * 0.5f;
+                            }
+                            else
+                            {
+                                couleurs_depuis_zip[i][j] = couleur_texture;
+                            }
+                        }
+
+                        // On efface les données de texture qui ne serviront plus
+                        raw_texture_depuis_zip[i] = null;
+                        uvs_depuis_zip[i] = null;
+                        width_depuis_zip[i] = -1;
+                        height_depuis_zip[i] = -1;
+
+                        raw_texture = null;
+                        width = -1;
+                        height = -1;
+                    }
+                    else
+                    {
+                        // Only the first texture is kept for the merged mesh; the uvs of later
+                        // textured shapes still point into their own images.
+                        if (nb_textures == 0)
+                        {
+                            raw_texture = raw_texture_depuis_zip[i];
+                            width = width_depuis_zip[i];
+                            height = height_depuis_zip[i];
+                            // The default uv is the centre of the first pixel: on a 256x128 image it
+                            // is (1/512, 1/256).
+                            uv_par_defaut = new Vector2(1f / width * 0.5f, 1f / height * 0.5f);
+                        }
+                        nb_textures++;
+                    }
+                }
+                // This reads the colour array's length, so a shape whose colours are null throws here.
+                couleurs_sum += couleurs_depuis_zip[i].Length;
+            }
+
+            // Initialiser maintenant les tableaux de fusion
+            Vector3[] _vertices = new Vector3[vertices_sum];
+            // Merged arrays are sized by the vertex total, and each shape's colours or uvs are padded
+            // or cut to match its own vertex count, so the blocks stay aligned.
+            Color[] _couleurs = couleurs_sum > 0 ? new Color[vertices_sum] : new Color[0];
+            Vector2[] _uvs = uvs_sum > 0 ? new Vector2[vertices_sum] : new Vector2[0];
+            int[] _triangles = new int[triangles_sum];
+
+            int place_vertices = 0;
+            int place_triangles = 0;
+            for (int i = 0; i < nb_formes; i++)
+            {
+                Array.Copy(vertices_depuis_zip[i], 0, _vertices, place_vertices, vertices_depuis_zip[i].Length);
+
+                if (couleurs_sum > 0)
+                {
+                    // Shapes that have no colours get white, so they do not tint the merged mesh.
+                    couleurs_depuis_zip[i] = CompleterTableau(couleurs_depuis_zip[i], vertices_depuis_zip[i].Length, Color.white);
+                    Array.Copy(couleurs_depuis_zip[i], 0, _couleurs, place_vertices, couleurs_depuis_zip[i].Length);
+                }
+
+                if (uvs_sum > 0)
+                {
+                    uvs_depuis_zip[i] = CompleterTableau(uvs_depuis_zip[i], vertices_depuis_zip[i].Length, uv_par_defaut);
+                    Array.Copy(uvs_depuis_zip[i], 0, _uvs, place_vertices, uvs_depuis_zip[i].Length);
+                }
+
+                // Les indices de triangles sont décalés du nombre de vertices déjà ajoutés
+                for (int j = 0; j < triangles_depuis_zip[i].Length; j++)
+                {
+                    // Each shape's triangle indices are shifted by the vertex count already placed: a
+                    // shape that starts after 100 vertices turns index 0 into 100.
+                    _triangles[place_triangles] = triangles_depuis_zip[i][j] + place_vertices;
+                    place_triangles++;
+                }
+
+                place_vertices += vertices_depuis_zip[i].Length;
+            }
+
+            // Le premier pixel, visé par l'uv par défaut, est rendu blanc pour les formes sans coordonnées uv
+            if (uvs_sum > 0 && raw_texture != null && raw_texture.Length > 4)
+            {
+                raw_texture[0] = 255;
+                raw_texture[1] = 255;
+                raw_texture[2] = 255;
+                raw_texture[3] = 255;
+            }
+
+            vertices = _vertices;
+            triangles = _triangles;
+            uvs = _uvs;
+            couleurs = _couleurs;
+
+            return ( nb_formes_locales );
+        }
+
+        /// <summary>
+        /// Crée le tableau s'il manque, ou le redimensionne à la longueur voulue ; les cases ajoutées reçoivent la valeur donnée.
+        /// </summary>
+        private static T[] CompleterTableau<T>( T[] tableau, int longueur, T valeur )
+        {
+            int debut;
+            if ( tableau == null )
+            {
+                tableau = new T[longueur];
+                debut = 0;
+            }
+            else if ( tableau.Length != longueur )
+            {
+                // When the array is resized, existing entries are kept; if the new length is longer,
+                // only the new slots receive the value, and if it is shorter, entries are cut off.
+                debut = tableau.Length;
+                Array.Resize( ref tableau, longueur );
+            }
+            else
+            {
+                return tableau;
+            }
+            for ( int i = debut; i < longueur; i++ )
+            {
+                tableau[i] = valeur;
+            }
+            return tableau;
+        }
+
+        private static Color[] CouleursDepuisOctets( byte[] octets )
+        {
+            // Each group of 4 bytes (R, G, B, A) becomes one Color, so an 8-byte array gives 2
+            // colours; any trailing bytes beyond a multiple of 4 make the last read go out of range.
+            Color[] couleurs = new Color[octets.Length / 4];
+            for ( int i = 0; i < octets.Length; i += 4 )
+            {
+                couleurs[i / 4] = new Color32( octets[i], octets[i + 1], octets[i + 2], octets[i + 3] );
+            }
+            return couleurs;
+        }
+
+        /// <summary>
+        /// Index du pixel désigné par une coordonnée uv ramenée dans [0, 1[.
+        /// </summary>
+        private static int IndexPixel( Vector2 uv, int width, int height )
+        {
+            float u = uv.x;
+            while ( u >= 1f )
+            {
+                u -= 1f;
+            }
+            // The uv is wrapped by whole steps, so 1.25 becomes 0.25 and -0.25 becomes 0.75. A very
+            // large value keeps this loop running for a long time.
+            while ( u < 0f )
+            {
+                u += 1f;
+            }
+            // u lies in [0, 1), so the column is at most width-1 unless rounding of u*width reaches
+            // width.
+            int colonne = Mathf.FloorToInt( u * width );
+
+            float v = uv.y;
+            while ( v >= 1f )
+            {
+                v -= 1f;
+            }
+            while ( v < 0f )
+            {
+                v += 1f;
+            }
+            int rangee = Mathf.FloorToInt( v * height );
+            // Rounding of v*height can reach height, so the row is clamped back inside the image. For
+            // example, with height 256 and v just below 1, the row is at most 255.
+            if ( rangee >= height )
+            {
+                rangee -= 1;
+            }
+            // The pixel index is row-major with row 0 at the bottom: uv (0.5, 0.25) on a 4x4 image
+            // gives 1*4 + 2 = 6.
+            return rangee * width + colonne;
+        }
 	}
 }

@@ -352,9 +352,9 @@ namespace cyveTra
                 // buffer must hold width*height*4 bytes. The vertical flip turns Unity's bottom-up
                 // rows into top-down JPEG rows.
                 byte[] jpgDatas = encoder.Encode(RawDatas, width, height, quality,
-                              PixelFormat.RGBA32,
-                              Flag.VerticalFlip,
-                              Subsampling.S420);
+                              PixelFormat.RGBA,
+                              Flag.BOTTOMUP,
+                              Subsampling.Samp420);
 
                 encoder.Dispose();
                 return jpgDatas;
@@ -398,7 +398,7 @@ namespace cyveTra
             int width;
             int height;
             // No flip on decode, so the image rows reach Unity in JPEG order.
-            byte[] texture_datas = decoder.Decode(jpg_datas, PixelFormat.RGBA32, default(Flag), out width, out height);
+            byte[] texture_datas = decoder.Decode(jpg_datas, PixelFormat.RGBA, default(Flag), out width, out height);
 
             decoder.Dispose();
 
@@ -618,6 +618,86 @@ namespace cyveTra
             }
         }
 
+        /// <summary>
+        /// Null inputs are treated as empty. Normals are replaced by zeros when missing or when their
+        /// count differs from the vertex count. That keeps the pointer loop, which walks normals in
+        /// step with vertices, inside both arrays.
+        /// </summary>
+        public static void Repere_unity_to_world(Vector3[] tab_in, int[] faces_in, Vector3[] normales_in, out Vector3[] tab_out, out int[] faces_out, out Vector3[] normales_out)
+        {
+            if (faces_in == null)
+            {
+                faces_in = new int[0];
+            }
+            if (tab_in == null)
+            {
+                tab_in = new Vector3[0];
+            }
+            if (normales_in == null || normales_in.Length != tab_in.Length)
+            {
+                normales_in = new Vector3[tab_in.Length];
+            }
+            faces_out = new int[faces_in.Length];
+            tab_out = new Vector3[tab_in.Length];
+            normales_out = new Vector3[normales_in.Length];
+            unsafe
+            {
+                fixed (Vector3* tabInBase = tab_in)
+                {
+                    fixed (Vector3* tabOutBase = tab_out)
+                    {
+                        fixed (Vector3* normalsInBase = normales_in)
+                        {
+                            fixed (Vector3* normalsOutBase = normales_out)
+                            {
+                                int count = tab_in.Length;
+                                Vector3* src = tabInBase;
+                                Vector3* dst = tabOutBase;
+                                Vector3* normalSrc = normalsInBase;
+                                Vector3* normalDst = normalsOutBase;
+                                Vector3* end = src + count;
+                                while (src < end)
+                                {
+                                    (*dst).x = 0f - (*src).z;
+                                    (*dst).y = (*src).x;
+                                    (*dst).z = (*src).y;
+                                    (*normalDst).x = 0f - (*normalSrc).z;
+                                    (*normalDst).y = (*normalSrc).x;
+                                    (*normalDst).z = (*normalSrc).y;
+                                    src++;
+                                    dst++;
+                                    normalSrc++;
+                                    normalDst++;
+                                }
+                            }
+                        }
+                    }
+                }
+                // Steps three ints at a time and reads srcFace[2], so faces_in.Length has to be a
+                // multiple of 3 to stay in bounds.
+                fixed (int* facesInBase = faces_in)
+                {
+                    fixed (int* facesOutBase = faces_out)
+                    {
+                        int faceCount = faces_in.Length;
+                        int* srcFace = facesInBase;
+                        int* dstFace = facesOutBase;
+                        int* facesEnd = facesInBase + faceCount;
+                        while (srcFace < facesEnd)
+                        {
+                            *dstFace = srcFace[2];
+                            dstFace++;
+                            *dstFace = srcFace[1];
+                            dstFace++;
+                            *dstFace = *srcFace;
+                            dstFace++;
+                            srcFace += 3;
+                        }
+                    }
+                }
+            }
+        }
+
         public static Vector3[] Repere_unity_to_world(Vector3[] tab_in)
         {
             Vector3[] tab_out = new Vector3[tab_in.Length];
@@ -828,6 +908,26 @@ namespace cyveTra
                     }
                 }
                 return compressIntoMs.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Inverse of Compress: the first offset bytes are kept as they are and the gzip stream
+        /// that follows them is decompressed.
+        /// </summary>
+        public static byte[] Decompress(byte[] inputData, int offset)
+        {
+            using (var decompressIntoMs = new MemoryStream())
+            {
+                decompressIntoMs.Write(inputData, 0, offset);
+                if (inputData.Length > offset)
+                {
+                    using (var gzs = new GZipStream(new MemoryStream(inputData, offset, inputData.Length - offset), CompressionMode.Decompress))
+                    {
+                        gzs.CopyTo(decompressIntoMs);
+                    }
+                }
+                return decompressIntoMs.ToArray();
             }
         }
 

@@ -809,7 +809,7 @@ namespace cyveTra
 			if (texture != null&& taille_texture>0)
 			{
 				LightBuzz.Jpeg.JpegDecoder decoder = new LightBuzz.Jpeg.JpegDecoder();
-				texture = decoder.Decode(texture, LightBuzz.Jpeg.PixelFormat.RGBA, LightBuzz.Jpeg.Flag.FastUpsample, out width, out height);
+				texture = decoder.Decode(texture, LightBuzz.Jpeg.PixelFormat.RGBA, LightBuzz.Jpeg.Flag.FASTUPSAMPLE, out width, out height);
 				decoder.Dispose();
 
 				if (TexToColors)

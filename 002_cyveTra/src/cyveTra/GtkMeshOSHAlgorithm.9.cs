@@ -561,6 +561,252 @@ namespace cyveTra
             return VERTICES;
         }
 
+        unsafe private static int[] read_faces(ref byte[] data, ref int offset, int length, char indexWidth, int storedCount, int vertexCount)
+        {
+            // lecture des indices des triangles
+            verifier_bornes_lecture(data, offset, length);
+            int[] result;
+            if (indexWidth == 'b')
+            {
+                int count = length / 2;
+                if (_modifRepereUnity && count % 3 != 0)
+                {
+                    throw new ArgumentOutOfRangeException(nameof(length));
+                }
+                result = new int[count];
+                fixed (byte* dataStart = data)
+                {
+                    byte* source = dataStart + offset;
+                    if (_modifRepereUnity)
+                    {
+                        for (int i = 0; i < count; i += 3)
+                        {
+                            result[i + 2] = *(ushort*)source;
+                            source += 2;
+                            result[i + 1] = *(ushort*)source;
+                            source += 2;
+                            result[i] = *(ushort*)source;
+                            source += 2;
+                        }
+                    }
+                    else
+                    {
+                        for (int i = 0; i < count; i++)
+                        {
+                            result[i] = *(ushort*)source;
+                            source += 2;
+                        }
+                    }
+                    offset = (int)(source - dataStart);
+                }
+            }
+            else if (storedCount == -2)
+            {               //si triangles stockés sur 3 bytes
+                int count = length / 3;
+                if (_modifRepereUnity && count % 3 != 0)
+                {
+                    throw new ArgumentOutOfRangeException(nameof(length));
+                }
+                result = new int[count];
+                fixed (byte* dataStart = data)
+                {
+                    byte* source = dataStart + offset;
+                    if (_modifRepereUnity)
+                    {
+                        for (int i = 0; i < count; i += 3)
+                        {                     //lecture bytes idem général
+                            uint first = *source | (uint)(source[1] << 8) | (uint)(source[2] << 16);
+                            source += 3;
+                            uint second = *source | (uint)(source[1] << 8) | (uint)(source[2] << 16);
+                            source += 3;
+                            uint third = *source | (uint)(source[1] << 8) | (uint)(source[2] << 16);
+                            source += 3;
+                            result[i + 2] = (int)first;
+                            result[i + 1] = (int)second;
+                            result[i] = (int)third;
+                        }
+                    }
+                    else
+                    {
+                        for (int i = 0; i < count; i++)
+                        {
+                            uint value = *source | (uint)(source[1] << 8) | (uint)(source[2] << 16);
+                            result[i] = (int)value;
+                            source += 3;
+                        }
+                    }
+                    offset = (int)(source - dataStart);
+                }
+            }
+            else
+            {
+                int indexSize = 4;
+                if (storedCount > 0)
+                {                                           //processus de lecture des triangles corrspondant à la procédure d'écriture en processus Optimisation de fichiers true
+                    result = new int[storedCount];
+                    int written = 0;
+                    int endOffset = offset + length;
+                    fixed (byte* dataStart = data)
+                    {
+                        byte* source = dataStart + offset;
+                        while (source < dataStart + endOffset)
+                        {
+                            if (source + 2 * indexSize > dataStart + endOffset)
+                            {
+                                throw new ArgumentOutOfRangeException(nameof(length));
+                            }
+                            int firstValue = *(int*)source;                                                                                //lis les indexes positifs ou négatifs
+                            source += indexSize;
+                            int secondValue = *(int*)source;
+                            source += indexSize;
+                            if (firstValue < 0)
+                            {
+                                int reference = -firstValue - 1;                               //index suivant du triangle adjacent trouvé
+                                if (reference % 3 < 2)
+                                {                                           //si le numéro de ligne du triangle déjà écrit dans liste des triangles est 0 ou 1
+                                    result[written++] = result[reference + 1];                      // ecrit le suivant du triangle déjà écrit et le précédent comme les deux premiers vertices du Tri en index+1 et index
+                                    result[written++] = result[reference];
+                                }
+                                else
+                                {
+                                    result[written++] = result[reference - 2];                                             // sinon écrit comme premier indice du nouveau triangle le second du triangle adjacent trouvé , cad le suivant, et le précédent
+                                    result[written++] = result[reference];
+                                }
+                                result[written++] = secondValue;                                          //complete le nouveau triangle avec l'index du sommet trouvé unique
+                            }
+                            else if (secondValue < 0)
+                            {                            //même cas si l'index du triangle trouvé est stocké en position de second , vert d'index courant ou premier grâce au modulo
+
+                                int reference = -secondValue - 1;
+                                int slot = reference % 3;
+                                if (slot == 0)
+                                {
+                                    result[written++] = result[reference];
+                                    result[written++] = firstValue;
+                                    result[written++] = result[reference + 1];
+                                }
+                                else if (slot == 1)
+                                {
+                                    result[written++] = firstValue;
+                                    result[written++] = result[reference + 1];
+                                    result[written++] = result[reference];
+                                }
+                                else
+                                {
+                                    result[written++] = result[reference];
+                                    result[written++] = firstValue;
+                                    result[written++] = result[reference - 2];
+                                }
+                            }
+                            else
+                            {                                            //si il y a aucun triangle adjacent dans le tableau à trier, les 3 indexs valent du tableau à processus optimisation
+                                result[written++] = firstValue;
+                                result[written++] = secondValue;
+                                if (source + indexSize > dataStart + endOffset)
+                                {
+                                    throw new ArgumentOutOfRangeException(nameof(length));
+                                }
+                                int thirdValue = *(int*)source;
+                                source += indexSize;
+                                result[written++] = thirdValue;
+                            }
+                        }
+                        offset = (int)(source - dataStart);
+                    }
+                    if (_modifRepereUnity)
+                    {
+                        for (int i = 0; i < result.Length; i += 3)
+                        {
+                            int swap = result[i];                // echange l'ordre de écrituers des triangles pour inversesns senss horaire en processus optimisation
+                            result[i] = result[i + 2];
+                            result[i + 2] = swap;
+                        }
+                    }
+                }
+                else if (storedCount == 0)
+                {                                        //si pas de triangles à tracer
+                    result = new int[0];
+                    offset = offset + length;
+                }
+                else
+                {                                                  //si fichier de version inféerieure et processus non optimisation
+                    result = new int[length / indexSize];
+                    if (_modifRepereUnity && result.Length % 3 != 0)
+                    {
+                        throw new ArgumentOutOfRangeException(nameof(length));
+                    }
+                    fixed (byte* dataStart = data)
+                    {
+                        fixed (int* first = result)
+                        {
+                            byte* source = dataStart + offset;
+                            int* end = first + result.Length;
+                            if (_modifRepereUnity)
+                            {
+                                int* target = first;
+                                while (target < end)
+                                {
+                                    int vertexA = *(int*)source;
+                                    if (vertexA < 0 || vertexA >= vertexCount)                                                    // triangles dont un index de vertex est invalide
+                                    {
+                                        source += indexSize * 3;                                                     // on maintiens l'ordre des triangles correctement au moment du stockage
+                                        end -= 3;                                                        //si index invalides, skipper le triangle en décalant le tableau
+                                    }
+                                    else
+                                    {
+                                        source += indexSize;
+                                        int vertexB = *(int*)source;
+                                        if (vertexB < 0 || vertexB >= vertexCount)
+                                        {
+                                            source += indexSize * 2;
+                                            end -= 3;
+                                        }
+                                        else
+                                        {
+                                            source += indexSize;
+                                            *target = *(int*)source;
+                                            if (*target < 0 || *target >= vertexCount)
+                                            {
+                                                source += indexSize;
+                                                end -= 3;
+                                            }
+                                            else
+                                            {        //triangle valide écrit dans le tableau rensigné
+                                                target++;
+                                                source += indexSize;
+                                                *target = vertexB;
+                                                target++;
+                                                *target = vertexA;
+                                                target++;
+                                            }
+                                        }
+                                    }
+                                }
+                                if (end < first + result.Length)
+                                {                                          //si erreurs , on redimensionne le tableau en supprimant index vides invalides
+                                    int validCount = (int)(target - first);
+                                    int[] trimmed = new int[validCount];
+                                    Array.Copy(result, 0, trimmed, 0, validCount);
+                                    result = trimmed;
+                                }
+                            }
+                            else
+                            {                  //stockage normal
+                                for (int* target = first; target < end; target++)        //target pointe vers le tableau des triangles
+                                {
+                                    *target = *(int*)source;
+                                    source += indexSize;                       //source pointe vers l'indice lu dans le fichier
+                                }
+                            }
+                            offset = (int)(source - dataStart);
+                        }
+                    }
+                }
+            }
+
+            return result;
+        }
+
         /// <summary>
         /// vérifie que la zone à lire tient dans le tableau d'octets
         /// </summary>

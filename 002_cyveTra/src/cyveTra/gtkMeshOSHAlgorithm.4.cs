@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using System.IO;
-using LightBuzz.Jpeg.Compression;
-using LightBuzz.Jpeg.Compression.Specs;
 using System.IO.Compression;
 using System;
 using System.Runtime.CompilerServices;

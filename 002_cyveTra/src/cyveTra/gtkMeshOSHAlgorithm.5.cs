@@ -490,7 +490,7 @@ namespace cyveTra
             {
                 JpegDecoder decodeur = new JpegDecoder();
                 // Decodes to 4 bytes per pixel, so the colour array below has Length / 4 entries.
-                raw_texture = decodeur.Decode(contenu_fichiertexture, PixelFormat.RGBA, Flag.FastUpsample, out width, out height);
+                raw_texture = decodeur.Decode(contenu_fichiertexture, PixelFormat.RGBA, Flag.FASTUPSAMPLE, out width, out height);
                 // In the modif branch X takes the second token, Y the third and Z the negated
                 // first, so a line "v 1 2 3" becomes (2, 3, -1). Cycling the axes is a rotation,
                 // but negating one flips handedness, which is why the face branches of this branch
@@ -506,7 +506,7 @@ namespace cyveTra
             else
             if (formatTexture == enum_formatTexture.png)
             {
-                var image = ImageLoader.PNG.Png.Open(contenu_fichiertexture, null);
+                var image = BigGustave.Png.Open(contenu_fichiertexture);
                 width = image.Width;
                 height = image.Height;
                 // Four bytes per pixel in R, G, B, A order, the same layout as the JPEG branch.
@@ -519,7 +519,7 @@ namespace cyveTra
                 {
                     for (int x = 0; x < width; x++)
                     {
-                        ImageLoader.PNG.Pixel pixel = image.GetPixel(x, y);
+                        BigGustave.Pixel pixel = image.GetPixel(x, y);
                         raw_texture[i] = pixel.R;
                         i++;
                         raw_texture[i] = pixel.G;
