@@ -206,10 +206,14 @@ namespace g3
             return false;
         }
 
+        /// <summary>
+        /// True when the triangle touches the border, by an edge or by a vertex alone: the caller
+        /// keeps such triangles so that a removed region does not open onto the border.
+        /// </summary>
         public bool IsBoundaryTriangle(int tid)
         {
             for (int j = 0; j < 3; j++)
-                if (IsBoundaryEdge(triangleEdges[3 * tid + j]))
+                if (IsBoundaryVertex(triangles[3 * tid + j]))
                     return true;
             return false;
         }

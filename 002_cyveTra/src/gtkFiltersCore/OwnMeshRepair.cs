@@ -7,9 +7,9 @@ namespace gtkFiltersCore
 {
     /// <summary>
     /// Repairs a mesh after its holes were filled: triangles hanging by one edge (fins) are
-    /// removed and the result is renumbered densely. ApplyToAll also closes the three-vertex holes
-    /// left on the border; ApplyToSelection leaves the border as it is, so the mesh's own open
-    /// borders stay open.
+    /// removed and the result is renumbered densely, keeping every vertex. Nothing is added, so
+    /// the borders left open stay open (the selection path relies on it for the mesh's own
+    /// borders).
     /// </summary>
     public class OwnMeshRepair
     {
@@ -30,16 +30,18 @@ namespace gtkFiltersCore
 
         public void ApplyToAll()
         {
-            MeshEditor.RemoveFinTriangles(this.mesh);
-            foreach (EdgeLoop loop in new MeshBoundaryLoops(this.mesh, true))
-            {
-                if (loop.VertexCount == 3)
-                    new SmoothedHoleFill(this.mesh, loop).Apply();
-            }
-            this.mesh = new DMesh3(this.mesh, true, false, false, false);
+            Repair();
         }
 
+        /// <summary>
+        /// The same repair: a fin is removed wherever it is, and no border is closed.
+        /// </summary>
         public void ApplyToSelection()
+        {
+            Repair();
+        }
+
+        private void Repair()
         {
             MeshEditor.RemoveFinTriangles(this.mesh);
             this.mesh = new DMesh3(this.mesh, true, false, false, false);
