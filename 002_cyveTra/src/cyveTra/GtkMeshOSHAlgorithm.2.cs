@@ -141,7 +141,7 @@ namespace cyveTra
                 for (int i = 0; i < lstMetadatasFilenames.Count; i++)
                 {
                     xmlWriter.WriteStartElement("Relationship");
-                    xmlWriter.WriteAttributeString("Target", lstMetadatasFilenames[i]);
+                    xmlWriter.WriteAttributeString("Target", "/Metadata/" + lstMetadatasFilenames[i]);
                     xmlWriter.WriteAttributeString("Id", "rel-" + rel);
                     xmlWriter.WriteAttributeString("Type", "http://schemas.openxmlformats.org/package/2006/relationships/metadata/thumbnail");
                     xmlWriter.WriteEndElement();

@@ -1839,7 +1839,7 @@ namespace cyveTra
 					vertices[ia] = new Vector3[new_triangles[ia].Length];
 					for (int ib = 0; ib < vertices[ia].Length; ib++)
 					{
-						vertices[ia][ib] = Repere_Unity_to_world(new_triangles[ia][ib]);
+						vertices[ia][ib] = Repere_world_to_unity(new_triangles[ia][ib]);
 					}
 				}
 			}

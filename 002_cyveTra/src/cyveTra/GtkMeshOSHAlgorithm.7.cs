@@ -450,6 +450,8 @@ namespace cyveTra
 
             CultureInfo culInfo = CultureInfo.InvariantCulture;
             Read(path_osh5_in, out Vector3[] tab_vertex_in, out int[] faces_in, cle_enum.Libre);
+            if (_modifRepereUnity)
+                Repere_unity_to_world(ref tab_vertex_in, ref faces_in);
 
             StringBuilder construction = new StringBuilder();
 
@@ -1201,8 +1203,7 @@ namespace cyveTra
                         index2 = tableauDesVertices[point2];
                         index3 = tableauDesVertices[point3];
 
-                        // Indices are always written in reverse here, in both branches, unlike the
-                        // pointer version, which keeps the file order when no axis change is made.
+                        // Reversed for the axis change, as in the pointer version.
                         lst_index_courant.Add(index3);
                         lst_index_courant.Add(index2);
                         lst_index_courant.Add(index1);
@@ -1266,9 +1267,9 @@ namespace cyveTra
                         index2 = tableauDesVertices[point2];
                         index3 = tableauDesVertices[point3];
 
-                        lst_index_courant.Add(index3);
-                        lst_index_courant.Add(index2);
                         lst_index_courant.Add(index1);
+                        lst_index_courant.Add(index2);
+                        lst_index_courant.Add(index3);
                     }
                     else
                         t = nbTriangles;
