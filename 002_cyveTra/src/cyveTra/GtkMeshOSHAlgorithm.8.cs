@@ -617,6 +617,7 @@ namespace cyveTra
 						VERTICES_OUT = new Vector3[0];
 						FACES_OUT = new int[0];
 						lecture_autorise = false;
+						_read_index_courant = _read_index_courant + taille_vertices + taille_faces;
 					}
 				}
 				else if (cle_lecture == getValueKey(cle_enum.Libre) || cle_lecture == getCleAdmin())
@@ -664,6 +665,7 @@ namespace cyveTra
 						VERTICES_OUT = new Vector3[0];
 						FACES_OUT = new int[0];
 						lecture_autorise = false;
+						_read_index_courant = _read_index_courant + taille_vertices + taille_faces;
 					}
 				}
 				else if (cle_lecture == getValueKey(cle_enum.Libre) || cle_lecture == getCleAdmin())
@@ -796,7 +798,7 @@ namespace cyveTra
             }
 			int taille_texture = ByteArrayToInt32_fast(BYTES_IN, _read_index_courant);
             _read_index_courant = _read_index_courant + 4;
-            if (_read_index_courant + taille_texture >= BYTES_IN.Length || taille_texture<0)
+            if (_read_index_courant + taille_texture > BYTES_IN.Length || taille_texture<0)
             {
 				texture = new byte[0];
 				width = -1;
@@ -886,6 +888,7 @@ namespace cyveTra
 				TEXTURE_OUT = new byte[0];
 				width = 0;
 				height = 0;
+				Sauter_blocs_maillage(ref BYTES_IN, ref _read_index_courant, taille_vertices + taille_faces + nb_bits_couleurs + nb_bits_points, version_osh);
 				return return_cle_type;
 			}
 
@@ -911,7 +914,16 @@ namespace cyveTra
 			return return_cle_type;
 		}
 
-
+		/// <summary>
+		/// Moves the cursor past a mesh that is not read: nb_octets bytes of sized blocks, then the
+		/// type and the name and, from version 5, the UVs and the texture, each its length then its bytes.
+		/// </summary>
+		private static void Sauter_blocs_maillage(ref byte[] BYTES_IN, ref int _read_index_courant, int nb_octets, int version_osh)
+		{
+			_read_index_courant = _read_index_courant + nb_octets;
+			for (int bloc = 0; bloc < (version_osh >= 5 ? 4 : 2); bloc++)
+				_read_index_courant = _read_index_courant + 4 + ByteArrayToInt32_fast(BYTES_IN, _read_index_courant);
+		}
 
 		private static byte[] get_header(byte[] INPUT, int offset)
 		{

@@ -301,6 +301,9 @@ namespace cyveTra
                 }
                 if (NBMAILLAGE >= 2)
                 {
+                    // A refused first mesh leaves offsetc after its faces: the rest of it is skipped.
+                    if (!fichierErreur)
+                        Sauter_blocs_maillage(ref BYTES_IN, ref offsetc, offseta + offsetb, versionOSH);
                     // Later meshes are read strictly in sequence because each one starts where the
                     // previous left offsetc.
                     for (int i = 1; i < NBMAILLAGE; i++)
@@ -331,7 +334,7 @@ namespace cyveTra
                 else
                 {
                     ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT[0], out FACES_OUT[0], out DICO_OUT[0]);
-                    COULEURS_OUT = null;
+                    COULEURS_OUT[0] = null;
                     fichierErreur = true;
                     cleff = cle_enum.Libre;
                     nomMaillage[0] = "";
