@@ -8,10 +8,9 @@ using Xunit;
 using static cyveTra.GtkMeshOSHAlgorithm;
 
 // GtkMeshOSHAlgorithm keeps its writer state and app name in statics: its tests share one collection.
-[Collection("GtkMeshOSHAlgorithm")]
+[Collection("GtkMeshOSHAlgorithm statics")]
 public class OshTests : IDisposable
 {
-    const short Admin = -8021; // the key IOGeometry's readers pass
     readonly string dir = Directory.CreateTempSubdirectory("osh").FullName;
     public void Dispose() => Directory.Delete(dir, true);
     string P(string name) => Path.Combine(dir, name);
@@ -67,13 +66,13 @@ public class OshTests : IDisposable
     }
 
     [Fact]
-    public void AFileWrittenWithOneKeyIsRefusedToAnotherAndReadWithTheAdminKey()
+    public void AFileWrittenWithOneKeyIsRefusedToAnother()
     {
         var (v, f) = Grid(3);
         Write(P("k.osh5"), v, f, CLE: cle_enum.Power, nom_forme: "locked");
         Assert.Equal(cle_enum.Power, Read(P("k.osh5"), out Vector3[] v2, out int[] f2, out string name, cle_enum.Demo));
         Assert.Equal((0, 0, ""), (v2.Length, f2.Length, name));
-        Assert.Equal(cle_enum.Power, ReadWithValueKey(P("k.osh5"), out v2, out f2, out name, Admin));
+        Assert.Equal(cle_enum.Power, Read(P("k.osh5"), out v2, out f2, out name, cle_enum.Power));
         Assert.Equal(v, v2);
         Assert.Equal(f, f2);
         Assert.Equal("locked", name);
@@ -86,7 +85,8 @@ public class OshTests : IDisposable
         Vector3[][] v = meshes.Select(m => m.v).ToArray();
         int[][] f = meshes.Select(m => m.f).ToArray();
         string[] names = { "small", "mid", "large" };
-        WriteMultiple(P("m.osh5"), v, f, CLE: new[] { cle_enum.Power, cle_enum.Power, cle_enum.Power }, nom_forme: names);
+        WriteMultiple(P("m.osh5"), v, f, CLE: new[] { cle_enum.Libre, cle_enum.Libre, cle_enum.Libre }, nom_forme: names);
+        WriteMultiple(P("p.osh5"), v, f, CLE: new[] { cle_enum.Power, cle_enum.Power, cle_enum.Power }, nom_forme: names);
 
         void AssertAsWritten(Vector3[][] v2, int[][] f2, string[] n2)
         {
@@ -94,16 +94,17 @@ public class OshTests : IDisposable
             Assert.Equal(f, f2);
             Assert.Equal(names, n2);
         }
-        Assert.Equal(cle_enum.Power, ReadMultiple(P("m.osh5"), out Vector3[][] v2, out int[][] f2, out string[] n2, cle_enum.Power));
+        const short libre = 0; // the value of the Libre key
+        Assert.Equal(cle_enum.Libre, ReadMultiple(P("m.osh5"), out Vector3[][] v2, out int[][] f2, out string[] n2, cle_enum.Libre));
         AssertAsWritten(v2, f2, n2);
-        ReadMultipleWithValueKey(P("m.osh5"), out v2, out f2, out _, out _, out n2, Admin);
+        ReadMultipleWithValueKey(P("m.osh5"), out v2, out f2, out _, out _, out n2, libre);
         AssertAsWritten(v2, f2, n2);
-        ReadMultipleWithValueKeyWithHeader(P("m.osh5"), out v2, out f2, out _, out _, out n2, out string header, Admin);
+        ReadMultipleWithValueKeyWithHeader(P("m.osh5"), out v2, out f2, out _, out _, out n2, out string header, libre);
         AssertAsWritten(v2, f2, n2);
         Assert.Contains("\nVersion=6\n", header);
 
         // the Libre key is refused: each mesh is skipped whole, so the ones after the first are not parsed from inside it
-        Assert.Equal(cle_enum.Power, ReadMultiple(P("m.osh5"), out v2, out f2, out n2, cle_enum.Libre));
+        Assert.Equal(cle_enum.Power, ReadMultiple(P("p.osh5"), out v2, out f2, out n2, cle_enum.Libre));
         Assert.Equal(new[] { 0, 0, 0, 0, 0, 0 }, v2.Select(m => m.Length).Concat(f2.Select(m => m.Length)));
         Assert.Equal(new[] { "", "", "" }, n2);
     }
