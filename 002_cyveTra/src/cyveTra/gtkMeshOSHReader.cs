@@ -36,12 +36,13 @@ namespace cyveTra
                 byte[][] propPoints;
                 int[] PatchVertices;
                 int[] PatchTopologies;
-                Color[][] colPoints;
-                string[] nameMesh;
                 bool hasError = false;
 
                 System.Console.WriteLine(" - READ 3MF file 0 ");
-                GtkMeshOSHAlgorithm.Read3MFMultiple(FileName, out points, out triangles, out UVs, out propPoints, out PatchVertices, out PatchTopologies, out colPoints, out nameMesh, hasError);
+                GtkMeshOSHAlgorithm.Read3MFMultiple(FileName, out points, out triangles, out UVs, out propPoints, out PatchVertices, out PatchTopologies, out colorPoints, out nameMesh, hasError);
+                // A 3MF file holds no feature points: one empty set per mesh read.
+                FeaturePoints = new Dictionary<string, Vector3>[points.Length];
+                for (int i = 0; i < points.Length; i++) FeaturePoints[i] = new Dictionary<string, Vector3>();
                 System.Console.WriteLine(" - READ 3MF file 1 ");
             }
             else
@@ -58,9 +59,16 @@ namespace cyveTra
             return 0;
         }
 
+        /// <summary>
+        /// The first mesh that Update read; an empty mesh when it read none.
+        /// </summary>
         public DMesh3 GetOutput()
         {
-            return new DMesh3();
+            DMesh3 mesh = new DMesh3();
+            if (points == null || points.Length == 0) return mesh;
+            foreach (Vector3 p in points[0]) mesh.AppendVertex(new NewVertexInfo { v = new Vector3d(p.x, p.y, p.z) });
+            for (int i = 0; i < triangles[0].Length; i += 3) mesh.AppendTriangle(triangles[0][i], triangles[0][i + 1], triangles[0][i + 2]);
+            return mesh;
         }
 
         public void SetFileName(string path)
@@ -72,8 +80,8 @@ namespace cyveTra
             ApplicationName = name;
         }
         /// <summary>
-        /// Throws unless an OSH read has filled FeaturePoints; returns only the first mesh's
-        /// points.
+        /// Throws unless a read has found a mesh; returns only the first mesh's points (none for
+        /// 3MF).
         /// </summary>
         public Dictionary<string, Vector3> GetFeaturePoints()
         {
