@@ -9,12 +9,10 @@ using cyveTra;
 using UnityEngine;
 using Xunit;
 
-// GtkMeshOSHAlgorithm keeps its axis switch (_modifRepereUnity) and byte count in statics, so these
-// tests run alone, after the parallel ones.
-[CollectionDefinition("GtkMeshOSHAlgorithm statics", DisableParallelization = true)]
-public class GtkMeshOSHAlgorithmStatics { }
+// GtkMeshOSHAlgorithm keeps its axis switch (_modifRepereUnity), writer state and byte count in
+// statics, IOGeometry sets the switch, and some tests redirect the console: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-[Collection("GtkMeshOSHAlgorithm statics")]
 public class FormatTests
 {
     // A tetrahedron in Unity's axes, as the host gives it.

@@ -7,8 +7,6 @@ using UnityEngine;
 using Xunit;
 using static cyveTra.GtkMeshOSHAlgorithm;
 
-// GtkMeshOSHAlgorithm keeps its writer state and app name in statics: its tests share one collection.
-[Collection("GtkMeshOSHAlgorithm statics")]
 public class OshTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("osh").FullName;
