@@ -129,6 +129,29 @@ public class HostTests
     }
 
     [Fact]
+    public void Reader6GivesTheColoursOfAOneObject3mf()
+    {
+        string vertices = string.Concat(Enumerable.Range(0, 4).Select(i => $"<vertex x=\"{Tetra[3 * i]}\" y=\"{Tetra[3 * i + 1]}\" z=\"{Tetra[3 * i + 2]}\"/>"));
+        string triangles = string.Concat(TetraTris.Chunk(3).Select(t => $"<triangle v1=\"{t[0]}\" v2=\"{t[1]}\" v3=\"{t[2]}\"/>"));
+        string path = Temp("coloured.3mf");
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            void Entry(string name, string text) { using var writer = new StreamWriter(zip.CreateEntry(name).Open()); writer.Write(text); }
+            Entry("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"model\" ContentType=\"application/vnd.ms-package.3dmanufacturing-3dmodel+xml\"/></Types>");
+            Entry("_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Target=\"/3D/3dmodel.model\" Id=\"rel0\" Type=\"http://schemas.microsoft.com/3dmanufacturing/2013/01/3dmodel\"/></Relationships>");
+            Entry("3D/3dmodel.model", "<model unit=\"millimeter\" xmlns=\"http://schemas.microsoft.com/3dmanufacturing/core/2015/02\"><resources>"
+                + "<basematerials id=\"1\"><base name=\"red\" displaycolor=\"#CC3300\"/></basematerials>"
+                + $"<object id=\"2\" type=\"model\" pid=\"1\" pindex=\"0\"><mesh><vertices>{vertices}</vertices><triangles>{triangles}</triangles></mesh></object>"
+                + "</resources><build><item objectid=\"2\"/></build></model>");
+        }
+
+        IOGeometry.gtkMeshOSHReader6(path, out int[] counts, out _, out _, out _, out double[] colours);
+        Assert.Equal(new[] { 4, 12, 0, 4 }, counts);
+        Assert.Equal(12, colours.Length);
+        Assert.All(colours.Chunk(3), rgb => Assert.Equal(new[] { 204, 51, 0 }, rgb.Select(x => (int)Math.Round(x * 255))));
+    }
+
+    [Fact]
     public void ReaderObjectGivesTheFirstMeshAndItsFeaturePointsFromOshAnd3mf()
     {
         cyveTra.gtkMeshOSHReader reader = new cyveTra.gtkMeshOSHReader();

@@ -1887,7 +1887,7 @@ namespace cyveTra
                     if (nom == ".jpeg" || nom == ".jpg")
                     {
                         // Keys are normalised to forward slashes, a singular "texture/" folder, no
-                        // leading slash and lower case, so they can match the names LoadMeshes returns
+                        // leading slash and lower case, so they can match the names Read3MFModelFile returns
                         // in t. BMP entries skip this step and keep their raw entry name.
                         nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
                         if ((nomsEntries[si]).Length > 1 && (nomsEntries[si])[0] == '/')
@@ -2280,13 +2280,13 @@ namespace cyveTra
                 else
                 {
 
-                    // A single shape with no texture returns empty arrays and a size of 0, where the
-                    // paths with no shapes return null and -1.
+                    // A single shape with no texture returns its colours, empty uvs and texture and a
+                    // size of 0, where the paths with no shapes return null and -1.
                     uvs = new Vector2[0];
                     raw_texture = new byte [0];
                     width = 0;
                     height = 0;
-                    couleurs = new Color[0];
+                    couleurs = couleurs_depuis_zip[0];
                 }
 
                 return ( nb_formes_locales );
