@@ -537,7 +537,7 @@ namespace ExportIO
                         if(line.Contains(".jpg") || line.Contains(".jpeg") || line.Contains(".png") || line.Contains(".bmp")
                             || line.Contains(".JPG") || line.Contains(".JPEG") || line.Contains(".PNG") || line.Contains(".BMP"))
                         {
-                            string[] splitSpace = line.Split(' ');
+                            string[] splitSpace = line.Trim().Split(' ');
                             // The first space-separated token (the keyword) and any quotes are
                             // removed, leaving the file name. A name that itself contains the
                             // keyword text loses that text too.
