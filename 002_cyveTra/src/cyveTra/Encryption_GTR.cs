@@ -15,10 +15,11 @@ namespace cyveTra {
             to = (to == -1 || to >= plain.Length) ? plain.Length : to;
             byte[] res = Encrypt(StringToByte(new string(plain.ToCharArray().Skip(from).Take(to - from).ToArray())), false);
             if (keepHeader) {
-                byte[] result = new byte[from + res.Length];
+                byte[] header = StringToByte(new string(plain.Skip(0).Take(from).ToArray()));
+                byte[] result = new byte[header.Length + res.Length];
 
-                StringToByte(new string(plain.Skip(0).Take(from).ToArray())).CopyTo(result, 0);
-                res.CopyTo(result, from);
+                header.CopyTo(result, 0);
+                res.CopyTo(result, header.Length);
 
                 return result;
             }
