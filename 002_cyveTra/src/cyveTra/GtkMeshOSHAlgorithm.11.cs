@@ -257,7 +257,7 @@ namespace cyveTra
 				}
 
                 int nb_pts_3d_a_creer = pos_new.Length;
-                int nb_fin = nb_pts_3d_a_creer - 2;
+                int nb_fin = nb_pts_3d_a_creer - 1;
                 float stepc = 2 * Mathf.PI * step_circulaire;
                 // This equals nb_pts_par_centre, so each ring has exactly the number of vertices
                 // the caller reserved.
@@ -272,7 +272,7 @@ namespace cyveTra
                 // diviseur * (i + 1). With r1 = 1 and r2 = 3, ring 0 gets radius 2 and ring 1 gets
                 // radius 3.
                 float diviseur = 1f / nb_pts_3d_a_creer * stepr;
-                Vector3 delta = Vector3.forward;
+                Vector3 delta = Vector3.zero;
                 Vector3 pos;
                 Vector3 delta_mult = new Vector3();
                 // This is the index of this tube's first vertex. Triangle indices are absolute
