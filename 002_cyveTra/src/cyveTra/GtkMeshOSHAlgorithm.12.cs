@@ -52,7 +52,7 @@ namespace cyveTra {
                     current_normale.y = normale2 * normale5 - normale6 * normale4;
                     current_normale.z = normale6 * normale3 - normale1 * normale5;
 
-                    longueur_inv = 1 / current_normale.magnitude;
+                    longueur_inv = current_normale.magnitude > 0f ? 1 / current_normale.magnitude : 0f;
 
                     current_normale.x *= longueur_inv;
                     current_normale.y *= longueur_inv;
