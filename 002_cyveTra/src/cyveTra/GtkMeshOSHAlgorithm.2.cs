@@ -400,6 +400,11 @@ namespace cyveTra
             xmlWriter.WriteAttributeString("objectid", "1");
             //Pour rappel toute les transformations unitaires doivent apparaître sur la dernière ligne de la matrice 4*4.
             //TRANSLATION X - TRANSLATION Y - TRANSLATION Z
+            if (_modifRepereUnity)
+            {
+                worldPosition = new Vector3(-worldPosition.z, worldPosition.x, worldPosition.y);
+                scale = new Vector3(scale.z, scale.x, scale.y);
+            }
             xmlWriter.WriteAttributeString("transform", scale.x.ToString(cultureInfo) + " 0 0 0 " + scale.y.ToString(cultureInfo) + " 0 0 0 " + scale.z.ToString(cultureInfo) + " " + worldPosition.x.ToString(cultureInfo) + " " + worldPosition.y.ToString(cultureInfo) + " " +
                         worldPosition.z.ToString(cultureInfo));//scale x0 0,0 Scale y0,0 0 scale z x y z
             xmlWriter.WriteAttributeString("printable", "1");
