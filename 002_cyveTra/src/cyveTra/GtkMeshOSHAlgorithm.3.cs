@@ -71,10 +71,14 @@ namespace cyveTra // MANIP OSH
         {
             string type, header;
 
-            // TEXTURES_OUT is a by-value parameter here. The result is written only to the local
-            // parameter, so the caller's array variable is not replaced.
-            return ReadMultipleWithValueKey(BYTES_IN, out VERTICES_OUT, out FACES_OUT, out COULEURS_OUT, out DICO_OU, out UVS_OUT,
-            out TEXTURES_OUT, out width, out height, TexToColors, out nomMaillage, out type, out header, getValueKey(CLE));
+            // TEXTURES_OUT is a by-value parameter here, so the caller's array variable is not
+            // replaced. The textures read are copied into its elements, as many as it can hold.
+            byte[][] texturesLues;
+            cle_enum resultat = ReadMultipleWithValueKey(BYTES_IN, out VERTICES_OUT, out FACES_OUT, out COULEURS_OUT, out DICO_OU, out UVS_OUT,
+            out texturesLues, out width, out height, TexToColors, out nomMaillage, out type, out header, getValueKey(CLE));
+            if (TEXTURES_OUT != null && texturesLues != null)
+                System.Array.Copy(texturesLues, TEXTURES_OUT, System.Math.Min(texturesLues.Length, TEXTURES_OUT.Length));
+            return resultat;
         }
 
         #endregion
