@@ -78,6 +78,7 @@ namespace UnityEngine
     public struct Matrix4x4 : IEquatable<Matrix4x4>
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+        public static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
         /// <summary>Rotation, scale and translation only: the last row is not used.</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p)
         {

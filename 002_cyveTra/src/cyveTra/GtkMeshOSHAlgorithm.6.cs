@@ -96,6 +96,7 @@ namespace cyveTra
 						}
 						else
 						{
+							int nb_pid_avant = objetActuel.lst_triangles_pid.Count;
 							for (int ia = 0; ia < reader3MF.AttributeCount; ia++)
 							{
 								reader3MF.MoveToAttribute(ia);
@@ -113,6 +114,10 @@ namespace cyveTra
 								{
 									objetActuel.lst_triangles_properties.Add(reader3MF.ReadContentAsInt());
 								}
+							}
+							if (objetActuel.lst_triangles_pid.Count == nb_pid_avant)
+							{
+								objetActuel.lst_triangles_pid.Add(objetActuel.pid);
 							}
 						}
 					}
@@ -165,6 +170,10 @@ namespace cyveTra
 								matTemp.m33 = 1; // Inutile derriere.
 								objetActuel.transforms.Add(matTemp);
 							}
+						}
+						if (objetActuel.transforms.Count < objetActuel.objectids.Count)
+						{
+							objetActuel.transforms.Add(Matrix4x4.identity);
 						}
 					}
 					else if (reader3MF.Name == "m:color")
@@ -1039,7 +1048,7 @@ namespace cyveTra
 										int[] tmptriangles = new int[triangles[nbMeshes].Length * i_count];
 										Vector2[] tmpuvs = new Vector2[uvs[nbMeshes].Length * i_count];
 										Color[] tmpcolors = new Color[couleurs[nbMeshes].Length * i_count];
-										int[] tmpcolors_test = new int[count_test.Length * i_count];
+										int[] tmpcolors_test = new int[(count_test != null ? count_test.Length : 0) * i_count];
 
 										int val_cumu_1 = 0;
 										int val_cumu_2 = 0;
@@ -1128,7 +1137,7 @@ namespace cyveTra
 												group_3mf couleur_uvs_temp = (group_3mf)(lst_id_elements[val]);
 												if (compteur_textures < 0)
 												{
-													if (couleur_uvs_temp.uvs_traites != null)
+													if (couleur_uvs_temp.uvs_traites != null && couleur_uvs_temp.textureID >= 0)
 													{
 														compteur_textures = couleur_uvs_temp.textureID;
 														textureRef_3mf texterer = (textureRef_3mf)(lst_id_elements[compteur_textures]);
@@ -1252,19 +1261,16 @@ namespace cyveTra
 													if (couleur_uvs_temp.textureID != compteur_textures)
 													{
 														// Hop là c'est une couleur qui ne fera jamais l'affaire :
-														array_vertices_supp_c.Add(Color.black);
-														array_vertices_supp_values.Add(-1);
-														array_vertices_supp_uvs.Add(Vector2.zero);
 														temp_value_idx = temp.lst_triangles[u];
 														temp_value_idy = temp.lst_triangles[e];
 														temp_value_idz = temp.lst_triangles[f];
 													}
 													else
 													{
-														if (material_consigne_index[temp.lst_triangles[u]].Count == 0 && material_consigne_material[temp.lst_triangles[temp.lst_triangles[u]]].Count == 0)
+														if (material_consigne_index[temp.lst_triangles[u]].Count == 0 && material_consigne_material[temp.lst_triangles[u]].Count == 0)
 														{
 															temp_value_idx = temp.lst_triangles[u];
-															material_consigne_index[temp_value_idx].Add(new int[] { temp.lst_triangles_properties[u], temp_value_idx });
+															material_consigne_index[temp_value_idx].Add(new int[] { temp.lst_triangles_properties[u], temp_value_idx, couleur_uvs_temp.id });
 															material_consigne_material[temp_value_idx].Add(couleur_uvs_temp);
 														}
 														else
@@ -1273,7 +1279,7 @@ namespace cyveTra
 															for (int iz = 0; iz < material_consigne_index[temp.lst_triangles[u]].Count; iz++)
 															{
 																if (temp.lst_triangles_properties[u] == material_consigne_index[temp.lst_triangles[u]][iz][0] &&
-																		material_consigne_material[temp.lst_triangles[u]][iz].id == couleur_uvs_temp.id)
+																		material_consigne_index[temp.lst_triangles[u]][iz][2] == couleur_uvs_temp.id)
 																{
 																	temp_value_idx = material_consigne_index[temp.lst_triangles[u]][iz][1];
 																	break;
@@ -1286,16 +1292,16 @@ namespace cyveTra
 																array_vertices_supp_c.Add(Color.black);
 																array_vertices_supp_values.Add(-1);
 																array_vertices_supp_uvs.Add(couleur_uvs_temp.uvs_traites[temp.lst_triangles_properties[u]]);
-																material_consigne_index[temp.lst_triangles[u]].Add(new int[] { temp.lst_triangles_properties[u], temp_value_idx });
+																material_consigne_index[temp.lst_triangles[u]].Add(new int[] { temp.lst_triangles_properties[u], temp_value_idx, couleur_uvs_temp.id });
 																material_consigne_material[temp.lst_triangles[u]].Add(couleur_uvs_temp);
 																supp++;
 															}
 														}
 
-														if (material_consigne_index[temp.lst_triangles[e]].Count == 0 && material_consigne_material[temp.lst_triangles[temp.lst_triangles[e]]].Count == 0)
+														if (material_consigne_index[temp.lst_triangles[e]].Count == 0 && material_consigne_material[temp.lst_triangles[e]].Count == 0)
 														{
 															temp_value_idy = temp.lst_triangles[e];
-															material_consigne_index[temp_value_idy].Add(new int[] { temp.lst_triangles_properties[e], temp_value_idy });
+															material_consigne_index[temp_value_idy].Add(new int[] { temp.lst_triangles_properties[e], temp_value_idy, couleur_uvs_temp.id });
 															material_consigne_material[temp_value_idy].Add(couleur_uvs_temp);
 														}
 														else
@@ -1304,7 +1310,7 @@ namespace cyveTra
 															for (int iz = 0; iz < material_consigne_index[temp.lst_triangles[e]].Count; iz++)
 															{
 																if (temp.lst_triangles_properties[e] == material_consigne_index[temp.lst_triangles[e]][iz][0] &&
-																		material_consigne_material[temp.lst_triangles[e]][iz].id == couleur_uvs_temp.id)
+																		material_consigne_index[temp.lst_triangles[e]][iz][2] == couleur_uvs_temp.id)
 																{
 																	temp_value_idy = material_consigne_index[temp.lst_triangles[e]][iz][1];
 																	break;
@@ -1317,16 +1323,16 @@ namespace cyveTra
 																array_vertices_supp_c.Add(Color.black);
 																array_vertices_supp_values.Add(-1);
 																array_vertices_supp_uvs.Add(couleur_uvs_temp.uvs_traites[temp.lst_triangles_properties[e]]);
-																material_consigne_index[temp.lst_triangles[e]].Add(new int[] { temp.lst_triangles_properties[e], temp_value_idy });
+																material_consigne_index[temp.lst_triangles[e]].Add(new int[] { temp.lst_triangles_properties[e], temp_value_idy, couleur_uvs_temp.id });
 																material_consigne_material[temp.lst_triangles[e]].Add(couleur_uvs_temp);
 																supp++;
 															}
 														}
 
-														if (material_consigne_index[temp.lst_triangles[f]].Count == 0 && material_consigne_material[temp.lst_triangles[temp.lst_triangles[f]]].Count == 0)
+														if (material_consigne_index[temp.lst_triangles[f]].Count == 0 && material_consigne_material[temp.lst_triangles[f]].Count == 0)
 														{
 															temp_value_idz = temp.lst_triangles[f];
-															material_consigne_index[temp_value_idz].Add(new int[] { temp.lst_triangles_properties[f], temp_value_idz });
+															material_consigne_index[temp_value_idz].Add(new int[] { temp.lst_triangles_properties[f], temp_value_idz, couleur_uvs_temp.id });
 															material_consigne_material[temp_value_idz].Add(couleur_uvs_temp);
 														}
 														else
@@ -1335,7 +1341,7 @@ namespace cyveTra
 															for (int iz = 0; iz < material_consigne_index[temp.lst_triangles[f]].Count; iz++)
 															{
 																if (temp.lst_triangles_properties[f] == material_consigne_index[temp.lst_triangles[f]][iz][0] &&
-																		material_consigne_material[temp.lst_triangles[f]][iz].id == couleur_uvs_temp.id)
+																		material_consigne_index[temp.lst_triangles[f]][iz][2] == couleur_uvs_temp.id)
 																{
 																	temp_value_idz = material_consigne_index[temp.lst_triangles[f]][iz][1];
 																	break;
@@ -1348,7 +1354,7 @@ namespace cyveTra
 																array_vertices_supp_c.Add(Color.black);
 																array_vertices_supp_values.Add(-1);
 																array_vertices_supp_uvs.Add(couleur_uvs_temp.uvs_traites[temp.lst_triangles_properties[f]]);
-																material_consigne_index[temp.lst_triangles[f]].Add(new int[] { temp.lst_triangles_properties[f], temp_value_idz });
+																material_consigne_index[temp.lst_triangles[f]].Add(new int[] { temp.lst_triangles_properties[f], temp_value_idz, couleur_uvs_temp.id });
 																material_consigne_material[temp.lst_triangles[f]].Add(couleur_uvs_temp);
 																supp++;
 															}
@@ -1510,7 +1516,7 @@ namespace cyveTra
 
 									}
 
-									if (textureMere != null && textureMere.lst_uvs_tmp != null)
+									if (supp > 0)
 									{
 										for (int iz = 0; iz < array_vertices_supp.Count; iz++)
 										{
@@ -1600,7 +1606,7 @@ namespace cyveTra
 										int[] tmptriangles = new int[triangles[nbMeshes].Length * i_count];
 										Vector2[] tmpuvs = new Vector2[uvs[nbMeshes].Length * i_count];
 										Color[] tmpcolors = new Color[couleurs[nbMeshes].Length * i_count];
-										int[] tmpcolors_test = new int[count_test.Length * i_count];
+										int[] tmpcolors_test = new int[(count_test != null ? count_test.Length : 0) * i_count];
 
 										int val_cumu_1 = 0;
 										int val_cumu_2 = 0;
