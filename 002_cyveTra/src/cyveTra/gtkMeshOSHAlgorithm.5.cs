@@ -600,16 +600,11 @@ namespace cyveTra
                                     // Split string based on spaces (" ")
                                     mots = ligne.Split(' ');
                                     // The UV buffers are sized from the vertices read so far, and
-                                    // only once. All "v" lines must come before the first "f"
-                                    // line. Vertices declared later get no buffer, and the bounds
-                                    // check below skips their UV and colour.
-                                    if (tampons_uv_initialise == false)
+                                    // grow when later "v" lines add vertices. Indices beyond the
+                                    // vertices read so far are skipped by the bounds check below.
+                                    if (tampons_uv_initialise == false || tampons_uv.Length < vertices_l.Count)
                                     {
-                                        tampons_uv = new List<Vector2>[vertices_l.Count];
-                                        for (int i = 0; i < vertices_l.Count; i++)
-                                        {
-                                            tampons_uv[i] = new List<Vector2>();
-                                        }
+                                        AgrandirTamponsUv(ref tampons_uv, vertices_l.Count);
                                         tampons_uv_initialise = true;
                                     }     
                                     if (mots.Length >= 4)
@@ -704,13 +699,9 @@ namespace cyveTra
                         {
                             case 'f': //f 638/635/735 679/679/789 640/639/739
                                 {
-                                    if (tampons_uv_initialise == false)
+                                    if (tampons_uv_initialise == false || tampons_uv.Length < vertices_l.Count)
                                     {
-                                        tampons_uv = new List<Vector2>[vertices_l.Count];
-                                        for (int i = 0; i < vertices_l.Count; i++)
-                                        {
-                                            tampons_uv[i] = new List<Vector2>();
-                                        }
+                                        AgrandirTamponsUv(ref tampons_uv, vertices_l.Count);
                                         tampons_uv_initialise = true;
                                     }     
 
@@ -794,15 +785,15 @@ namespace cyveTra
 
             }
             sr.Close();
+            AgrandirTamponsUv(ref tampons_uv, vertices_l.Count);
             vertices = vertices_l.ToArray();
             triangles = triangles_l.ToArray();
             // Colours are only sampled when a texture was decoded and the caller asked for them.
             // Otherwise tab_couleurs is null.
             if (couleurs_texture != null && convertir_en_couleur_aux_points)
             {
-                // Sized by the full vertex count, while the loops only cover vertices that existed
-                // at the first face. Vertices with no UV reference keep the default colour (0, 0,
-                // 0, 0).
+                // Sized by the full vertex count, the same as the UV buffers. Vertices with no UV
+                // reference keep the default colour (0, 0, 0, 0).
                 tab_couleurs = new Color[vertices.Length];
                 if (conserver_texture)
                 {
@@ -931,6 +922,15 @@ namespace cyveTra
                 }
             }
             return nb_octets_forme_lue;
+        }
+        private static void AgrandirTamponsUv(ref List<Vector2>[] tampons_uv, int nb)
+        {
+            int debut = tampons_uv == null ? 0 : tampons_uv.Length;
+            if (tampons_uv != null && debut >= nb)
+                return;
+            System.Array.Resize(ref tampons_uv, nb);
+            for (int i = debut; i < nb; i++)
+                tampons_uv[i] = new List<Vector2>();
         }
         public static int ReadObj(string path, string pathTexture, out Vector3[] vertices, out int[] triangles, out Vector2[] uvs, out byte[] raw_texture, out int width, out int height, out Color[] tab_couleurs)
         {
