@@ -84,6 +84,8 @@ namespace Codes
         private static extern void TjDestroyLb(IntPtr handle);
         [DllImport(JPEG_LIBRARY, EntryPoint = "LB_tjGetErrorStr")]
         private static extern string TjGetErrorStrLb();
+        [DllImport(JPEG_LIBRARY, EntryPoint = "LB_tjGetErrorStr")]
+        private static extern IntPtr TjGetErrorStrLbPtr();
         #endregion
 
         #region Wrappers (libturbojpeg)
@@ -246,7 +248,7 @@ namespace Codes
         /// </summary>
         internal static string GetErrorString()
         {
-            return TjGetErrorStrLb();
+            return Marshal.PtrToStringAnsi(TjGetErrorStrLbPtr());
         }
         #endregion
     }
