@@ -97,7 +97,7 @@ public static partial class MeshCodec
 			fileStream.Position = 0L;
 			StreamReader reader = new StreamReader(fileStream, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false), 
                 detectEncodingFromByteOrderMarks: false, 65536, leaveOpen: true);
-			if (ParseTextMesh(reader, out positions, out triangles))
+			if (ParseTextMesh(reader, out positions, out triangles) && triangles.Length > 0)
 			{
 				return byteCount;
 			}
@@ -216,7 +216,7 @@ public static partial class MeshCodec
 						line = reader.ReadLine();
 						continue;
 					}
-					string[] parts = line.Trim().Split(' ');
+					string[] parts = line.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 					if (state == 0 && parts[0][0] == 'v')
 					{
 						float.TryParse(parts[2], style, invariantCulture, out first.x);
@@ -268,7 +268,7 @@ public static partial class MeshCodec
 						line = reader.ReadLine();
 						continue;
 					}
-					string[] parts = line.Trim().Split(' ');
+					string[] parts = line.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 					if (state == 0 && parts[0][0] == 'v')
 					{
 						float.TryParse(parts[1], style, invariantCulture, out first.x);
