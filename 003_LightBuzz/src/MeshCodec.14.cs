@@ -563,7 +563,7 @@ public static partial class MeshCodec
 			bool flag = true;
 			for (int j = i; j < i + array.Length; j++)
 			{
-				if (bytes[j] != array[num2])
+				if (j >= bytes.Length || bytes[j] != array[num2])
 				{
 					flag = false;
 					break;
