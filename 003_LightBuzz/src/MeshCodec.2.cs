@@ -332,9 +332,19 @@ public static partial class MeshCodec
                         }
 
                         // normale moyenne des 3 sommets
-                        *fdst++ = (pN[i0].x + pN[i1].x + pN[i2].x) / 3f;
-                        *fdst++ = (pN[i0].y + pN[i1].y + pN[i2].y) / 3f;
-                        *fdst++ = (pN[i0].z + pN[i1].z + pN[i2].z) / 3f;
+                        // repère Unity (x,y,z) -> repère STL (-z,x,y) si les sommets sont convertis
+                        if (convertirNormaleRepere)
+                        {
+                            *fdst++ = -(pN[i0].z + pN[i1].z + pN[i2].z) / 3f;
+                            *fdst++ = (pN[i0].x + pN[i1].x + pN[i2].x) / 3f;
+                            *fdst++ = (pN[i0].y + pN[i1].y + pN[i2].y) / 3f;
+                        }
+                        else
+                        {
+                            *fdst++ = (pN[i0].x + pN[i1].x + pN[i2].x) / 3f;
+                            *fdst++ = (pN[i0].y + pN[i1].y + pN[i2].y) / 3f;
+                            *fdst++ = (pN[i0].z + pN[i1].z + pN[i2].z) / 3f;
+                        }
 
                         // 3 sommets
                         // repère Unity (x,y,z) -> repère STL (-z,x,y)
