@@ -756,7 +756,7 @@ public static partial class MeshCodec
 				}
 			}
 
-			int taille = verticesTemp.Length - 2;//sans les extrémités
+			int taille = verticesTemp.Length - 1;//index du dernier point
 			float deuxpiAngleTriangles = 2 * Mathf.PI * angleTriangles;
 			int angle_int = (int)(1.0f / angleTriangles);
 
@@ -772,7 +772,7 @@ public static partial class MeshCodec
 			// The radius changes linearly along the points. Point i gets pinte50 + (diam0 -
 			// pinte50)*(i+1)/Length, so with two points the last one reaches diam0.
 			float valeur_intermediaire = (1.0f / verticesTemp.Length) * incrementTriangles;
-			Vector3 forward = Vector3.forward;
+			Vector3 forward = Vector3.zero;
 
 			Vector3 ptrecup;
 			Vector3 vector;
