@@ -334,7 +334,10 @@ public static partial class MeshCodec
     }
     public static cle_enum ReadMultiple(byte[] BYTES_IN, out Vector3[][] VERTICES_OUT, out int[][] FACES_OUT, out Color[][] COULEURS_OUT, out Dictionary<string, Vector3>[] DICO_OU, out Vector2[][] UVS_OUT, byte[][] TEXTURES_OUT, out int[] width, out int[] height, bool TexToColors, out string[] nomMaillage, cle_enum CLE = cle_enum.Libre)
     {
-        return ReadMultipleWithValueKey(BYTES_IN, out VERTICES_OUT, out FACES_OUT, out COULEURS_OUT, out DICO_OU, out UVS_OUT, out TEXTURES_OUT, out width, out height, TexToColors, out nomMaillage, out string l, out string k, GetKeyCode(CLE));
+        cle_enum cle = ReadMultipleWithValueKey(BYTES_IN, out VERTICES_OUT, out FACES_OUT, out COULEURS_OUT, out DICO_OU, out UVS_OUT, out byte[][] textures, out width, out height, TexToColors, out nomMaillage, out string l, out string k, GetKeyCode(CLE));
+        if (TEXTURES_OUT != null && textures != null)
+            Array.Copy(textures, TEXTURES_OUT, Math.Min(textures.Length, TEXTURES_OUT.Length));
+        return cle;
     }
     #endregion
 
