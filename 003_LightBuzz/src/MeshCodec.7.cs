@@ -177,13 +177,13 @@ public static partial class MeshCodec
             {
                 if ( ligne[0] == 'f' )
                 {
-                    if ( !uvs_par_vertex_crees )
+                    if ( !uvs_par_vertex_crees || uvs_par_vertex.Length < liste_vertices.Count )
                     {
-                        // The per-vertex uv lists are sized from the vertex count at the first
-                        // face line, so every "v" line must come before the first "f" line to be
-                        // coloured.
-                        uvs_par_vertex = new List<Vector2>[liste_vertices.Count];
-                        for ( int i = 0; i < uvs_par_vertex.Length; i++ )
+                        // The per-vertex uv lists are grown to the vertex count at each face line
+                        // that follows new "v" lines, keeping the lists already filled.
+                        int debut = uvs_par_vertex_crees ? uvs_par_vertex.Length : 0;
+                        Array.Resize( ref uvs_par_vertex, liste_vertices.Count );
+                        for ( int i = debut; i < uvs_par_vertex.Length; i++ )
                         {
                             uvs_par_vertex[i] = new List<Vector2>();
                         }
@@ -276,9 +276,9 @@ public static partial class MeshCodec
         {
             // Chaque sommet prend la moyenne des pixels désignés par ses coordonnées uv
             couleurs = new Color[vertices.Length];
-            // Vertices read after the first face line get no uv list, because the array was sized
-            // then; they keep the default all-zero colour.
-            for ( int i = 0; i < uvs_par_vertex.Length; i++ )
+            // Vertices read after the last face line, or when there is no face line, get no uv
+            // list; they keep the default all-zero colour.
+            for ( int i = 0; uvs_par_vertex != null && i < uvs_par_vertex.Length; i++ )
             {
                 Color somme = new Color( 0f, 0f, 0f, 0f );
                 for ( int j = 0; j < uvs_par_vertex[i].Count; j++ )
