@@ -100,6 +100,7 @@ public static partial class MeshCodec
             }
             else
             {
+              int submeshesBefore = mesh.Submeshes.Count;
               for (int i = 0; i < xmlTextReader.AttributeCount; ++i)
               {
                 xmlTextReader.MoveToAttribute(i);
@@ -120,6 +121,8 @@ public static partial class MeshCodec
                   mesh.BoneIndices.Add(xmlTextReader.ReadContentAsInt());
                 }
               }
+              if (mesh.Submeshes.Count == submeshesBefore)
+                mesh.Submeshes.Add(mesh.Layout);
             }
           }
           else if (xmlTextReader.Name == EncodedStringTable.BX())
@@ -178,6 +181,8 @@ public static partial class MeshCodec
                 mesh.BindPoses.Add(matrix);
               }
             }
+            if (mesh.BindPoses.Count < mesh.Weights.Count)
+              mesh.BindPoses.Add(Matrix4x4.identity);
           }
           else if (xmlTextReader.Name == EncodedStringTable.bM())
           {
@@ -965,7 +970,7 @@ public static partial class MeshCodec
                     int[] mergedTriangles = new int[triangles[meshIndex].Length * copyCount];
                     Vector2[] mergedUvs = new Vector2[uvs[meshIndex].Length * copyCount];
                     Color[] mergedColors = new Color[colors[meshIndex].Length * copyCount];
-                    int[] mergedCounts = new int[colorCounts.Length * copyCount];
+                    int[] mergedCounts = new int[(colorCounts == null ? 0 : colorCounts.Length) * copyCount];
                     int offset = 0;
                     int cursor = 0;
                     for (int c = 0; c < copyCount; ++c)
@@ -1005,11 +1010,13 @@ public static partial class MeshCodec
                   List<int[]>[] uvRefs = new List<int[]>[vertexCount];
                   List<int[]>[] colorRefs = new List<int[]>[vertexCount];
                   List<VertexChannel>[] refChannels = new List<VertexChannel>[vertexCount];
+                  List<VertexChannel>[] uvChannels = new List<VertexChannel>[vertexCount];
                   ColorGroup[] refGroups = new ColorGroup[vertexCount];
                   for (int v = 0; v < uvRefs.Length; ++v)
                   {
                     uvRefs[v] = new List<int[]>();
                     refChannels[v] = new List<VertexChannel>();
+                    uvChannels[v] = new List<VertexChannel>();
                     colorRefs[v] = new List<int[]>();
                   }
                   int extraCount = 0;
@@ -1035,7 +1042,7 @@ public static partial class MeshCodec
                       if (records[propertyId].Kind == (byte) 1)
                       {
                         VertexChannel faceChannel = (VertexChannel) records[propertyId];
-                        if (textureId < 0 && faceChannel.TexCoords != null)
+                        if (textureId < 0 && faceChannel.TexCoords != null && faceChannel.ChannelIndex >= 0)
                         {
                           textureId = faceChannel.ChannelIndex;
                           textureChannel = faceChannel;
@@ -1178,13 +1185,9 @@ public static partial class MeshCodec
                         else if (faceChannel.TexCoords != null)
                         {
                           // A face that uses a texture channel other than the first one chosen
-                          // keeps its original indices. It still appends a black, uncounted entry
-                          // to the extra lists, although extraCount is not advanced.
+                          // keeps its original indices and adds nothing to the extra lists.
                           if (faceChannel.ChannelIndex != textureId)
                           {
-                            extraColors.Add(Color.black);
-                            extraCounts.Add(-1);
-                            extraUvs.Add(Vector2.zero);
                             newIndex0 = meshData.Triangles[v0];
                             newIndex1 = meshData.Triangles[v1];
                             newIndex2 = meshData.Triangles[v2];
@@ -1200,13 +1203,14 @@ public static partial class MeshCodec
                                 newIndex0
                               });
                               refChannels[newIndex0].Add(faceChannel);
+                              uvChannels[newIndex0].Add(faceChannel);
                             }
                             else
                             {
                               newIndex0 = -1;
                               for (int n = 0; n < uvRefs[meshData.Triangles[v0]].Count; ++n)
                               {
-                                if (meshData.BoneIndices[v0] == uvRefs[meshData.Triangles[v0]][n][0] && refChannels[meshData.Triangles[v0]][n].Id == faceChannel.Id)
+                                if (meshData.BoneIndices[v0] == uvRefs[meshData.Triangles[v0]][n][0] && uvChannels[meshData.Triangles[v0]][n].Id == faceChannel.Id)
                                 {
                                   newIndex0 = uvRefs[meshData.Triangles[v0]][n][1];
                                   break;
@@ -1225,6 +1229,7 @@ public static partial class MeshCodec
                                   newIndex0
                                 });
                                 refChannels[meshData.Triangles[v0]].Add(faceChannel);
+                                uvChannels[meshData.Triangles[v0]].Add(faceChannel);
                                 ++extraCount;
                               }
                             }
@@ -1237,13 +1242,14 @@ public static partial class MeshCodec
                                 newIndex1
                               });
                               refChannels[newIndex1].Add(faceChannel);
+                              uvChannels[newIndex1].Add(faceChannel);
                             }
                             else
                             {
                               newIndex1 = -1;
                               for (int n = 0; n < uvRefs[meshData.Triangles[v1]].Count; ++n)
                               {
-                                if (meshData.BoneIndices[v1] == uvRefs[meshData.Triangles[v1]][n][0] && refChannels[meshData.Triangles[v1]][n].Id == faceChannel.Id)
+                                if (meshData.BoneIndices[v1] == uvRefs[meshData.Triangles[v1]][n][0] && uvChannels[meshData.Triangles[v1]][n].Id == faceChannel.Id)
                                 {
                                   newIndex1 = uvRefs[meshData.Triangles[v1]][n][1];
                                   break;
@@ -1262,6 +1268,7 @@ public static partial class MeshCodec
                                   newIndex1
                                 });
                                 refChannels[meshData.Triangles[v1]].Add(faceChannel);
+                                uvChannels[meshData.Triangles[v1]].Add(faceChannel);
                                 ++extraCount;
                               }
                             }
@@ -1274,13 +1281,14 @@ public static partial class MeshCodec
                                 newIndex2
                               });
                               refChannels[newIndex2].Add(faceChannel);
+                              uvChannels[newIndex2].Add(faceChannel);
                             }
                             else
                             {
                               newIndex2 = -1;
                               for (int n = 0; n < uvRefs[meshData.Triangles[v2]].Count; ++n)
                               {
-                                if (meshData.BoneIndices[v2] == uvRefs[meshData.Triangles[v2]][n][0] && refChannels[meshData.Triangles[v2]][n].Id == faceChannel.Id)
+                                if (meshData.BoneIndices[v2] == uvRefs[meshData.Triangles[v2]][n][0] && uvChannels[meshData.Triangles[v2]][n].Id == faceChannel.Id)
                                 {
                                   newIndex2 = uvRefs[meshData.Triangles[v2]][n][1];
                                   break;
@@ -1299,6 +1307,7 @@ public static partial class MeshCodec
                                   newIndex2
                                 });
                                 refChannels[meshData.Triangles[v2]].Add(faceChannel);
+                                uvChannels[meshData.Triangles[v2]].Add(faceChannel);
                                 ++extraCount;
                               }
                             }
@@ -1459,9 +1468,9 @@ public static partial class MeshCodec
                       --colorCounts[v];
                     }
                   }
-                  // Duplicated vertices are filled in only when a texture channel was found.
-                  // Otherwise their slots keep default position, colour and count values.
-                  if (textureChannel != null && textureChannel.TexCoordList != null)
+                  // Duplicated vertices are filled in from their source vertex and the values
+                  // recorded when they were created.
+                  if (extraSources.Count > 0)
                   {
                     for (int v = 0; v < extraSources.Count; ++v)
                     {
@@ -1540,7 +1549,7 @@ public static partial class MeshCodec
                     int[] mergedTriangles = new int[triangles[meshIndex].Length * copyCount];
                     Vector2[] mergedUvs = new Vector2[uvs[meshIndex].Length * copyCount];
                     Color[] mergedColors = new Color[colors[meshIndex].Length * copyCount];
-                    int[] mergedCounts = new int[colorCounts.Length * copyCount];
+                    int[] mergedCounts = new int[(colorCounts == null ? 0 : colorCounts.Length) * copyCount];
                     int offset = 0;
                     int cursor = 0;
                     for (int c = 0; c < copyCount; ++c)
