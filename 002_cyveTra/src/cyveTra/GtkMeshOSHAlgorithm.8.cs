@@ -44,7 +44,7 @@ namespace cyveTra
                         {//tant qu'il y a des lignes à analyser
                             if (shLine.Length > 5)
                             {
-                                splits = shLine.Trim().Split(' ');
+                                splits = shLine.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
                                 if (prochainepoint == 0 && splits[0][0] == 'v')
                                 {//parsage de la normal est hors jeu
@@ -96,7 +96,7 @@ namespace cyveTra
                         {
                             if (shLine.Length > 5)
                             {
-								splits = shLine.Trim().Split(' ');
+								splits = shLine.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 								if (prochainepoint == 0 && splits[0][0] == 'v')
                                 {
                                     float.TryParse(splits[1], style, culture, out p0.x);

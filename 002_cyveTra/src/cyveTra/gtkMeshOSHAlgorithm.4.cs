@@ -549,10 +549,10 @@ namespace cyveTra
             }
             else
             {
-                // A positive result is returned as is; -1 sends the bytes to the concatenated
-                // binary reader, and any other non-positive value to the guarded binary reader.
+                // A positive result with triangles is returned as is; -1 sends the bytes to the
+                // concatenated binary reader, and any other result to the guarded binary reader.
                 int erreurstl = ReadStlContent_ASCII(BYTES_IN, out vertices, out triangles);
-                if (erreurstl > 0)
+                if (erreurstl > 0 && triangles.Length > 0)
                 {
                     return erreurstl;
                 }
