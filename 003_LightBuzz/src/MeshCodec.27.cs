@@ -477,7 +477,7 @@ public static partial class MeshCodec
                 edge1X = vertices[index1].x - vertices[index0].x;
                 normal.y = edge1Z * edge2X - edge1X * edge2Z;
                 normal.z = edge1X * edge2Y - edge1Y * edge2X;
-                scale = 1f / normal.magnitude;
+                scale = normal.magnitude > 0f ? 1f / normal.magnitude : 0f;
                 normal.x *= scale;
                 normal.y *= scale;
                 normal.z *= scale;
