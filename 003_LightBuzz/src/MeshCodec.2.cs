@@ -838,6 +838,11 @@ public static partial class MeshCodec
                 writer.WriteStartElement(MeshCodec.FileFormatPersistant._3MF_BUILD_ELEMENT, MeshCodec.FileFormatPersistant._3MF_EMPTY);
                 // Every build item gets the same scale and position. The values are formatted in
                 // invariant culture, so the decimal separator is always ".".
+                if (_modifRepereUnity)
+                {
+                    worldPosition = new Vector3(-worldPosition.z, worldPosition.x, worldPosition.y);
+                    scale = new Vector3(scale.z, scale.x, scale.y);
+                }
                 for (int i = 0; i < vertices.Length; i++)
                 {
                     writer.WriteStartElement(MeshCodec.FileFormatPersistant._3MF_ITEM_ELEMENT, MeshCodec.FileFormatPersistant._3MF_EMPTY);

@@ -854,6 +854,11 @@ public static partial class MeshCodec
         writer.WriteAttributeString(EncodedStringTable.PieceIndex(), EncodedStringTable.ValeurReference());
         // This uses the same extremity layout as the scene frames: the end point's coordinates,
         // then the start point's.
+        if (_modifRepereUnity)
+        {
+            extremityStart = new Vector3(-extremityStart.z, extremityStart.x, extremityStart.y);
+            extremityEnd = new Vector3(extremityEnd.z, extremityEnd.x, extremityEnd.y);
+        }
         writer.WriteAttributeString(EncodedStringTable.PartType(), extremityEnd.x.ToString(provider) + EncodedStringTable.Space() + extremityEnd.y.ToString(provider) + EncodedStringTable.Space() + extremityEnd.z.ToString(provider) + EncodedStringTable.Semicolon() + extremityStart.x.ToString(provider) + EncodedStringTable.Semicolon() + extremityStart.y.ToString(provider) + EncodedStringTable.Semicolon() + extremityStart.z.ToString(provider));
         writer.WriteAttributeString(EncodedStringTable.MappingDbIds(), EncodedStringTable.ValeurReference());
         writer.WriteEndElement();
