@@ -97,6 +97,15 @@ public class FormatTests
         GtkMeshOSHAlgorithm.ReadStl(Encoding.ASCII.GetBytes(text.ToString()), out Vector3[] va, out int[] fa);
         Assert.Equal(v, va);
         Assert.Equal(f, fa);
+        // Coordinates apart by several spaces or a tab read the same.
+        GtkMeshOSHAlgorithm.ReadStl(Encoding.ASCII.GetBytes(text.ToString().Replace(" ", " \t ")), out va, out fa);
+        Assert.Equal(v, va);
+        Assert.Equal(f, fa);
+
+        // A flat triangle added on two corners leaves the facet normals of the others numbers.
+        byte[] withFlat = GtkMeshOSHAlgorithm.exportSTL_byte(V, F.Concat(new[] { 0, 0, 1 }).ToArray());
+        for (int t = 0; t < 4; t++)
+            Assert.False(float.IsNaN(BitConverter.ToSingle(withFlat, 84 + 50 * t)));
     }
 
     [Fact]
@@ -111,6 +120,9 @@ public class FormatTests
         BitConverter.GetBytes(1000).CopyTo(stl, 80);
         GtkMeshOSHAlgorithm.ReadStl(stl, out Vector3[] vw, out int[] fw);
         Assert.Equal(Corners(V, F), Corners(vw, fw));
+        Assert.Equal(f, fw);
+        // Two bytes past the declared triangles: the text parser finds no triangle there.
+        GtkMeshOSHAlgorithm.ReadStl(GtkMeshOSHAlgorithm.exportSTL_byte(V, F).Concat(new byte[2]).ToArray(), out vw, out fw);
         Assert.Equal(f, fw);
     }
 
@@ -142,11 +154,15 @@ public class FormatTests
     public void ObjWithATextureBesideItGivesRgbaBytesAndColoursPerVertex(string format)
     {
         string path = Path.Combine(dir, "m.obj"), texture = Path.Combine(dir, "m." + format);
-        File.WriteAllText(path, "v 1 0 0\nv 0 1 0\nv 0 0 1\nv 1 1 1\n"
-            + string.Concat(Uvs.Select(uv => FormattableString.Invariant($"vt {uv.x} {uv.y}\n")))
-            + "f 1/1 2/2 3/3\nf 1/1 4/4 2/2\n");
+        string vts = string.Concat(Uvs.Select(uv => FormattableString.Invariant($"vt {uv.x} {uv.y}\n")));
         File.WriteAllBytes(texture, PictureFile(format));
+        // Vertices with no face get no colour and no UV.
+        File.WriteAllText(path, "v 1 0 0\nv 0 1 0\n" + vts);
         GtkMeshOSHAlgorithm.ReadObj(path, texture, out Vector3[] v, out int[] f, out Vector2[] uvs, out byte[] raw, out int width, out int height, out Color[] colours);
+        Assert.Equal((2, 0, 2, 2), (v.Length, f.Length, uvs.Length, colours.Length));
+        // The fourth vertex comes after the first face, as in a file of several objects.
+        File.WriteAllText(path, "v 1 0 0\nv 0 1 0\nv 0 0 1\n" + vts + "f 1/1 2/2 3/3\nv 1 1 1\nf 1/1 4/4 2/2\n");
+        GtkMeshOSHAlgorithm.ReadObj(path, texture, out v, out f, out uvs, out raw, out width, out height, out colours);
         Assert.Equal(new[] { new Vector3(0, 0, -1), new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 1, -1) }, v);
         Assert.Equal(new[] { 2, 1, 0, 1, 3, 0 }, f);
         Assert.Equal(Uvs, uvs);
@@ -168,6 +184,11 @@ public class FormatTests
         GtkMeshOSHAlgorithm.Read3MFFirstShape(path, out Vector3[] v, out int[] f, out _, out _, out _, out _, out _, false);
         Assert.Equal(V, v);
         Assert.Equal(F, f);
+        // The position is given in Unity's axes too.
+        Vector3 position = new Vector3(1f, 2f, 3f);
+        File.WriteAllBytes(path, GtkMeshOSHAlgorithm.export3MF(V, F, "tetra", position, new Vector3(1f, 1f, 1f)));
+        GtkMeshOSHAlgorithm.Read3MFFirstShape(path, out v, out f, out _, out _, out _, out _, out _, false);
+        Assert.Equal(V.Select(p => p + position), v);
     }
 
     [Fact]
