@@ -219,6 +219,27 @@ public class FormatTests
         Assert.Equal(2, shapes);
         Assert.Equal(V.Concat(V2), vc);
         Assert.Equal(F.Concat(F.Select(i => i + 4)), fc);
+
+        // An object placed twice through components, once with no transform; its triangles name a
+        // material group but no property.
+        XElement part = Object(1, "part", w1);
+        foreach (XElement t in part.Descendants(ns + "triangle"))
+            t.Add(new XAttribute("pid", 9));
+        model = new XElement(ns + "model", new XAttribute("unit", "millimeter"),
+            new XElement(ns + "resources", new XElement(ns + "basematerials", new XAttribute("id", 9), new XElement(ns + "base", new XAttribute("name", "red"), new XAttribute("displaycolor", "#FF0000"))), part,
+                new XElement(ns + "object", new XAttribute("id", 2), new XAttribute("type", "model"), new XElement(ns + "components",
+                    new XElement(ns + "component", new XAttribute("objectid", 1)),
+                    new XElement(ns + "component", new XAttribute("objectid", 1), new XAttribute("transform", "1 0 0 0 1 0 0 0 1 0 10 0"))))),
+            new XElement(ns + "build", new XElement(ns + "item", new XAttribute("objectid", 2))));
+        path = Path.Combine(dir, "parts.3mf");
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("3D/3dmodel.model").Open()))
+            writer.Write(model.ToString());
+        foreach (bool duplicateVertices in new[] { false, true })
+        {
+            GtkMeshOSHAlgorithm.Read3MFCombined(path, out vc, out _, out _, out _, out _, out _, out _, out _, false, duplicateVertices);
+            Assert.Equal(V.Concat(V2).ToHashSet(), vc.ToHashSet());
+        }
     }
 
     [Fact]
