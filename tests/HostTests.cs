@@ -126,6 +126,10 @@ public class HostTests
         Assert.Equal(new[] { 4, 12, 0, 4 }, counts);
         AssertShape(Tetra, TetraTris, points, triangles);
         Assert.All(colours.Chunk(3), rgb => Assert.Equal(new[] { 200, 40, 40 }, rgb.Select(x => (int)Math.Round(x * 255))));
+        // The same texture named on an indented line of the material file.
+        File.WriteAllText(Path.ChangeExtension(obj, ".mtl"), "newmtl textured\n    map_Kd textured.jpg\n");
+        IOGeometry.gtkMeshOSHReader6(obj, out counts, out _, out _, out _, out colours);
+        Assert.Equal(new[] { 4, 12, 0, 4 }, counts);
     }
 
     [Fact]

@@ -100,6 +100,11 @@ public class OshTests : IDisposable
         ReadMultipleWithValueKeyWithHeader(P("m.osh5"), out v2, out f2, out _, out _, out n2, out string header, libre);
         AssertAsWritten(v2, f2, n2);
         Assert.Contains("\nVersion=6\n", header);
+        // The overload whose texture array is the caller's fills it.
+        byte[][] jpgs = v.Select(m => GetJpgtexture(new byte[8 * 4 * 4], 8, 4)).ToArray(), textures = new byte[3][];
+        WriteMultiple(P("t.osh5"), v, f, TEXTURES_IN_jpg: jpgs, CLE: new[] { cle_enum.Libre, cle_enum.Libre, cle_enum.Libre });
+        ReadMultiple(File.ReadAllBytes(P("t.osh5")), out v2, out f2, out _, out _, out _, textures, out _, out _, false, out n2);
+        Assert.All(textures, t => Assert.Equal(8 * 4 * 4, t.Length));
 
         // the Libre key is refused: each mesh is skipped whole, so the ones after the first are not parsed from inside it
         Assert.Equal(cle_enum.Power, ReadMultiple(P("p.osh5"), out v2, out f2, out n2, cle_enum.Libre));
