@@ -1,4 +1,4 @@
-// Stand-in for the updater program that RunasCmd (001_ConsoleApp1) starts; the real updater is not
+// Stand-in for the updater program that RunasCmd (ConsoleApp1) starts; the real updater is not
 // part of this project. It only records that it was started: a line on standard output and the same
 // line in CalronexUpdater.started.txt beside itself.
 using System;

@@ -1,4 +1,4 @@
-// Stands in for netDxf, the DXF library that 002_cyveTra/src/ExportIO/IODxfExports.cs uses; netDxf
+// Stands in for netDxf, the DXF library that cyveTra/src/ExportIO/IODxfExports.cs uses; netDxf
 // is not served by any registry here. It holds only the members IODxfExports calls: a DxfDocument
 // that saves and loads ASCII DXF text whose ENTITIES section holds LINE, LWPOLYLINE and SPLINE
 // entities, with their points, their normal (extrusion, groups 210/220/230) and their closed flag
