@@ -397,7 +397,7 @@ namespace cyveTra
 
             int width;
             int height;
-            // No flip on decode, so the image rows reach Unity in JPEG order.
+            // The decoder returns the rows bottom-up, the order Unity expects, whatever the flag.
             byte[] texture_datas = decoder.Decode(jpg_datas, PixelFormat.RGBA, default(Flag), out width, out height);
 
             decoder.Dispose();
