@@ -44,7 +44,7 @@ namespace Exports
 		public static void DoResurface(double[] inputPoints, int[] inputTriangles, ref double TargetEdgeLength, out double[] outputPoints, out int[] outputTriangles)
         {
 
-            //3. Create a DMesh to deal with
+            // Create a DMesh to deal with
             DMesh3 m = new DMesh3(true, false, false, false);
 
             for (int i = 0; i < inputPoints.Count(); i = i + 3)
@@ -61,18 +61,18 @@ namespace Exports
 
             Console.WriteLine("Procces Preparation");
 
-            //5. Create algorithm
+            // Create algorithm
             gtkFiltersCore.ResurfaceAlgorithm algoRef = new gtkFiltersCore.ResurfaceAlgorithm();
             algoRef.SetInput(m);
             algoRef.SetTargetEdgeLength(TargetEdgeLength);
 
-            //6. Update Process
+            // Update Process
             algoRef.Update();
 
-            //7. Get Output
+            // Get Output
             m = algoRef.GetOutput();
 
-            //8. Produce the new arrays
+            // Produce the new arrays
             int outputVertexCount = m.VerticesBuffer.Length;
             int outputTrianglesCount = m.TrianglesBuffer.Length;
 
@@ -93,7 +93,7 @@ namespace Exports
 
         public static void DoResurfaceSelection(double[] inputPoints, int[] inputTriangles, int[] inputSelection, ref double TargetEdgeLength, out double[] outputPoints,out int[] outputTriangles) {
 
-            //3. Create a DMesh to deal with
+            // Create a DMesh to deal with
             DMesh3 m = new DMesh3(true, false, false, false);
 
             for (int i = 0; i < inputPoints.Count(); i = i+3)
@@ -118,19 +118,19 @@ namespace Exports
 
             Console.WriteLine("Procces Preparation");
 
-            //5. Create algorithm
+            // Create algorithm
             gtkFiltersCore.ResurfaceAlgorithm algoRef = new gtkFiltersCore.ResurfaceAlgorithm();
             algoRef.SetInput(m);
             algoRef.SetTargetEdgeLength(TargetEdgeLength);
             algoRef.SetSelection(selectionTriangles);
 
-            //6. Update Process
+            // Update Process
             algoRef.Update();
 
-            //7. Get Output 
+            // Get Output 
             m = algoRef.GetOutput();
 
-            //8. Produce the new arrays 
+            // Produce the new arrays 
             int outputVertexCount = m.VertexCount;
             int outputTrianglesCount = m.TriangleCount;
 
