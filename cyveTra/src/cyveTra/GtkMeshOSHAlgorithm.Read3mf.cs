@@ -1867,38 +1867,37 @@ namespace cyveTra
 	        private static int Read3MF_multiple_private(byte[] inputData, out Vector3[][] poly_couches, out int[][] poly_tris,
             out Vector2[][] poly_uvs, out byte[][] tex, out int[] tex_w, out int[] tex_h,
             out Color[][] poly_couleurs,
-            out string[] noms_couches, bool chargeVC = true)
+            out string[] noms_couches, bool duppliquer_vertices = true)
         {
             nb_octets_forme_lue = inputData.Length;
 
             List<string> nomsEntries;
             List<byte[]> dataEntries;
             unzip(inputData, out nomsEntries, out dataEntries);
-            string nom, ext2;
+            string extension;
             // Le fichier du modèle 3D, aucune forme/texture si nul
-            byte[] protoData = new byte[0];
+            byte[] donnees_modele = new byte[0];
         
             Dictionary<string, byte[]> tex_dico = new Dictionary<string, byte[]>();
             Dictionary<string, int[]> tex_wh_dico = new Dictionary<string, int[]>();
-            string[] t;
+            string[] noms_textures;
 
             for (int si = 0; si < nomsEntries.Count; si++)
             {
-                nom = Path.GetExtension(nomsEntries[si]).ToLowerInvariant();
-                ext2 = Path.GetFileNameWithoutExtension(nomsEntries[si]).ToLowerInvariant();
+                extension = Path.GetExtension(nomsEntries[si]).ToLowerInvariant();
 
                 //Lire une texture
-                if (Path.GetDirectoryName(nomsEntries[si]).ToLowerInvariant().ToLowerInvariant().Contains("texture"))
+                if (Path.GetDirectoryName(nomsEntries[si]).ToLowerInvariant().Contains("texture"))
                 {
-                    if (nom == ".jpeg" || nom == ".jpg")
+                    if (extension == ".jpeg" || extension == ".jpg")
                     {
                         // Keys are normalised to forward slashes, a singular "texture/" folder, no
                         // leading slash and lower case, so they can match the names Read3MFModelFile returns
-                        // in t. BMP entries skip this step and keep their raw entry name.
+                        // in noms_textures. BMP entries skip this step and keep their raw entry name.
                         nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
-                        if ((nomsEntries[si]).Length > 1 && (nomsEntries[si])[0] == '/')
-                            nomsEntries[si] = (nomsEntries[si]).Substring(1);
-                        nomsEntries[si] = (nomsEntries[si]).ToLowerInvariant();
+                        if (nomsEntries[si].Length > 1 && nomsEntries[si][0] == '/')
+                            nomsEntries[si] = nomsEntries[si].Substring(1);
+                        nomsEntries[si] = nomsEntries[si].ToLowerInvariant();
 
 
                         JpegDecoder jpegDecoder = new JpegDecoder();
@@ -1953,7 +1952,7 @@ namespace cyveTra
                             tex_wh_dico.Add(nomsEntries[si], new int[] { width, height });
                         }
                     }
-                    else if (nom == ".bmp")
+                    else if (extension == ".bmp")
                     {
                         byte[] jpegBytes = null;
                         UnityEngine.Color32[] uids;
@@ -1985,29 +1984,29 @@ namespace cyveTra
                             tex_wh_dico.Add(nomsEntries[si], new int[] { width, height });
                         }
                     }
-                    else if (nom == ".png")
+                    else if (extension == ".png")
                     {
                         nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
                         // Unlike the JPEG branch, the length is not checked first, so an empty entry
                         // name would throw here.
-                        if ((nomsEntries[si])[0] == '/')
-                            nomsEntries[si] = (nomsEntries[si]).Substring(1);
-                        nomsEntries[si] = (nomsEntries[si]).ToLowerInvariant();
+                        if (nomsEntries[si][0] == '/')
+                            nomsEntries[si] = nomsEntries[si].Substring(1);
+                        nomsEntries[si] = nomsEntries[si].ToLowerInvariant();
 
                         byte[] jpegBytes = null;
                         int width = -1, height = -1;
 
                         // Lire le PNG à cet index et chercher ses dimensions + texels individuels
                         BigGustave.Png png = BigGustave.Png.Open(dataEntries[si]);
-                        width = (int)png.Width;
-                        height = (int)png.Height;
+                        width = png.Width;
+                        height = png.Height;
                         // The width*height*4 buffer is computed in long first, so a bad header cannot
                         // overflow int; for example 30000x30000 needs 3.6e9 bytes and that texture is
                         // skipped.
                         if (width > 0 && height > 0 && (long)width * height * 4 <= int.MaxValue)
                         {
                             jpegBytes = new byte[width * height * 4];
-                            int testCompteur36 = 0;
+                            int i2 = 0;
                             // Rows are copied from the last one to the first, so the PNG ends up
                             // bottom row first, the same order as a Unity texture; the BMP path keeps
                             // whatever order the loader gives.
@@ -2016,14 +2015,14 @@ namespace cyveTra
                                 for (int x = 0; x < width; x++)
                                 {
                                     BigGustave.Pixel pix = png.GetPixel(x, y);
-                                    jpegBytes[testCompteur36] = pix.R;
-                                    testCompteur36 += 1;
-                                    jpegBytes[testCompteur36] = pix.G;
-                                    testCompteur36 += 1;
-                                    jpegBytes[testCompteur36] = pix.B;
-                                    testCompteur36 += 1;
-                                    jpegBytes[testCompteur36] = pix.A;
-                                    testCompteur36 += 1;
+                                    jpegBytes[i2] = pix.R;
+                                    i2 += 1;
+                                    jpegBytes[i2] = pix.G;
+                                    i2 += 1;
+                                    jpegBytes[i2] = pix.B;
+                                    i2 += 1;
+                                    jpegBytes[i2] = pix.A;
+                                    i2 += 1;
                                 }
                             }
                         }
@@ -2038,18 +2037,18 @@ namespace cyveTra
 
                 }
 
-                else if (nom == ".model")
+                else if (extension == ".model")
                 {
-                    protoData = dataEntries[si];
+                    donnees_modele = dataEntries[si];
                 }
             }
 
-            // The -1 argument and chargeVC are passed straight through; t gets one texture name per
-            // layer, in the same order as poly_couches.
+            // The -1 argument and duppliquer_vertices are passed straight through; noms_textures gets
+            // one texture name per layer, in the same order as poly_couches.
             Read3MFModelFile(
-                protoData, out poly_couches, out poly_tris,
-                out poly_uvs, out t, out poly_couleurs,
-                out noms_couches, -1, chargeVC);
+                donnees_modele, out poly_couches, out poly_tris,
+                out poly_uvs, out noms_textures, out poly_couleurs,
+                out noms_couches, -1, duppliquer_vertices);
 
 
 
@@ -2062,20 +2061,20 @@ namespace cyveTra
             {
                 // A layer that names no texture keeps null pixels with width and height 0 and keeps
                 // its UVs, unlike a layer whose named texture is missing.
-                if (string.IsNullOrEmpty(t[couche]) == false)
+                if (!string.IsNullOrEmpty(noms_textures[couche]))
                 {
-                    if (tex_dico.TryGetValue(t[couche], out byte[] anon) == true)
+                    if (tex_dico.TryGetValue(noms_textures[couche], out byte[] pixels))
                     {
-                        tex[couche] = anon;
-                        int[] anon2 = tex_wh_dico[t[couche]];
-                        tex_w[couche] = anon2[0];
-                        tex_h[couche] = anon2[1];
+                        tex[couche] = pixels;
+                        int[] taille = tex_wh_dico[noms_textures[couche]];
+                        tex_w[couche] = taille[0];
+                        tex_h[couche] = taille[1];
                     }
                     else
                     {
                         // The message lists every decoded texture key, but it is only built here and
                         // not written anywhere, so the layer degrades without any output.
-                        StringBuilder s = new StringBuilder("OSH5_VCA.A() Erreur Couche " + couche + " Texture " + t[couche] +
+                        StringBuilder s = new StringBuilder("Read3MF_multiple_private : Erreur Couche " + couche + " Texture " + noms_textures[couche] +
                             " à l'index " + tex_dico.Count + " manquante. Liste des textures disponibles:\n");
                         foreach (KeyValuePair<string, byte[]> ss in tex_dico)
                         {
@@ -2112,7 +2111,7 @@ namespace cyveTra
             byte[] donnees = File.ReadAllBytes(path);
 
 
-            int nb_formes_locales = Read3MF_multiple_private(donnees, out Vector3[][] vertices_depuis_zip, out int[][] triangles_depuis_zip, out Vector2[][] uvs_depuis_zip, out byte[][] raw_texture_depuis_zip, out int[] width_depuis_zip, out int[] height_depuis_zip, out Color[][] couleurs_depuis_zip, out string[] nomsMaillages2, duppliquer_vertices);
+            int nb_formes_locales = Read3MF_multiple_private(donnees, out Vector3[][] vertices_depuis_zip, out int[][] triangles_depuis_zip, out Vector2[][] uvs_depuis_zip, out byte[][] raw_texture_depuis_zip, out int[] width_depuis_zip, out int[] height_depuis_zip, out Color[][] couleurs_depuis_zip, out _, duppliquer_vertices);
             nb_formes = vertices_depuis_zip.Length;
 
 
@@ -2138,11 +2137,7 @@ namespace cyveTra
                 if (raw_texture_depuis_zip != null && raw_texture_depuis_zip.Length !=0 && raw_texture_depuis_zip[0] !=null)
                 {
                     if (forcer_couleur_aux_points) {
-                        Color [] toutesLesCouleurs = new Color [ raw_texture_depuis_zip [0].Length / 4];
-                        for (int i = 0; i < raw_texture_depuis_zip[0].Length; i+=4)
-                        {
-                            toutesLesCouleurs[i / 4] = new Color32(raw_texture_depuis_zip[0][i], raw_texture_depuis_zip[0][i +1], raw_texture_depuis_zip[0][i+2], raw_texture_depuis_zip[0][i + 3]);
-                        }
+                        Color [] toutesLesCouleurs = CouleursDepuisOctets(raw_texture_depuis_zip[0]);
 
 
                         int u_bb, v_bb;
@@ -2185,22 +2180,10 @@ namespace cyveTra
                                 }
 
                                 int index = (v_bb * width_depuis_zip[0] + u_bb);
-                                // The catch repeats the same reads, so an index out of range throws
-                                // again from inside it.
-                                try
-                                {
-                                    couleurs_depuis_zip[0][i].r = toutesLesCouleurs[index].r;
-                                    couleurs_depuis_zip[0][i].g = toutesLesCouleurs[index].g;
-                                    couleurs_depuis_zip[0][i].b = toutesLesCouleurs[index].b;
-                                    couleurs_depuis_zip[0][i].a = toutesLesCouleurs[index].a;
-                                }
-                                catch
-                                {
-                                    couleurs_depuis_zip[0][i].r = toutesLesCouleurs[index].r;
-                                    couleurs_depuis_zip[0][i].g = toutesLesCouleurs[index].g;
-                                    couleurs_depuis_zip[0][i].b = toutesLesCouleurs[index].b;
-                                    couleurs_depuis_zip[0][i].a = toutesLesCouleurs[index].a;
-                                }
+                                couleurs_depuis_zip[0][i].r = toutesLesCouleurs[index].r;
+                                couleurs_depuis_zip[0][i].g = toutesLesCouleurs[index].g;
+                                couleurs_depuis_zip[0][i].b = toutesLesCouleurs[index].b;
+                                couleurs_depuis_zip[0][i].a = toutesLesCouleurs[index].a;
                             
 
                             }
