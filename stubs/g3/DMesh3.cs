@@ -132,7 +132,7 @@ namespace g3
                 if (e < 0)
                 {
                     e = edges.Count / 4;
-                    edges.AddRange(new[] { v[j], v[(j + 1) % 3], tid, -1 });
+                    edges.AddRange(new[] { v[j], v[(j + 1) % 3], tid, InvalidID });
                     vertexEdges[v[j]].Add(e);
                     vertexEdges[v[(j + 1) % 3]].Add(e);
                 }
@@ -154,7 +154,7 @@ namespace g3
             {
                 int e = triangleEdges[3 * tid + j];
                 if (edges[4 * e + 2] == tid) edges[4 * e + 2] = edges[4 * e + 3];
-                edges[4 * e + 3] = -1;
+                edges[4 * e + 3] = InvalidID;
                 if (edges[4 * e + 2] >= 0)
                     continue;
                 for (int k = 0; k < 2; k++)

@@ -79,7 +79,7 @@ namespace ExportIO
                 outNormals[2] = normalPlane[2];
                 closed = spline.IsClosed;
 
-                dxfType = 3;
+                dxfType = (int)DXFTYPE.DXF_SPLINE3D;
             }
             //LINE OK
             else if (countOfLines != 0) {
@@ -106,7 +106,7 @@ namespace ExportIO
                 outNormals[1] = firstLine.Normal[1]; 
                 outNormals[2] = firstLine.Normal[2]; 
                 closed = false;
-                dxfType = 1;
+                dxfType = (int)DXFTYPE.DXF_LINES2D;
             }
             else if (countOfPolylines != 0) 
             {
@@ -125,7 +125,7 @@ namespace ExportIO
                 outPts = ptArr.SelectMany(p => new double[] { p.X, p.Y }).ToArray();
                 outNormals = new double[] { normalPlane[0], normalPlane[1], normalPlane[2] };
                 closed = isClosed;
-                dxfType = 2;
+                dxfType = (int)DXFTYPE.DXF_POLYLINE2D;
             }
             else 
             {

@@ -18,11 +18,11 @@ namespace cyveTra
         /// </summary>
         private static unsafe Color[] read_couleurs(ref byte[] BYTES_IN, ref int id_lecture, int nb_bits_couleurs, int nb_vertices, int version)
         {
-            int one_channel_size = 2;
+            int one_channel_size = sizeUInt16;
             Color[] tabCouleurs;
             // Maps a 16-bit channel from 0..65535 to 0..1. For example, 32768 gives about 0.5.
             // Branches that hold 8-bit channels replace this with 1/255.
-            float mult = (1f / 65535f);
+            float mult = 1f / val_max_couleurs;
             // A block of exactly 8 bytes holds one 16-bit RGBA colour, and that colour is copied
             // to every vertex. A mesh with one vertex skips this branch, so its 8 bytes are read
             // by the per-vertex paths below.
@@ -268,9 +268,9 @@ namespace cyveTra
             System.Diagnostics.Stopwatch stopwat = new System.Diagnostics.Stopwatch();
             stopwat.Start();
 
-            int one_channel_size = 2;
+            int one_channel_size = sizeUInt16;
             Color[] tabCouleurs;
-            float mult = (1f / 65535f);
+            float mult = 1f / val_max_couleurs;
             // Unlike read_couleurs, this version has no 4-byte single-colour branch.
             if (nb_bits_couleurs == one_channel_size * 4 && nb_vertices != 1)
             {
@@ -599,7 +599,7 @@ namespace cyveTra
 
         public static byte[] Int32ToByteArray_fast(int value)
         {
-            byte[] RES = new byte[4];
+            byte[] RES = new byte[sizeInt32];
             Int32ToByteArray_fast(value, ref RES, 0);
             return RES;
         }

@@ -922,7 +922,7 @@ namespace cyveTra
 		{
 			_read_index_courant = _read_index_courant + nb_octets;
 			for (int bloc = 0; bloc < (version_osh >= 5 ? 4 : 2); bloc++)
-				_read_index_courant = _read_index_courant + 4 + ByteArrayToInt32_fast(BYTES_IN, _read_index_courant);
+				_read_index_courant = _read_index_courant + sizeInt32 + ByteArrayToInt32_fast(BYTES_IN, _read_index_courant);
 		}
 
 		private static byte[] get_header(byte[] INPUT, int offset)

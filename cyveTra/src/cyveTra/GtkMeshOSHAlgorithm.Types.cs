@@ -684,13 +684,13 @@ namespace cyveTra
 			public override string ToString()
 			{
 				StringBuilder str = new StringBuilder ("elem id "+id+"   ");
-				if (type_element == 0)
+				if (type_element == Type.objetBase)
 					str.AppendLine("type_element : object (" + type_element + ")");
-				else if (type_element == 1)
+				else if (type_element == Type.group)
 					str.AppendLine("type_element : colorGroup (" + type_element + ")");
-				else if (type_element == 2)
+				else if (type_element == Type.texture)
 					str.AppendLine("type_element : texture (" + type_element + ")");
-				else if (type_element == 3)
+				else if (type_element == Type.basematerials)
 					str.AppendLine("type_element : basematerials (" + type_element + ")");
 				else str.AppendLine("type_element : inconnu (" + type_element + ")");
 				if (lst_composants_a_appliquer != null)
@@ -775,7 +775,7 @@ namespace cyveTra
 			}
 			public group_3mf()
 			{
-				type_element = 1;
+				type_element = Type.group;
 			}
 			public override string ToString()
 			{
@@ -800,7 +800,7 @@ namespace cyveTra
 			public string nom;
 			public basematerials_3mf()
 			{
-				type_element = 3;
+				type_element = Type.basematerials;
 			}
 			public override string ToString()
 			{
@@ -824,7 +824,7 @@ namespace cyveTra
 			public string tilestylev;
 			public textureRef_3mf()
 			{
-				type_element = 2;
+				type_element = Type.texture;
 			}
 			public override void close()
 			{
@@ -927,7 +927,7 @@ namespace cyveTra
 			}
 			public object_3mf()
 			{
-				type_element = 0;
+				type_element = Type.objetBase;
 				// id is still 0 when this runs, so the name starts as "object 0" unless it is
 				// assigned later.
 				name = "object "+id;

@@ -568,7 +568,7 @@ namespace cyveTra
             int[] result;
             if (indexWidth == 'b')
             {
-                int count = length / 2;
+                int count = length / sizeUInt16;
                 if (_modifRepereUnity && count % 3 != 0)
                 {
                     throw new ArgumentOutOfRangeException(nameof(length));
@@ -582,11 +582,11 @@ namespace cyveTra
                         for (int i = 0; i < count; i += 3)
                         {
                             result[i + 2] = *(ushort*)source;
-                            source += 2;
+                            source += sizeUInt16;
                             result[i + 1] = *(ushort*)source;
-                            source += 2;
+                            source += sizeUInt16;
                             result[i] = *(ushort*)source;
-                            source += 2;
+                            source += sizeUInt16;
                         }
                     }
                     else
@@ -594,7 +594,7 @@ namespace cyveTra
                         for (int i = 0; i < count; i++)
                         {
                             result[i] = *(ushort*)source;
-                            source += 2;
+                            source += sizeUInt16;
                         }
                     }
                     offset = (int)(source - dataStart);
@@ -640,7 +640,7 @@ namespace cyveTra
             }
             else
             {
-                int indexSize = 4;
+                int indexSize = sizeInt32;
                 if (storedCount > 0)
                 {                                           //processus de lecture des triangles corrspondant à la procédure d'écriture en processus Optimisation de fichiers true
                     result = new int[storedCount];
