@@ -19,39 +19,39 @@ namespace cyveTra
             out Vector2[] UVS_OUT, out byte[] TEXTURE_OUT, out int width, out int height,bool TextToColors, out string nomMaillage, short CLE = 0)
         {
             nb_octets_forme_lue = BYTES_IN.Length;
-            bool fichierErreur = false;
+            bool lecture_autorisee = false;
             cle_enum cleff;
-            int offseta, offsetb, offsetc;
-            offseta = 0; offsetb = 0; offsetc = 0;
-            int versionBits = 0;
-            bool verrouille = true;
-            int priorite=0;
+            int nb_bits_couleurs, nb_bits_pts_ana, index_courant;
+            nb_bits_couleurs = 0; nb_bits_pts_ana = 0; index_courant = 0;
+            int nb_bits_header = 0;
+            bool compression = true;
+            int nb_bits_headerWithStart=0;
             string header;
-            bool flagnocompress;
-            int formatInt = -1;
-            // Sets the three section offsets and the compression flag that every later step
+            bool corrompu;
+            int compression_triangles = -1;
+            // Sets the block sizes, the read index and the compression flag that every later step
             // depends on; a negative version means the header was not recognised.
-            int versionOSH = Analyse_version_osh(ref BYTES_IN, out header, ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, out flagnocompress, out formatInt, out int quelMaillage);
+            int versionOSH = Analyse_version_osh(ref BYTES_IN, out header, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, out corrompu, out compression_triangles, out int quelMaillage);
             if (versionOSH >= 3)
             {
-                // Only the path with flagnocompress set is wrapped in try; exceptions on the other
+                // Only the path with corrompu set is wrapped in try; exceptions on the other
                 // path reach the caller.
-                if (flagnocompress == false)
+                if (corrompu == false)
                 {
-                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, flagnocompress, CLE, out fichierErreur, versionOSH, formatInt);
-                    // Despite its name, fichierErreur is true when the geometry was read; colours,
+                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
+                    // lecture_autorisee is true when the geometry was read; colours,
                     // landmarks, type and name are only parsed then, in this order, because each
-                    // call advances offsetc past its own section.
-                    if (fichierErreur)
+                    // call advances index_courant past its own section.
+                    if (lecture_autorisee)
                     {
-                        COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref offsetc, ref offseta, VERTICES_OUT.Length, versionOSH);
-                        DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref offsetc, ref offsetb);
-                        Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref offsetc, out string TYPEFORME, out nomMaillage);
+                        COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
+                        DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
+                        Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref index_courant, out string TYPEFORME, out nomMaillage);
                         // UVs and texture exist only from version 5 on, and only if bytes remain
                         // after the name section.
-                        if ((BYTES_IN.Length > offsetc) && (versionOSH >= 5))
+                        if ((BYTES_IN.Length > index_courant) && (versionOSH >= 5))
                         {
-                            Readosh5_data_Uvs_Texture(ref BYTES_IN, ref offsetc, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TextToColors, versionOSH);
+                            Readosh5_data_Uvs_Texture(ref BYTES_IN, ref index_courant, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TextToColors, versionOSH);
                         }
                         else
                         {
@@ -75,15 +75,15 @@ namespace cyveTra
                 {
                     try
                     {
-                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, flagnocompress, CLE, out fichierErreur, versionOSH, formatInt);
-                        if (fichierErreur)
+                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
+                        if (lecture_autorisee)
                         {
-                            COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref offsetc, ref offseta, VERTICES_OUT.Length, versionOSH);
-                            DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref offsetc, ref offsetb);
-                            Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref offsetc, out string TYPEFORME, out nomMaillage);
-                            if ((BYTES_IN.Length > offsetc) && (versionOSH >= 5))
+                            COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
+                            DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
+                            Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref index_courant, out string TYPEFORME, out nomMaillage);
+                            if ((BYTES_IN.Length > index_courant) && (versionOSH >= 5))
                             {
-                                Readosh5_data_Uvs_Texture(ref BYTES_IN, ref offsetc, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TextToColors, versionOSH);
+                                Readosh5_data_Uvs_Texture(ref BYTES_IN, ref index_courant, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TextToColors, versionOSH);
                             }
                             else
                             {
@@ -108,7 +108,7 @@ namespace cyveTra
                         FACES_OUT = new int[0];
                         COULEURS_OUT = new Color[0];
                         DICO_OUT = new Dictionary<string, Vector3>(0);
-                        fichierErreur = true;
+                        lecture_autorisee = true;
                         cleff = cle_enum.None;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -119,13 +119,13 @@ namespace cyveTra
             }
             else if (versionOSH >= 0)
             {
-                if (flagnocompress == false)
+                if (corrompu == false)
                 {
                     // Files of version 0 to 2 are converted with OSHToPlain and carry no colours,
                     // name, UVs or texture; they are reported as Libre.
                     ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT, out FACES_OUT, out DICO_OUT);
                     COULEURS_OUT = null;
-                    fichierErreur = true;
+                    lecture_autorisee = true;
                     cleff = cle_enum.Libre;
                     nomMaillage = "";
                     UVS_OUT = new Vector2[0];
@@ -138,7 +138,7 @@ namespace cyveTra
                     {
                         ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT, out FACES_OUT, out DICO_OUT);
                         COULEURS_OUT = null;
-                        fichierErreur = true;
+                        lecture_autorisee = true;
                         cleff = cle_enum.Libre;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -151,7 +151,7 @@ namespace cyveTra
                         FACES_OUT = new int[0];
                         DICO_OUT = new Dictionary<string, Vector3>(0);
                         COULEURS_OUT = null;
-                        fichierErreur = true;
+                        lecture_autorisee = true;
                         cleff = cle_enum.None;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -168,7 +168,7 @@ namespace cyveTra
                 FACES_OUT = new int[0];
                 COULEURS_OUT = new Color[0];
                 DICO_OUT = new Dictionary<string, Vector3>(0);
-                fichierErreur = true;
+                lecture_autorisee = true;
                 cleff = cle_enum.None;
                 nomMaillage = "";
                 UVS_OUT = new Vector2[0];
@@ -191,22 +191,22 @@ namespace cyveTra
         /// <summary>
         /// Reads every mesh declared in the header. The arrays are sized from that count before any
         /// mesh is read; only the first mesh is read with the key, the later ones follow from
-        /// offsetc.
+        /// index_courant.
         /// </summary>
         public static cle_enum ReadMultipleWithValueKey(byte[] BYTES_IN, out Vector3[][] VERTICES_OUT, out int[][] FACES_OUT, out Color[][] COULEURS_OUT, out Dictionary<string, Vector3>[] DICO_OUT,
             out Vector2[][] UVS_OUT, out byte[][] TEXTURE_OUT, out int[] width, out int[] height, bool TextToColors, out string[] nomMaillage, out string TYPE_OUT, out string header,short CLE = 0)
         {
             nb_octets_forme_lue = BYTES_IN.Length;
-            bool fichierErreur = false;
+            bool lecture_autorisee = false;
             cle_enum cleff;
-            int offseta, offsetb, offsetc;
-            offseta = 0; offsetb = 0; offsetc = 0;
-            int versionBits = 0;
-            bool verrouille = true;
-            int priorite = 0;
-            bool flagnocompress;
-            int formatInt = -1;
-            int versionOSH = Analyse_version_osh(ref BYTES_IN, out header, ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, out flagnocompress, out formatInt, out int NBMAILLAGE);
+            int nb_bits_couleurs, nb_bits_pts_ana, index_courant;
+            nb_bits_couleurs = 0; nb_bits_pts_ana = 0; index_courant = 0;
+            int nb_bits_header = 0;
+            bool compression = true;
+            int nb_bits_headerWithStart = 0;
+            bool corrompu;
+            int compression_triangles = -1;
+            int versionOSH = Analyse_version_osh(ref BYTES_IN, out header, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, out corrompu, out compression_triangles, out int NBMAILLAGE);
 
             // A header reporting zero meshes would make these arrays empty and the writes to index
             // 0 below would throw.
@@ -222,17 +222,17 @@ namespace cyveTra
             //----- on fait toujorus le premier       
             if (versionOSH >= 3)
             {
-                if (flagnocompress == false)
+                if (corrompu == false)
                 {
-                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, flagnocompress, CLE, out fichierErreur, versionOSH, formatInt);
-                    if (fichierErreur)
+                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
+                    if (lecture_autorisee)
                     {
-                        COULEURS_OUT[0] = Readosh4_data_couleurs(ref BYTES_IN, true, ref offsetc, ref offseta, VERTICES_OUT[0].Length, versionOSH);
-                        DICO_OUT[0] = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref offsetc, ref offsetb);
-                        Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref offsetc, out TYPE_OUT, out nomMaillage[0]);
-                        if ((BYTES_IN.Length > offsetc) && (versionOSH >= 5))
+                        COULEURS_OUT[0] = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT[0].Length, versionOSH);
+                        DICO_OUT[0] = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
+                        Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref index_courant, out TYPE_OUT, out nomMaillage[0]);
+                        if ((BYTES_IN.Length > index_courant) && (versionOSH >= 5))
                         {
-                            Readosh5_data_Uvs_Texture(ref BYTES_IN, ref offsetc, out UVS_OUT[0], out TEXTURE_OUT[0], out width[0], out height[0], ref COULEURS_OUT[0], TextToColors, versionOSH);
+                            Readosh5_data_Uvs_Texture(ref BYTES_IN, ref index_courant, out UVS_OUT[0], out TEXTURE_OUT[0], out width[0], out height[0], ref COULEURS_OUT[0], TextToColors, versionOSH);
                         }
                         else
                         {
@@ -256,15 +256,15 @@ namespace cyveTra
                 {
                     try
                     {
-                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, flagnocompress, CLE, out fichierErreur, versionOSH, formatInt);
-                        if (fichierErreur)
+                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
+                        if (lecture_autorisee)
                         {
-                            COULEURS_OUT[0] = Readosh4_data_couleurs(ref BYTES_IN, true, ref offsetc, ref offseta, VERTICES_OUT[0].Length, versionOSH);
-                            DICO_OUT[0] = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref offsetc, ref offsetb);
-                            Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref offsetc, out TYPE_OUT, out nomMaillage[0]);
-                            if ((BYTES_IN.Length > offsetc) && (versionOSH >= 5))
+                            COULEURS_OUT[0] = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT[0].Length, versionOSH);
+                            DICO_OUT[0] = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
+                            Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref index_courant, out TYPE_OUT, out nomMaillage[0]);
+                            if ((BYTES_IN.Length > index_courant) && (versionOSH >= 5))
                             {
-                                Readosh5_data_Uvs_Texture(ref BYTES_IN, ref offsetc, out UVS_OUT[0], out TEXTURE_OUT[0], out width[0], out height[0], ref COULEURS_OUT[0], TextToColors, versionOSH);
+                                Readosh5_data_Uvs_Texture(ref BYTES_IN, ref index_courant, out UVS_OUT[0], out TEXTURE_OUT[0], out width[0], out height[0], ref COULEURS_OUT[0], TextToColors, versionOSH);
                             }
                             else
                             {
@@ -290,7 +290,7 @@ namespace cyveTra
                         FACES_OUT[0] = new int[0];
                         COULEURS_OUT[0] = new Color[0];
                         DICO_OUT[0] = new Dictionary<string, Vector3>(0);
-                        fichierErreur = true;
+                        lecture_autorisee = true;
                         cleff = cle_enum.None;
                         nomMaillage[0] = "";
                         UVS_OUT[0] = new Vector2[0];
@@ -301,29 +301,29 @@ namespace cyveTra
                 }
                 if (NBMAILLAGE >= 2)
                 {
-                    // A refused first mesh leaves offsetc after its faces: the rest of it is skipped.
-                    if (!fichierErreur)
-                        Sauter_blocs_maillage(ref BYTES_IN, ref offsetc, offseta + offsetb, versionOSH);
+                    // A refused first mesh leaves index_courant after its faces: the rest of it is skipped.
+                    if (!lecture_autorisee)
+                        Sauter_blocs_maillage(ref BYTES_IN, ref index_courant, nb_bits_couleurs + nb_bits_pts_ana, versionOSH);
                     // Later meshes are read strictly in sequence because each one starts where the
-                    // previous left offsetc.
+                    // previous left index_courant.
                     for (int i = 1; i < NBMAILLAGE; i++)
                     {
 
                         // Each mesh type is read into a local and dropped; TYPE_OUT keeps the
                         // first mesh's type.
-                        ReadMultiple_osh5_maillagesSuivant(CLE, ref BYTES_IN, ref offsetc, out VERTICES_OUT[i], out FACES_OUT[i], out COULEURS_OUT[i],
+                        ReadMultiple_osh5_maillagesSuivant(CLE, ref BYTES_IN, ref index_courant, out VERTICES_OUT[i], out FACES_OUT[i], out COULEURS_OUT[i],
                             out DICO_OUT[i], out UVS_OUT[i], out TEXTURE_OUT[i], out width[i], out height[i], TextToColors, out string typemaillage, out nomMaillage[i], versionOSH);
                     }
                 }
             }
             else if (versionOSH >= 0)
             {
-                if (flagnocompress == false)
+                if (corrompu == false)
                 {
 
                     ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT[0], out FACES_OUT[0], out DICO_OUT[0]);
                     COULEURS_OUT[0] = null;
-                    fichierErreur = true;
+                    lecture_autorisee = true;
                     cleff = cle_enum.Libre;
                     nomMaillage[0] = "";
                     UVS_OUT[0] = new Vector2[0];
@@ -335,7 +335,7 @@ namespace cyveTra
                 {
                     ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT[0], out FACES_OUT[0], out DICO_OUT[0]);
                     COULEURS_OUT[0] = null;
-                    fichierErreur = true;
+                    lecture_autorisee = true;
                     cleff = cle_enum.Libre;
                     nomMaillage[0] = "";
                     UVS_OUT[0] = new Vector2[0];
@@ -352,7 +352,7 @@ namespace cyveTra
                 FACES_OUT = new int[0][];
                 COULEURS_OUT = new Color[0][];
                 DICO_OUT = new Dictionary<string, Vector3>[0];
-                fichierErreur = true;
+                lecture_autorisee = true;
                 cleff = cle_enum.None;
                 nomMaillage[0] = "";
                 UVS_OUT[0] = new Vector2[0];
@@ -373,34 +373,34 @@ namespace cyveTra
             out Vector2[] UVS_OUT, out byte[] TEXTURE_OUT, out int width, out int height, bool TexToColors, out string TYPE_OUT, out string nomMaillage, short CLE = 0)
         {
             nb_octets_forme_lue = BYTES_IN.Length;
-            bool fichierErreur = false;
+            bool lecture_autorisee = false;
             cle_enum cleff;
-            int offseta, offsetb, offsetc;
-            offseta = 0; offsetb = 0; offsetc = 0;
-            int versionBits = 0;
-            bool verrouille = true;
-            int priorite = 0;
-            bool flagnocompress;
-            int formatInt = -1;
-            int versionOSH = Analyse_version_osh(ref BYTES_IN, out string header, ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, out flagnocompress, out formatInt, out int quelmaillage);
+            int nb_bits_couleurs, nb_bits_pts_ana, index_courant;
+            nb_bits_couleurs = 0; nb_bits_pts_ana = 0; index_courant = 0;
+            int nb_bits_header = 0;
+            bool compression = true;
+            int nb_bits_headerWithStart = 0;
+            bool corrompu;
+            int compression_triangles = -1;
+            int versionOSH = Analyse_version_osh(ref BYTES_IN, out string header, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, out corrompu, out compression_triangles, out int quelmaillage);
             if (versionOSH >= 3)
             {
-                if (flagnocompress == false)
+                if (corrompu == false)
                 {
-                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, flagnocompress, CLE, out fichierErreur, versionOSH,  formatInt);
-                    if (fichierErreur)
+                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH,  compression_triangles);
+                    if (lecture_autorisee)
                     {
-                        COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref offsetc, ref offseta, VERTICES_OUT.Length, versionOSH);
-                        DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref offsetc, ref offsetb);
+                        COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
+                        DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
 
                         // Older files may end right after the landmarks, so the type and name
                         // section is optional here, unlike in the overload without TYPE_OUT.
-                        if (BYTES_IN.Length > offsetc)
+                        if (BYTES_IN.Length > index_courant)
                         {
-                            Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref offsetc, out TYPE_OUT, out nomMaillage);
-                            if ((BYTES_IN.Length > offsetc) && (versionOSH >= 5))
+                            Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref index_courant, out TYPE_OUT, out nomMaillage);
+                            if ((BYTES_IN.Length > index_courant) && (versionOSH >= 5))
                             {
-                                Readosh5_data_Uvs_Texture(ref BYTES_IN, ref offsetc, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TexToColors, versionOSH);
+                                Readosh5_data_Uvs_Texture(ref BYTES_IN, ref index_courant, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TexToColors, versionOSH);
                             }
                             else
                             {
@@ -434,17 +434,17 @@ namespace cyveTra
                 {
                     try
                     {
-                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref offseta, ref offsetb, ref offsetc, ref versionBits, ref verrouille, ref priorite, flagnocompress, CLE, out fichierErreur, versionOSH,  formatInt);
-                        if (fichierErreur)
+                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH,  compression_triangles);
+                        if (lecture_autorisee)
                         {
-                            COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref offsetc, ref offseta, VERTICES_OUT.Length, versionOSH);
-                            DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref offsetc, ref offsetb);
-                            if (BYTES_IN.Length > offsetc)
+                            COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
+                            DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
+                            if (BYTES_IN.Length > index_courant)
                             {
-                                Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref offsetc, out TYPE_OUT, out nomMaillage);
-                                if ((BYTES_IN.Length > offsetc) && (versionOSH >= 5))
+                                Readosh4_data_typeForme_nomMaillage(ref BYTES_IN, ref index_courant, out TYPE_OUT, out nomMaillage);
+                                if ((BYTES_IN.Length > index_courant) && (versionOSH >= 5))
                                 {
-                                    Readosh5_data_Uvs_Texture(ref BYTES_IN, ref offsetc, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TexToColors, versionOSH);
+                                    Readosh5_data_Uvs_Texture(ref BYTES_IN, ref index_courant, out UVS_OUT, out TEXTURE_OUT, out width, out height, ref COULEURS_OUT, TexToColors, versionOSH);
                                 }
                                 else
                                 {
@@ -481,7 +481,7 @@ namespace cyveTra
                         COULEURS_OUT = new Color[0];
                         DICO_OUT = new Dictionary<string, Vector3>(0);
                         TYPE_OUT = "";
-                        fichierErreur = true;
+                        lecture_autorisee = true;
                         cleff = cle_enum.None;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -501,7 +501,7 @@ namespace cyveTra
                 UVS_OUT = new Vector2[0];
                 TEXTURE_OUT = new byte[0] { };
                 width = 0; height = 0;
-                fichierErreur = true;
+                lecture_autorisee = true;
                 cleff = cle_enum.Libre;
             }
 
@@ -513,7 +513,7 @@ namespace cyveTra
                 COULEURS_OUT = new Color[0];
                 DICO_OUT = new Dictionary<string, Vector3>(0);
                 TYPE_OUT = "";
-                fichierErreur = true;
+                lecture_autorisee = true;
                 cleff = cle_enum.None;
                 nomMaillage = "";
                 UVS_OUT = new Vector2[0];
