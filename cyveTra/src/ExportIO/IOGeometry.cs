@@ -155,7 +155,7 @@ namespace ExportIO
             featurePoints = new double[nb_features*3];
             List<string> names = new List<string>();
 
-            int kount = 0;
+            int index = 0;
             // Labels and coordinates come from one enumeration of the same dictionary, so label k
             // always matches the triple at 3k.
             foreach (KeyValuePair<string, Vector3> entry in dict_features)
@@ -163,11 +163,11 @@ namespace ExportIO
                 string state_name = entry.Key;
                 Vector3 v = entry.Value;
 
-                featurePoints[kount] = v.x;
-                featurePoints[kount + 1] = v.y;
-                featurePoints[kount + 2] = v.z;
+                featurePoints[index] = v.x;
+                featurePoints[index + 1] = v.y;
+                featurePoints[index + 2] = v.z;
                 names.Add(state_name);
-                kount = kount + 3;
+                index = index + 3;
             }
 
             // With no feature points this returns an empty string and a zero-length array.
@@ -218,17 +218,17 @@ namespace ExportIO
             featurePoints = new double[nb_features * 3];
             List<string> names = new List<string>();
 
-            int kount = 0;
+            int index = 0;
             foreach (KeyValuePair<string, Vector3> entry in dict_features)
             {
                 string state_name = entry.Key;
                 Vector3 v = entry.Value;
 
-                featurePoints[kount] = v.x;
-                featurePoints[kount + 1] = v.y;
-                featurePoints[kount + 2] = v.z;
+                featurePoints[index] = v.x;
+                featurePoints[index + 1] = v.y;
+                featurePoints[index + 2] = v.z;
                 names.Add(state_name);
-                kount = kount + 3;
+                index = index + 3;
             }
 
             //Get le code key
@@ -288,18 +288,17 @@ namespace ExportIO
             if (extension.Contains("3mf") || extension.Contains("3MF"))
             {
                 Vector2[] uv_array;           //array de uvs
-                byte[] jpegData;
-                int large;   //base color
-                int haute;  //base color
-                // Coordinates are requested in metres.
-                bool bufferFormatMetre = true;     // true : en metre, sinon il faut les passer en pour le flasher
+                byte[] raw_texture;
+                int large;   //largeur de texture
+                int haute;  //hauteur de texture
+                bool duppliquer_vertices = true;
                 Vector3[] outputPoints_tmp;
                 int[] outputTriangles_tmp;
                 int nb_vertices = 0;
                 Color[] color_tmp;
-                int present_colors = 0;
-                bool colorUnity = true;
-                GtkMeshOSHAlgorithm.Read3MFCombined(fname, out outputPoints_tmp, out outputTriangles_tmp, out uv_array, out jpegData, out large, out haute, out color_tmp,out present_colors, bufferFormatMetre, colorUnity);
+                int nb_formes_lues = 0;
+                bool forcer_couleur_aux_points = true;
+                GtkMeshOSHAlgorithm.Read3MFCombined(fname, out outputPoints_tmp, out outputTriangles_tmp, out uv_array, out raw_texture, out large, out haute, out color_tmp,out nb_formes_lues, duppliquer_vertices, forcer_couleur_aux_points);
 
                 // A 3MF file is always returned as one shape, labelled "3mf".
                 int nb_index = 1;
@@ -469,19 +468,19 @@ namespace ExportIO
             if (extension.Contains("3mf") || extension.Contains("3MF"))
             {
                 Vector2[] uv_array;           //array de uvs
-                byte[] jpegData;              //base color      ou  data pour display externe
-                int large;                    //base color
-                int haute;                    //base color
-                bool bufferFormatMetre = true;//true : en metre, sinon il faut les passer en pour le flasher
+                byte[] raw_texture;              //texture RGBA
+                int large;                    //largeur de texture
+                int haute;                    //hauteur de texture
+                bool duppliquer_vertices = true;
                 Vector3[] outputPoints_tmp;
                 int[] outputTriangles_tmp;
 
                 //Input colors
                 color_array = new Color[1][];
 
-                bool colorUnity = true;
-                int present_colors = 0;
-                GtkMeshOSHAlgorithm.Read3MFCombined(fname, out outputPoints_tmp, out outputTriangles_tmp, out uv_array, out jpegData, out large, out haute, out color_array[0],out present_colors,bufferFormatMetre, colorUnity);
+                bool forcer_couleur_aux_points = true;
+                int nb_formes_lues = 0;
+                GtkMeshOSHAlgorithm.Read3MFCombined(fname, out outputPoints_tmp, out outputTriangles_tmp, out uv_array, out raw_texture, out large, out haute, out color_array[0],out nb_formes_lues,duppliquer_vertices, forcer_couleur_aux_points);
 
 
 
@@ -602,9 +601,9 @@ namespace ExportIO
 
 
                 Vector2[] uv_array = null;        //array de uvs
-                byte[] jpegData = null;           //base color      
-                int large    = -1;                //base color
-                int haute    = -1;                //base color
+                byte[] raw_texture = null;           //texture RGBA
+                int large    = -1;                //largeur de texture
+                int haute    = -1;                //hauteur de texture
 
 
                 if (!String.IsNullOrEmpty(texturePath))
@@ -621,7 +620,7 @@ namespace ExportIO
                          
                         names_of_file = new string[1];
 
-                        GtkMeshOSHAlgorithm.ReadObj(fname, texturePath,out outputPoints_array[0], out outputTriangles_array[0], out uv_array, out jpegData, out large, out haute,out color_array[0]);
+                        GtkMeshOSHAlgorithm.ReadObj(fname, texturePath,out outputPoints_array[0], out outputTriangles_array[0], out uv_array, out raw_texture, out large, out haute,out color_array[0]);
                         cle = GtkMeshOSHAlgorithm.cle_enum.None;
                         dict_features[0] = new Dictionary<string, Vector3>();
                         names_of_file[0] = "";
