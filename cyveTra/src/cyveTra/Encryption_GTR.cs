@@ -15,7 +15,7 @@ namespace cyveTra {
             to = (to == -1 || to >= plain.Length) ? plain.Length : to;
             byte[] res = Encrypt(StringToByte(new string(plain.ToCharArray().Skip(from).Take(to - from).ToArray())), false);
             if (keepHeader) {
-                byte[] header = StringToByte(new string(plain.Skip(0).Take(from).ToArray()));
+                byte[] header = StringToByte(new string(plain.Take(from).ToArray()));
                 byte[] result = new byte[header.Length + res.Length];
 
                 header.CopyTo(result, 0);
@@ -28,8 +28,8 @@ namespace cyveTra {
             }
         }
         public static byte[] Encrypt(byte[] plain, bool keepHeader = false, int from = 0, int to = -1) {
-            byte[] tmp = enlever_headerOLD(ref plain, from, to);
-            byte[] key = GetDefaultKeyOLD();
+            byte[] tmp = enlever_header(ref plain, from, to);
+            byte[] key = GetDefaultKey();
             byte[] iv = new byte[MAX_IV_SIZE];
             byte[] res = Encrypt(tmp, key, iv);
             if (keepHeader) {
@@ -66,17 +66,17 @@ namespace cyveTra {
                                                transform, CryptoStreamMode.Write)) {
                             // Get an unmanaged pointer to
                             // the beginning of the array.
-                            fixed (byte* pbyDecryptedData = plaintextBytes) {
-                                int bctw = plaintextBytes.Length;
+                            fixed (byte* pPlaintext = plaintextBytes) {
+                                int bytesRemaining = plaintextBytes.Length;
                                 int srcIndex = 0;
                                 byte[] buffer = new byte[8192];
-                                while (bctw > 0) {
-                                    int bytesToWrite = ((bctw > 8192) ? 8192 : bctw);
+                                while (bytesRemaining > 0) {
+                                    int bytesToWrite = ((bytesRemaining > 8192) ? 8192 : bytesRemaining);
                                     System.Runtime.InteropServices.Marshal.Copy(
-                                        (IntPtr)(pbyDecryptedData + srcIndex),
+                                        (IntPtr)(pPlaintext + srcIndex),
                                         buffer, 0, bytesToWrite);
                                     encStream.Write(buffer, 0, bytesToWrite);
-                                    bctw -= bytesToWrite;
+                                    bytesRemaining -= bytesToWrite;
                                     srcIndex += bytesToWrite;
                                 }
                             }
@@ -98,7 +98,7 @@ namespace cyveTra {
             return Decrypt(cypher, keepHeader, from, to, DecryptSafeUnsafe);
         }
         private static byte[] Decrypt(byte[] cypher, bool keepHeader, int from, int to, Func<byte[], byte[], byte[], byte[]> decrypt) {
-            byte[] res = decrypt(enlever_headerOLD(ref cypher, from, to), GetDefaultKeyOLD(), new byte[MAX_IV_SIZE]);
+            byte[] res = decrypt(enlever_header(ref cypher, from, to), GetDefaultKey(), new byte[MAX_IV_SIZE]);
             if (keepHeader) {
                 byte[] result = new byte[from + res.Length];
                 Buffer.BlockCopy(cypher, 0, result, 0, from);
@@ -156,7 +156,7 @@ namespace cyveTra {
         }
 
 
-        private static byte[] enlever_headerOLD(ref byte[] INPUT, int from, int to = -1) {
+        private static byte[] enlever_header(ref byte[] INPUT, int from, int to = -1) {
             //première etape enlever le header 
             if (to == -1) {
                 to = INPUT.Length;
@@ -168,7 +168,7 @@ namespace cyveTra {
             return resultat;
         }//
 
-        private static byte[] GetDefaultKeyOLD() {
+        private static byte[] GetDefaultKey() {
             //base keys
             byte[] prefixLocal = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             byte[] suffixpublic4 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };

@@ -95,8 +95,7 @@ namespace gtkNetworkCore
             System.Console.WriteLine("response1.StatusCode = " + r.StatusCode);
             System.Console.WriteLine("response1.IsSuccessStatusCode = " + r.IsSuccessStatusCode);
 
-            int Output = r.StatusCode;
-            return Output;
+            return r.StatusCode;
         }
 
         /// <summary>
