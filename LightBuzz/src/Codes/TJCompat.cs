@@ -67,13 +67,13 @@ namespace Codes
         /// pass 8.
         /// </summary>
         [DllImport(JPEG_LIBRARY, EntryPoint = "LB_tjDecompressHeader3")]
-        private static extern int TjDecompressHeader3Lb(IntPtr handle, IntPtr jpegData, uint jpegSize, out int width, out int height, out int bitsPerSample, out int colorspace);
+        private static extern int TjDecompressHeader3Lb(IntPtr handle, IntPtr jpegData, uint jpegSize, out int width, out int height, out int subsampling, out int colorspace);
         [DllImport(JPEG_LIBRARY, EntryPoint = "LB_tjDecompressHeader3")]
-        private static extern int TjDecompressHeader3Lb(IntPtr handle, IntPtr jpegData, ulong jpegSize, out int width, out int height, out int bitsPerSample, out int colorspace);
+        private static extern int TjDecompressHeader3Lb(IntPtr handle, IntPtr jpegData, ulong jpegSize, out int width, out int height, out int subsampling, out int colorspace);
         [DllImport(JPEG_LIBRARY, EntryPoint = "LB_tjDecompress2")]
-        private static extern int TjDecompress2Lb(IntPtr handle, IntPtr jpegData, uint jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelSize, int flags);
+        private static extern int TjDecompress2Lb(IntPtr handle, IntPtr jpegData, uint jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelFormat, int flags);
         [DllImport(JPEG_LIBRARY, EntryPoint = "LB_tjDecompress2")]
-        private static extern int TjDecompress2Lb(IntPtr handle, IntPtr jpegData, ulong jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelSize, int flags);
+        private static extern int TjDecompress2Lb(IntPtr handle, IntPtr jpegData, ulong jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelFormat, int flags);
 
         /// <summary>
         /// Only for buffers the codec allocated, such as the compress output.
@@ -108,13 +108,13 @@ namespace Codes
         [DllImport(TURBOJPEG_LIBRARY, EntryPoint = "tjInitDecompress")]
         private static extern IntPtr TjInitDecompress();
         [DllImport(TURBOJPEG_LIBRARY, EntryPoint = "tjDecompressHeader3")]
-        private static extern int TjDecompressHeader3(IntPtr handle, IntPtr jpegData, uint jpegSize, out int width, out int height, out int bitsPerSample, out int colorspace);
+        private static extern int TjDecompressHeader3(IntPtr handle, IntPtr jpegData, uint jpegSize, out int width, out int height, out int subsampling, out int colorspace);
         [DllImport(TURBOJPEG_LIBRARY, EntryPoint = "tjDecompressHeader3")]
-        private static extern int TjDecompressHeader3(IntPtr handle, IntPtr jpegData, ulong jpegSize, out int width, out int height, out int bitsPerSample, out int colorspace);
+        private static extern int TjDecompressHeader3(IntPtr handle, IntPtr jpegData, ulong jpegSize, out int width, out int height, out int subsampling, out int colorspace);
         [DllImport(TURBOJPEG_LIBRARY, EntryPoint = "tjDecompress2")]
-        private static extern int TjDecompress2(IntPtr handle, IntPtr jpegData, uint jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelSize, int flags);
+        private static extern int TjDecompress2(IntPtr handle, IntPtr jpegData, uint jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelFormat, int flags);
         [DllImport(TURBOJPEG_LIBRARY, EntryPoint = "tjDecompress2")]
-        private static extern int TjDecompress2(IntPtr handle, IntPtr jpegData, ulong jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelSize, int flags);
+        private static extern int TjDecompress2(IntPtr handle, IntPtr jpegData, ulong jpegSize, IntPtr rgbData, int width, int pitch, int height, int pixelFormat, int flags);
 
         [DllImport(TURBOJPEG_LIBRARY, EntryPoint = "tjFree")]
         private static extern void TjFree(IntPtr buffer);
@@ -179,13 +179,13 @@ namespace Codes
         /// <param name="jpegSize">JPEG data input size.</param>
         /// <param name="width">Jpeg Width</param>
         /// <param name="height">Jpeg Height</param>
-        /// <param name="bitsPerSample">Bits per sample</param>
+        /// <param name="subsampling">Chroma subsampling</param>
         /// <param name="colorspace">Jpeg color space</param>
-        internal static Int32 DecompressHeader(IntPtr handle, IntPtr jpegData, UInt32 jpegSize, out Int32 width, out Int32 height, out Int32 bitsPerSample, out Int32 colorspace)
+        internal static Int32 DecompressHeader(IntPtr handle, IntPtr jpegData, UInt32 jpegSize, out Int32 width, out Int32 height, out Int32 subsampling, out Int32 colorspace)
         {
-            // Reads only the header: width, height, colorspace and the value bound to
-            // bitsPerSample. Returns -1 on failure.
-            return TjDecompressHeader3Lb(handle, jpegData, jpegSize, out width, out height, out bitsPerSample, out colorspace);
+            // Reads only the header: width, height, chroma subsampling and colorspace. Returns -1
+            // on failure.
+            return TjDecompressHeader3Lb(handle, jpegData, jpegSize, out width, out height, out subsampling, out colorspace);
         }
 
         /// <summary>
@@ -196,32 +196,31 @@ namespace Codes
         /// <param name="jpegSize">JPEG data input size.</param>
         /// <param name="width">Jpeg Width</param>
         /// <param name="height">Jpeg Height</param>
-        /// <param name="bitsPerSample">Bits per sample</param>
+        /// <param name="subsampling">Chroma subsampling</param>
         /// <param name="colorspace">Jpeg color space</param>
-        internal static Int32 DecompressHeader(IntPtr handle, IntPtr jpegData, UInt64 jpegSize, out Int32 width, out Int32 height, out Int32 bitsPerSample, out Int32 colorspace)
+        internal static Int32 DecompressHeader(IntPtr handle, IntPtr jpegData, UInt64 jpegSize, out Int32 width, out Int32 height, out Int32 subsampling, out Int32 colorspace)
         {
             // The same call with an 8-byte size, for 64-bit processes.
-            return TjDecompressHeader3Lb(handle, jpegData, jpegSize, out width, out height, out bitsPerSample, out colorspace);
+            return TjDecompressHeader3Lb(handle, jpegData, jpegSize, out width, out height, out subsampling, out colorspace);
         }
 
         /// <summary>
         /// Decodes a JPEG image
         /// </summary>
-        internal static Int32 Decompress(IntPtr handle, IntPtr jpegData, UInt32 jpegSize, IntPtr rgbData, Int32 width, Int32 pitch, Int32 height, Int32 pixelSize, Int32 flags)
+        internal static Int32 Decompress(IntPtr handle, IntPtr jpegData, UInt32 jpegSize, IntPtr rgbData, Int32 width, Int32 pitch, Int32 height, Int32 pixelFormat, Int32 flags)
         {
-            // pitch is the padded row length from GetImageInfo, and the argument named pixelSize
-            // carries a PixelFormat value from the decoder. The output must hold pitch × height
+            // pitch is the padded row length from GetImageInfo. The output must hold pitch × height
             // bytes.
-            return TjDecompress2Lb(handle, jpegData, jpegSize, rgbData, width, pitch, height, pixelSize, flags);
+            return TjDecompress2Lb(handle, jpegData, jpegSize, rgbData, width, pitch, height, pixelFormat, flags);
         }
 
         /// <summary>
         /// Decodes a JPEG image
         /// </summary>
-        internal static Int32 Decompress(IntPtr handle, IntPtr jpegData, UInt64 jpegSize, IntPtr rgbData, Int32 width, Int32 pitch, Int32 height, Int32 pixelSize, Int32 flags)
+        internal static Int32 Decompress(IntPtr handle, IntPtr jpegData, UInt64 jpegSize, IntPtr rgbData, Int32 width, Int32 pitch, Int32 height, Int32 pixelFormat, Int32 flags)
         {
             // The same call with an 8-byte size, for 64-bit processes.
-            return TjDecompress2Lb(handle, jpegData, jpegSize, rgbData, width, pitch, height, pixelSize, flags);
+            return TjDecompress2Lb(handle, jpegData, jpegSize, rgbData, width, pitch, height, pixelFormat, flags);
         }
 
         /// <summary>

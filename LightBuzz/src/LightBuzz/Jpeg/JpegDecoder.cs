@@ -86,16 +86,16 @@ namespace LightBuzz.Jpeg
                                  out int colorSpace)
         {
             int err;
-            int pixelSize;
+            int subsampling;
 
             // Picks the overload whose size argument is 4 bytes in 32-bit processes and 8 bytes in
             // 64-bit ones.
             switch (IntPtr.Size)
             {
                 case 4: err = TurboJpegNative.DecompressHeader(Handle, jpegBuffer, (uint)jpegBufferSize, out width, out height,
-                                      out pixelSize, out colorSpace); break;
+                                      out subsampling, out colorSpace); break;
                 case 8: err = TurboJpegNative.DecompressHeader(Handle, jpegBuffer, jpegBufferSize, out width, out height,
-                                       out pixelSize, out colorSpace); break;
+                                       out subsampling, out colorSpace); break;
                 default: throw new JpegException(EncodedStringTable.GetString729());
             }
 
