@@ -265,8 +265,8 @@ namespace cyveTra
         /// </summary>
         private static unsafe Color[] read_couleursOLD(ref byte[] BYTES_IN, ref int id_lecture, int nb_bits_couleurs, int nb_vertices, int version)
         {
-            System.Diagnostics.Stopwatch stopwat = new System.Diagnostics.Stopwatch();
-            stopwat.Start();
+            System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
+            stopwatch.Start();
 
             int one_channel_size = sizeUInt16;
             Color[] tabCouleurs;
@@ -362,7 +362,7 @@ namespace cyveTra
                     id_lecture += one_channel_size;
                 }
             }
-            Debug.Log("read_couleurs 1 timer=" + stopwat.ElapsedMilliseconds + " ms (" + stopwat.ElapsedTicks + "" +
+            Debug.Log("read_couleurs 1 timer=" + stopwatch.ElapsedMilliseconds + " ms (" + stopwatch.ElapsedTicks + "" +
                 " ticks)");
             return tabCouleurs;
         }

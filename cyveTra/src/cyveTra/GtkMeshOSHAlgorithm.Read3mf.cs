@@ -1716,8 +1716,8 @@ namespace cyveTra
 								a_value *= 0.5f;
 								if (count_test != null && count_test.Length != 0)
 								{
-									float zzzz;
-									float zzzz_2;
+									float poids_sommet;
+									float poids_objet;
 									for (int iz = 0; iz < couleurs[nbMeshes].Length; iz++)
 									{
 										if (count_test[iz] == 1)
@@ -1729,12 +1729,12 @@ namespace cyveTra
 										}
 										else if (count_test[iz] > 1)
 										{
-											zzzz = ((float)(count_test[iz]) / (float)(count_test[iz] + 1));
-											zzzz_2 = 1 - zzzz;
-											couleurs[nbMeshes][iz].r = couleurs[nbMeshes][iz].r * zzzz + save_r * zzzz_2;
-											couleurs[nbMeshes][iz].g = couleurs[nbMeshes][iz].g * zzzz + save_v * zzzz_2;
-											couleurs[nbMeshes][iz].b = couleurs[nbMeshes][iz].b * zzzz + save_b * zzzz_2;
-											couleurs[nbMeshes][iz].a = couleurs[nbMeshes][iz].a * zzzz + save_a * zzzz_2;
+											poids_sommet = ((float)(count_test[iz]) / (float)(count_test[iz] + 1));
+											poids_objet = 1 - poids_sommet;
+											couleurs[nbMeshes][iz].r = couleurs[nbMeshes][iz].r * poids_sommet + save_r * poids_objet;
+											couleurs[nbMeshes][iz].g = couleurs[nbMeshes][iz].g * poids_sommet + save_v * poids_objet;
+											couleurs[nbMeshes][iz].b = couleurs[nbMeshes][iz].b * poids_sommet + save_b * poids_objet;
+											couleurs[nbMeshes][iz].a = couleurs[nbMeshes][iz].a * poids_sommet + save_a * poids_objet;
 										}
 										else
 										{

@@ -592,35 +592,35 @@ namespace cyveTra
 
                         // All blocks are merged into one vertex array in file order, first block
                         // first, so indices stay valid after the offset applied below.
-                        Vector3[] verticesglop = new Vector3[tot_vertices];
-                        Array.Copy(vertices, verticesglop, vertices.Length);
-                        int iteverthire = vertices.Length;
+                        Vector3[] vertices_fusionnes = new Vector3[tot_vertices];
+                        Array.Copy(vertices, vertices_fusionnes, vertices.Length);
+                        int position_ecriture = vertices.Length;
                         for (int i = 0; i < suite_des_vertices.Count; i++)
                         {
-                            Array.Copy(suite_des_vertices[i], 0, verticesglop, iteverthire, suite_des_vertices[i].Length);
-                            iteverthire += suite_des_vertices[i].Length;
+                            Array.Copy(suite_des_vertices[i], 0, vertices_fusionnes, position_ecriture, suite_des_vertices[i].Length);
+                            position_ecriture += suite_des_vertices[i].Length;
                         }
 
-                        int[] trianglesglop = new int[tot_triangles];
-                        Array.Copy(triangles, trianglesglop, triangles.Length);
-                        iteverthire = triangles.Length;
+                        int[] triangles_fusionnes = new int[tot_triangles];
+                        Array.Copy(triangles, triangles_fusionnes, triangles.Length);
+                        position_ecriture = triangles.Length;
                         // Triangle indices of each later block are local to that block, so each
                         // one is shifted by the number of vertices in every block before it; e.g.
                         // with blocks of 30 and 12 vertices, index 0 of the third block becomes
                         // 42.
-                        int vertexDecayBase = vertices.Length;
+                        int vertexOffset = vertices.Length;
                         for (int i = 0; i < suite_des_triangles.Count; i++)
                         {
                             for (int j = 0; j < suite_des_triangles[i].Length; j++)
                             {
-                                trianglesglop[j + iteverthire] = suite_des_triangles[i][j] + vertexDecayBase;
+                                triangles_fusionnes[j + position_ecriture] = suite_des_triangles[i][j] + vertexOffset;
                             }
-                            vertexDecayBase += suite_des_vertices[i].Length;
-                            iteverthire += suite_des_triangles[i].Length;
+                            vertexOffset += suite_des_vertices[i].Length;
+                            position_ecriture += suite_des_triangles[i].Length;
                         }
 
-                        vertices = verticesglop;
-                        triangles = trianglesglop;
+                        vertices = vertices_fusionnes;
+                        triangles = triangles_fusionnes;
                         // Only the error count of the last block read is returned, not a sum over
                         // blocks.
                         return nberreurs;

@@ -317,8 +317,8 @@ namespace cyveTra
             byte[] taille_fichier = BitConverter.GetBytes(Convert.ToUInt32(encrypted_all.Length));
             Array.Copy(taille_fichier, 0, encrypted_all, 0, taille_fichier.Length);
 
-            byte[] mutliplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
-            Array.Copy(mutliplicity, 0, encrypted_all, taille_fichier.Length, mutliplicity.Length);
+            byte[] multiplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
+            Array.Copy(multiplicity, 0, encrypted_all, taille_fichier.Length, multiplicity.Length);
             #endregion
 
             return encrypted_all;
@@ -498,8 +498,8 @@ namespace cyveTra
 
             // The count of shapes goes in the second 4-byte field; 0 marks a single-shape file, so
             // a reader can tell the two layouts apart.
-            byte[] mutliplicity = BitConverter.GetBytes(Convert.ToUInt32(CLE.Length));//écrit à 0 pour une forme uniquement, et à un entier strictement positif dans le cas ou les géométries de la listes sont ajoutées aux octets content à la suite
-            Array.Copy(mutliplicity, 0, encrypted_all, taille_fichier.Length, mutliplicity.Length);
+            byte[] multiplicity = BitConverter.GetBytes(Convert.ToUInt32(CLE.Length));//écrit à 0 pour une forme uniquement, et à un entier strictement positif dans le cas ou les géométries de la listes sont ajoutées aux octets content à la suite
+            Array.Copy(multiplicity, 0, encrypted_all, taille_fichier.Length, multiplicity.Length);
 
             return encrypted_all;
         }
@@ -564,8 +564,8 @@ namespace cyveTra
             byte[] taille_fichier = BitConverter.GetBytes(Convert.ToUInt32(encrypted_all.Length));
             Array.Copy(taille_fichier, 0, encrypted_all, 0, taille_fichier.Length);
 
-            byte[] mutliplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
-            Array.Copy(mutliplicity, 0, encrypted_all, taille_fichier.Length, mutliplicity.Length);
+            byte[] multiplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
+            Array.Copy(multiplicity, 0, encrypted_all, taille_fichier.Length, multiplicity.Length);
 
             return encrypted_all;
         }
@@ -632,8 +632,8 @@ namespace cyveTra
             byte[] taille_fichier = BitConverter.GetBytes(Convert.ToUInt32(encrypted_all.Length));
             Array.Copy(taille_fichier, 0, encrypted_all, 0, taille_fichier.Length);
 
-            byte[] mutliplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
-            Array.Copy(mutliplicity, 0, encrypted_all, taille_fichier.Length, mutliplicity.Length);
+            byte[] multiplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
+            Array.Copy(multiplicity, 0, encrypted_all, taille_fichier.Length, multiplicity.Length);
 
             return encrypted_all;
         }
@@ -700,8 +700,8 @@ namespace cyveTra
             byte[] taille_fichier = BitConverter.GetBytes(Convert.ToUInt32(encrypted_all.Length));
             Array.Copy(taille_fichier, 0, encrypted_all, 0, taille_fichier.Length);
 
-            byte[] mutliplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
-            Array.Copy(mutliplicity, 0, encrypted_all, taille_fichier.Length, mutliplicity.Length);
+            byte[] multiplicity = BitConverter.GetBytes(Convert.ToUInt32(0));
+            Array.Copy(multiplicity, 0, encrypted_all, taille_fichier.Length, multiplicity.Length);
 
             return encrypted_all;
         }
