@@ -160,19 +160,24 @@ public class FormatTests
         File.WriteAllText(path, "v 1 0 0\nv 0 1 0\n" + vts);
         GtkMeshOSHAlgorithm.ReadObj(path, texture, out Vector3[] v, out int[] f, out Vector2[] uvs, out byte[] raw, out int width, out int height, out Color[] colours);
         Assert.Equal((2, 0, 2, 2), (v.Length, f.Length, uvs.Length, colours.Length));
-        // The fourth vertex comes after the first face, as in a file of several objects.
-        File.WriteAllText(path, "v 1 0 0\nv 0 1 0\nv 0 0 1\n" + vts + "f 1/1 2/2 3/3\nv 1 1 1\nf 1/1 4/4 2/2\n");
-        GtkMeshOSHAlgorithm.ReadObj(path, texture, out v, out f, out uvs, out raw, out width, out height, out colours);
-        Assert.Equal(new[] { new Vector3(0, 0, -1), new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 1, -1) }, v);
-        Assert.Equal(new[] { 2, 1, 0, 1, 3, 0 }, f);
-        Assert.Equal(Uvs, uvs);
-        Assert.Equal((W, H), (width, height));
-        AssertClose(Picture(), raw, format == "jpg" ? 20 : 0);
-        for (int i = 0; i < 4; i++)
+        // The fourth vertex comes before the faces, or after the first face as in a file of
+        // several objects.
+        foreach (string text in new[] { "v 1 0 0\nv 0 1 0\nv 0 0 1\nv 1 1 1\n" + vts + "f 1/1 2/2 3/3\nf 1/1 4/4 2/2\n",
+            "v 1 0 0\nv 0 1 0\nv 0 0 1\n" + vts + "f 1/1 2/2 3/3\nv 1 1 1\nf 1/1 4/4 2/2\n" })
         {
-            byte[] expected = i < 2 ? Blue : Red;
-            Assert.InRange(colours[i].r * 255, expected[0] - 20, expected[0] + 20);
-            Assert.InRange(colours[i].b * 255, expected[2] - 20, expected[2] + 20);
+            File.WriteAllText(path, text);
+            GtkMeshOSHAlgorithm.ReadObj(path, texture, out v, out f, out uvs, out raw, out width, out height, out colours);
+            Assert.Equal(new[] { new Vector3(0, 0, -1), new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 1, -1) }, v);
+            Assert.Equal(new[] { 2, 1, 0, 1, 3, 0 }, f);
+            Assert.Equal(Uvs, uvs);
+            Assert.Equal((W, H), (width, height));
+            AssertClose(Picture(), raw, format == "jpg" ? 20 : 0);
+            for (int i = 0; i < 4; i++)
+            {
+                byte[] expected = i < 2 ? Blue : Red;
+                Assert.InRange(colours[i].r * 255, expected[0] - 20, expected[0] + 20);
+                Assert.InRange(colours[i].b * 255, expected[2] - 20, expected[2] + 20);
+            }
         }
     }
 
