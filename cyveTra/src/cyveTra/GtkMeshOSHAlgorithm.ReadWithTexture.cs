@@ -19,7 +19,7 @@ namespace cyveTra
             out Vector2[] UVS_OUT, out byte[] TEXTURE_OUT, out int width, out int height,bool TextToColors, out string nomMaillage, short CLE = 0)
         {
             nb_octets_forme_lue = BYTES_IN.Length;
-            bool lecture_autorisee = false;
+            bool fichierErreur = false;
             cle_enum cleff;
             int nb_bits_couleurs, nb_bits_pts_ana, index_courant;
             nb_bits_couleurs = 0; nb_bits_pts_ana = 0; index_courant = 0;
@@ -38,11 +38,11 @@ namespace cyveTra
                 // path reach the caller.
                 if (corrompu == false)
                 {
-                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
-                    // lecture_autorisee is true when the geometry was read; colours,
+                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out fichierErreur, versionOSH, compression_triangles);
+                    // Despite its name, fichierErreur is true when the geometry was read; colours,
                     // landmarks, type and name are only parsed then, in this order, because each
                     // call advances index_courant past its own section.
-                    if (lecture_autorisee)
+                    if (fichierErreur)
                     {
                         COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
                         DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
@@ -75,8 +75,8 @@ namespace cyveTra
                 {
                     try
                     {
-                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
-                        if (lecture_autorisee)
+                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out fichierErreur, versionOSH, compression_triangles);
+                        if (fichierErreur)
                         {
                             COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
                             DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
@@ -108,7 +108,7 @@ namespace cyveTra
                         FACES_OUT = new int[0];
                         COULEURS_OUT = new Color[0];
                         DICO_OUT = new Dictionary<string, Vector3>(0);
-                        lecture_autorisee = true;
+                        fichierErreur = true;
                         cleff = cle_enum.None;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -125,7 +125,7 @@ namespace cyveTra
                     // name, UVs or texture; they are reported as Libre.
                     ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT, out FACES_OUT, out DICO_OUT);
                     COULEURS_OUT = null;
-                    lecture_autorisee = true;
+                    fichierErreur = true;
                     cleff = cle_enum.Libre;
                     nomMaillage = "";
                     UVS_OUT = new Vector2[0];
@@ -138,7 +138,7 @@ namespace cyveTra
                     {
                         ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT, out FACES_OUT, out DICO_OUT);
                         COULEURS_OUT = null;
-                        lecture_autorisee = true;
+                        fichierErreur = true;
                         cleff = cle_enum.Libre;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -151,7 +151,7 @@ namespace cyveTra
                         FACES_OUT = new int[0];
                         DICO_OUT = new Dictionary<string, Vector3>(0);
                         COULEURS_OUT = null;
-                        lecture_autorisee = true;
+                        fichierErreur = true;
                         cleff = cle_enum.None;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -168,7 +168,7 @@ namespace cyveTra
                 FACES_OUT = new int[0];
                 COULEURS_OUT = new Color[0];
                 DICO_OUT = new Dictionary<string, Vector3>(0);
-                lecture_autorisee = true;
+                fichierErreur = true;
                 cleff = cle_enum.None;
                 nomMaillage = "";
                 UVS_OUT = new Vector2[0];
@@ -197,7 +197,7 @@ namespace cyveTra
             out Vector2[][] UVS_OUT, out byte[][] TEXTURE_OUT, out int[] width, out int[] height, bool TextToColors, out string[] nomMaillage, out string TYPE_OUT, out string header,short CLE = 0)
         {
             nb_octets_forme_lue = BYTES_IN.Length;
-            bool lecture_autorisee = false;
+            bool fichierErreur = false;
             cle_enum cleff;
             int nb_bits_couleurs, nb_bits_pts_ana, index_courant;
             nb_bits_couleurs = 0; nb_bits_pts_ana = 0; index_courant = 0;
@@ -224,8 +224,8 @@ namespace cyveTra
             {
                 if (corrompu == false)
                 {
-                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
-                    if (lecture_autorisee)
+                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out fichierErreur, versionOSH, compression_triangles);
+                    if (fichierErreur)
                     {
                         COULEURS_OUT[0] = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT[0].Length, versionOSH);
                         DICO_OUT[0] = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
@@ -256,8 +256,8 @@ namespace cyveTra
                 {
                     try
                     {
-                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH, compression_triangles);
-                        if (lecture_autorisee)
+                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT[0], out FACES_OUT[0], ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out fichierErreur, versionOSH, compression_triangles);
+                        if (fichierErreur)
                         {
                             COULEURS_OUT[0] = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT[0].Length, versionOSH);
                             DICO_OUT[0] = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
@@ -290,7 +290,7 @@ namespace cyveTra
                         FACES_OUT[0] = new int[0];
                         COULEURS_OUT[0] = new Color[0];
                         DICO_OUT[0] = new Dictionary<string, Vector3>(0);
-                        lecture_autorisee = true;
+                        fichierErreur = true;
                         cleff = cle_enum.None;
                         nomMaillage[0] = "";
                         UVS_OUT[0] = new Vector2[0];
@@ -302,7 +302,7 @@ namespace cyveTra
                 if (NBMAILLAGE >= 2)
                 {
                     // A refused first mesh leaves index_courant after its faces: the rest of it is skipped.
-                    if (!lecture_autorisee)
+                    if (!fichierErreur)
                         Sauter_blocs_maillage(ref BYTES_IN, ref index_courant, nb_bits_couleurs + nb_bits_pts_ana, versionOSH);
                     // Later meshes are read strictly in sequence because each one starts where the
                     // previous left index_courant.
@@ -323,7 +323,7 @@ namespace cyveTra
 
                     ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT[0], out FACES_OUT[0], out DICO_OUT[0]);
                     COULEURS_OUT[0] = null;
-                    lecture_autorisee = true;
+                    fichierErreur = true;
                     cleff = cle_enum.Libre;
                     nomMaillage[0] = "";
                     UVS_OUT[0] = new Vector2[0];
@@ -335,7 +335,7 @@ namespace cyveTra
                 {
                     ReadOSH2_data_vertices_faces_points_anatomiques(OSHToPlain(BYTES_IN), out VERTICES_OUT[0], out FACES_OUT[0], out DICO_OUT[0]);
                     COULEURS_OUT[0] = null;
-                    lecture_autorisee = true;
+                    fichierErreur = true;
                     cleff = cle_enum.Libre;
                     nomMaillage[0] = "";
                     UVS_OUT[0] = new Vector2[0];
@@ -352,7 +352,7 @@ namespace cyveTra
                 FACES_OUT = new int[0][];
                 COULEURS_OUT = new Color[0][];
                 DICO_OUT = new Dictionary<string, Vector3>[0];
-                lecture_autorisee = true;
+                fichierErreur = true;
                 cleff = cle_enum.None;
                 nomMaillage[0] = "";
                 UVS_OUT[0] = new Vector2[0];
@@ -373,7 +373,7 @@ namespace cyveTra
             out Vector2[] UVS_OUT, out byte[] TEXTURE_OUT, out int width, out int height, bool TexToColors, out string TYPE_OUT, out string nomMaillage, short CLE = 0)
         {
             nb_octets_forme_lue = BYTES_IN.Length;
-            bool lecture_autorisee = false;
+            bool fichierErreur = false;
             cle_enum cleff;
             int nb_bits_couleurs, nb_bits_pts_ana, index_courant;
             nb_bits_couleurs = 0; nb_bits_pts_ana = 0; index_courant = 0;
@@ -387,8 +387,8 @@ namespace cyveTra
             {
                 if (corrompu == false)
                 {
-                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH,  compression_triangles);
-                    if (lecture_autorisee)
+                    cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out fichierErreur, versionOSH,  compression_triangles);
+                    if (fichierErreur)
                     {
                         COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
                         DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
@@ -434,8 +434,8 @@ namespace cyveTra
                 {
                     try
                     {
-                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out lecture_autorisee, versionOSH,  compression_triangles);
-                        if (lecture_autorisee)
+                        cleff = Readosh4_decryptage_data_vertices_faces(ref BYTES_IN, out VERTICES_OUT, out FACES_OUT, ref nb_bits_couleurs, ref nb_bits_pts_ana, ref index_courant, ref nb_bits_header, ref compression, ref nb_bits_headerWithStart, corrompu, CLE, out fichierErreur, versionOSH,  compression_triangles);
+                        if (fichierErreur)
                         {
                             COULEURS_OUT = Readosh4_data_couleurs(ref BYTES_IN, true, ref index_courant, ref nb_bits_couleurs, VERTICES_OUT.Length, versionOSH);
                             DICO_OUT = Readosh4_data_points_anatomiques(ref BYTES_IN, true, ref index_courant, ref nb_bits_pts_ana);
@@ -481,7 +481,7 @@ namespace cyveTra
                         COULEURS_OUT = new Color[0];
                         DICO_OUT = new Dictionary<string, Vector3>(0);
                         TYPE_OUT = "";
-                        lecture_autorisee = true;
+                        fichierErreur = true;
                         cleff = cle_enum.None;
                         nomMaillage = "";
                         UVS_OUT = new Vector2[0];
@@ -501,7 +501,7 @@ namespace cyveTra
                 UVS_OUT = new Vector2[0];
                 TEXTURE_OUT = new byte[0] { };
                 width = 0; height = 0;
-                lecture_autorisee = true;
+                fichierErreur = true;
                 cleff = cle_enum.Libre;
             }
 
@@ -513,7 +513,7 @@ namespace cyveTra
                 COULEURS_OUT = new Color[0];
                 DICO_OUT = new Dictionary<string, Vector3>(0);
                 TYPE_OUT = "";
-                lecture_autorisee = true;
+                fichierErreur = true;
                 cleff = cle_enum.None;
                 nomMaillage = "";
                 UVS_OUT = new Vector2[0];
