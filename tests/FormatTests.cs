@@ -283,6 +283,9 @@ public class FormatTests
         Texture2D fromJpg = GtkMeshOSHAlgorithm.GetUnityTexture_fromJpgDatas(GtkMeshOSHAlgorithm.GetJpgtexture(fromRaw, 0.9f));
         Assert.Equal((W, H), (fromJpg.width, fromJpg.height));
         AssertClose(Picture(), fromJpg.GetRawTextureData(), 20);
+        // RGB24 bytes, three a pixel, give the same picture.
+        byte[] rgb = Picture().Where((b, i) => i % 4 != 3).ToArray();
+        AssertClose(Picture(), GtkMeshOSHAlgorithm.GetUnityTexture_fromJpgDatas(GtkMeshOSHAlgorithm.GetJpgtexture(rgb, W, H, 0.9f)).GetRawTextureData(), 20);
     }
 
     [Fact]

@@ -44,15 +44,17 @@ public class JpegTests
     }
 
     [Fact]
-    public void EncodeRefusesANullBitmapAndANegativeWidthWithEntryMarkers()
+    public void EncodeRefusesANullBitmapAndANegativeWidthWithEntryMarkersAndGivesNullForAShortBitmap()
     {
         JpegEncoder encoder = new JpegEncoder();
         Assert.Equal("#728", Assert.Throws<JpegException>(() => encoder.Encode(null, W, H, 90)).Message);
         Assert.Equal("#734", Assert.Throws<JpegException>(() => encoder.Encode(TwoColours(4), -1, H, 90)).Message);
+        // A bitmap too short for its size and format gives null.
+        Assert.Null(encoder.Encode(TwoColours(3), W, H, 90));
     }
 
     [Fact]
-    public void DecodeWarnsAndReturnsNullForBytesThatAreNoJpeg()
+    public void DecodeWarnsAndReturnsNullForBytesThatAreNoJpegAndNothingForACutJpeg()
     {
         TextWriter console = Console.Out;
         StringWriter output = new StringWriter();
@@ -63,6 +65,10 @@ public class JpegTests
         }
         finally { Console.SetOut(console); }
         Assert.Contains("#733", output.ToString());
+        // A JPEG whose end is cut off decodes to nothing, in both forms.
+        byte[] cut = new JpegEncoder().Encode(TwoColours(4), W, H, 90)[..^10], buffer = null;
+        Assert.Null(new JpegDecoder().Decode(cut, PixelFormat.RGBA, Flag.BOTTOMUP));
+        Assert.Equal(0, new JpegDecoder().Decode(cut, PixelFormat.RGBA, Flag.BOTTOMUP, ref buffer));
     }
 
     [Fact]

@@ -138,6 +138,10 @@ public class OshTests : IDisposable
             Assert.Equal(Landmarks, l2);
         }
 
+        // The old form has no text header: its header reads as version 2.
+        Read_header(P("b.osh2"), out int shapes, out _, out _, out _, out int version, out _, out _);
+        Assert.Equal((1, 2), (shapes, version));
+
         // read as several meshes: one mesh, which has no colours
         ReadMultiple(P("b.osh2"), out Vector3[][] vs, out int[][] fs, out Color[][] cs);
         Assert.Equal(new[] { v }, vs);

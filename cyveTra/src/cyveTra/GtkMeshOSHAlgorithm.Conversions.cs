@@ -230,11 +230,12 @@ namespace cyveTra
             nb_formes = _nb_formes;
 
 
-            // versionOSH set in the fallbacks is overwritten here, because the content parser
-            // resets it and only the header text can set it; "osh2" has no "Version=" line, so it
-            // comes back as -1.
+            // The content parser resets versionOSH and only the header text can set it; "osh2"
+            // has no "Version=" line, so the fallbacks' version 2 is given back after it.
             Read_header_content(_contenu_header,
                   out AppName, out type, out side, out versionOSH, out date, out commentaires);
+            if (_contenu_header == "osh2")
+                versionOSH = 2;
 
 
 
@@ -348,11 +349,11 @@ namespace cyveTra
 
                 JpegEncoder encoder = new JpegEncoder();
 
-                // The bytes are declared RGBA32 to the encoder despite the RGB24 summary, so the
-                // buffer must hold width*height*4 bytes. The vertical flip turns Unity's bottom-up
+                // RGB24 bytes (width*height*3) are declared RGB, any other length RGBA32, as a
+                // texture read back by this class holds. The vertical flip turns Unity's bottom-up
                 // rows into top-down JPEG rows.
                 byte[] jpgDatas = encoder.Encode(RawDatas, width, height, quality,
-                              PixelFormat.RGBA,
+                              RawDatas.Length == width * height * 3 ? PixelFormat.RGB : PixelFormat.RGBA,
                               Flag.BOTTOMUP,
                               Subsampling.Samp420);
 

@@ -171,8 +171,8 @@ namespace LightBuzz.Jpeg
                 Debug.LogWarning(EncodedStringTable.GetString733());
             }
             ulong length = (ulong)compressedData.Length;
-            // Any failure inside, including a bad header, comes back as null instead of an
-            // exception.
+            // Any failure inside, including a bad header or a body the codec cannot finish, comes
+            // back as null instead of an exception.
             try
             {
                 unsafe
@@ -192,10 +192,10 @@ namespace LightBuzz.Jpeg
                             switch (IntPtr.Size)
                             {
                                 case 4:
-                                    TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, (uint)length, (IntPtr)rgbPtr, info.Width, info.Stride, info.Height, (int)destinationFormat, (int)Flag.BOTTOMUP);
+                                    if (TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, (uint)length, (IntPtr)rgbPtr, info.Width, info.Stride, info.Height, (int)destinationFormat, (int)Flag.BOTTOMUP) == -1) return null;
                                     break;
                                 case 8:
-                                    TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, length, (IntPtr)rgbPtr, info.Width, info.Stride, info.Height, (int)destinationFormat, (int)Flag.BOTTOMUP);
+                                    if (TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, length, (IntPtr)rgbPtr, info.Width, info.Stride, info.Height, (int)destinationFormat, (int)Flag.BOTTOMUP) == -1) return null;
                                     break;
                                 default:
                                     throw new JpegException(EncodedStringTable.GetString729());
@@ -252,10 +252,10 @@ namespace LightBuzz.Jpeg
                             switch (IntPtr.Size)
                             {
                                 case 4:
-                                    TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, (uint)length, (IntPtr)rgbPtr, width, stride, height, (int)destinationFormat, (int)Flag.BOTTOMUP);
+                                    if (TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, (uint)length, (IntPtr)rgbPtr, width, stride, height, (int)destinationFormat, (int)Flag.BOTTOMUP) == -1) return 0;
                                     break;
                                 case 8:
-                                    TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, length, (IntPtr)rgbPtr, width, stride, height, (int)destinationFormat, (int)Flag.BOTTOMUP);
+                                    if (TurboJpegNative.Decompress(Handle, (IntPtr)compressedDataPtr, length, (IntPtr)rgbPtr, width, stride, height, (int)destinationFormat, (int)Flag.BOTTOMUP) == -1) return 0;
                                     break;
                                 default:
                                     throw new JpegException(EncodedStringTable.GetString729());

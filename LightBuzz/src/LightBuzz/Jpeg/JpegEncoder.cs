@@ -51,6 +51,9 @@ namespace LightBuzz.Jpeg
             // Quality is clamped to 0–100 rather than rejected.
             if (quality < 0) { quality = 0; }
             if (quality > 100) { quality = 100; }
+            // A bitmap shorter than width × pixel size × height returns null, as a failed compress
+            // does, instead of being read past its end.
+            if (bitmap.Length < (long)width * format.BytesPerPixel() * height) return null;
 
             // Starts at zero so the codec allocates the output. finally frees it on every exit
             // path.

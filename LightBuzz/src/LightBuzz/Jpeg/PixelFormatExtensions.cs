@@ -82,7 +82,8 @@ namespace LightBuzz.Jpeg
                 case TextureFormat.RGBA32: return PixelFormat.RGBA;
                 case TextureFormat.Alpha8:
                     return PixelFormat.GRAY;
-                // Formats not listed fall back to RGB, 3 bytes per pixel.
+                // Formats not listed fall back to RGB, 3 bytes per pixel; the encoder returns null
+                // when their bytes are fewer than that.
                 default: return PixelFormat.RGB;
             }
         }
