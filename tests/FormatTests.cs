@@ -248,6 +248,36 @@ public class FormatTests
     }
 
     [Fact]
+    public void ThreeMfWithATextureInItsPackageGivesItsPixelsAndUvs()
+    {
+        GtkMeshOSHAlgorithm.Repere_unity_to_world(V, F, out Vector3[] w, out int[] wf);
+        string I(float x) => x.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        // A BMP in a capitalised folder, a PNG in a lower-case plural one.
+        foreach (var (folder, format) in new[] { ("3D/Textures", "bmp"), ("3D/textures", "png") })
+        {
+            string model = "<model unit=\"millimeter\" xmlns=\"http://schemas.microsoft.com/3dmanufacturing/core/2015/02\" xmlns:m=\"http://schemas.microsoft.com/3dmanufacturing/material/2015/02\"><resources>"
+                + $"<m:texture2d id=\"1\" path=\"/{folder}/t.{format}\" contenttype=\"image/{format}\" /><m:texture2dgroup id=\"2\" texid=\"1\">"
+                + string.Concat(Uvs.Select(uv => $"<m:tex2coord u=\"{I(uv.x)}\" v=\"{I(uv.y)}\" />")) + "</m:texture2dgroup><object id=\"3\" type=\"model\"><mesh><vertices>"
+                + string.Concat(w.Select(p => $"<vertex x=\"{I(p.x)}\" y=\"{I(p.y)}\" z=\"{I(p.z)}\" />")) + "</vertices><triangles>"
+                + string.Concat(wf.Chunk(3).Select(t => $"<triangle v1=\"{t[0]}\" v2=\"{t[1]}\" v3=\"{t[2]}\" pid=\"2\" p1=\"{t[0]}\" p2=\"{t[1]}\" p3=\"{t[2]}\" />"))
+                + "</triangles></mesh></object></resources><build><item objectid=\"3\" /></build></model>";
+            string path = Path.Combine(dir, format + ".3mf");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry("3D/3dmodel.model").Open()))
+                    writer.Write(model);
+                using (var texture = zip.CreateEntry(folder + "/t." + format).Open())
+                    texture.Write(PictureFile(format));
+            }
+            GtkMeshOSHAlgorithm.Read3MFFirstShape(path, out Vector3[] v, out _, out Vector2[] uvs, out byte[] raw, out int width, out int height, out _, false);
+            Assert.Equal(V, v);
+            Assert.Equal(Uvs, uvs);
+            Assert.Equal((W, H), (width, height));
+            AssertClose(Picture(), raw, 0);
+        }
+    }
+
+    [Fact]
     public void Export3MFThumbnailRelationshipTargetsThePartItStored()
     {
         byte[] package = GtkMeshOSHAlgorithm.export3MF(V, F, "tetra", Vector3.zero, new Vector3(1f, 1f, 1f), null, null,

@@ -1893,7 +1893,7 @@ namespace cyveTra
                     {
                         // Keys are normalised to forward slashes, a singular "texture/" folder, no
                         // leading slash and lower case, so they can match the names Read3MFModelFile returns
-                        // in noms_textures. BMP entries skip this step and keep their raw entry name.
+                        // in noms_textures; the BMP and PNG branches do the same.
                         nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
                         if (nomsEntries[si].Length > 1 && nomsEntries[si][0] == '/')
                             nomsEntries[si] = nomsEntries[si].Substring(1);
@@ -1954,6 +1954,11 @@ namespace cyveTra
                     }
                     else if (extension == ".bmp")
                     {
+                        nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
+                        if (nomsEntries[si].Length > 1 && nomsEntries[si][0] == '/')
+                            nomsEntries[si] = nomsEntries[si].Substring(1);
+                        nomsEntries[si] = nomsEntries[si].ToLowerInvariant();
+
                         byte[] jpegBytes = null;
                         UnityEngine.Color32[] uids;
                         ImageLoader.BMP.BMPLoader loader = new ImageLoader.BMP.BMPLoader();

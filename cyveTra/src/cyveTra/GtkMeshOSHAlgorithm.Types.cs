@@ -829,8 +829,8 @@ namespace cyveTra
 			public override void close()
 			{
 				base.close();
-				// norme le dossier sur '/'
-				string newPath = path.Replace('\\', '/').Replace("//", "/");
+				// norme le dossier sur '/', et sur "texture/" comme les noms des textures du paquet
+				string newPath = path.Replace('\\', '/').Replace("//", "/").Replace("textures/", "texture/");
 				if (newPath[0] == '/')
 				{
 					newPath = newPath.Substring(1);
