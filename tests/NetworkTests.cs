@@ -86,6 +86,9 @@ public class NetworkTests
         NetworkExports.PostHttpClient(server.Url, "tok", "app", "mac", "a=1&b=x%20y&c=k=v&d", 5, ref status, ref success);
         (_, headers, body) = server.Single();
         Assert.Equal(("application/x-www-form-urlencoded", "a=1&b=x+y&c=k%3Dv&d="), (headers["Content-Type"], body));
+        // Other encoded characters are sent once encoded, not twice.
+        NetworkExports.PostHttpClient(server.Url, "tok", "app", "mac", "p=a%2Fb%26c", 5, ref status, ref success);
+        Assert.Equal("p=a%2Fb%26c", server.Single().Body);
     }
 
     [Fact]
@@ -124,14 +127,39 @@ public class NetworkTests
     }
 
     [Fact]
+    public void EverySendClosesItsConnectionOnceTheAnswerIsRead()
+    {
+        int status = 0; bool success = false;
+        foreach (Action<string> send in new Action<string>[] { url => gtkHttpClient.Update(url, "t", "a", "m"),
+            url => new gtkHttpClient().PostHttpClient(url, "t", "a", "m", "k=v"),
+            url => NetworkExports.GetHttpClient(url, "t", "a", "m", 5, ref status, ref success) })
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task answered = Task.Run(() =>
+            {
+                using Socket socket = listener.AcceptSocket();
+                byte[] buffer = new byte[4096];
+                socket.ReceiveTimeout = 5000;
+                socket.Receive(buffer);
+                socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok"));
+                while (socket.Receive(buffer) > 0) { } // throws if the client keeps the connection open
+            });
+            send("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
+            answered.Wait();
+            listener.Stop();
+        }
+    }
+
+    [Fact]
     public void ThePostFormsSendTheirFieldsAsAForm()
     {
         using var server = new TestHttpServer(200, "ok");
         var client = new gtkHttpClient { Url = server.Url, Token = "t1", AppId = "a1", MacId = "m1", Content = "a=1&b=x%20y" };
         Assert.Equal("ok", client.PostHttpClient());
         Assert.Equal("ok", client.PostHttpClient(server.Url, "t2", "a2"));
-        Assert.Equal("ok", client.PostHttpClient(server.Url, "t3", "a3", "m3", "c=3"));
-        foreach (var (token, app, mac, body) in new[] { ("t1", "a1", "m1", "a=1&b=x+y"), ("t2", "a2", "m1", "a=1&b=x+y"), ("t3", "a3", "m3", "c=3") })
+        Assert.Equal("ok", client.PostHttpClient(server.Url, "t3", "a3", "m3", "c=3%2F4"));
+        foreach (var (token, app, mac, body) in new[] { ("t1", "a1", "m1", "a=1&b=x+y"), ("t2", "a2", "m1", "a=1&b=x+y"), ("t3", "a3", "m3", "c=3%2F4") })
         {
             Assert.True(server.Requests.TryDequeue(out var request));
             Assert.Equal(("POST", "Bearer " + token, app, mac, "5.4.4"), (request.Method, request.Headers["Authorization"],

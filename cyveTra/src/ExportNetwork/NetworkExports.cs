@@ -26,7 +26,8 @@ namespace ExportNetwork
 
         private static async Task<HttpRequestContent> SendRequest(HttpRequestMessage request, int timeout)
         {
-            HttpClient httpClient = new HttpClient();
+            // The client and the response are disposed once read, which closes the connection.
+            using HttpClient httpClient = new HttpClient();
             // A timeout of zero or less keeps the HttpClient default timeout.
             if (timeout > 0)
             {
@@ -34,7 +35,7 @@ namespace ExportNetwork
                 httpClient.Timeout = TimeSpan.FromSeconds(timeout);
             }
 
-            HttpResponseMessage response = await httpClient.SendAsync(request);
+            using HttpResponseMessage response = await httpClient.SendAsync(request);
 
             HttpRequestContent httpRequestContent = new HttpRequestContent
             {
@@ -115,8 +116,8 @@ namespace ExportNetwork
                 // An empty or one-character parameter string sends the request without a body.
                 if (parameters.Length > 1)
                 {
-                    // Only %20 is decoded; FormUrlEncodedContent encodes the values again when
-                    // sending.
+                    // Encoded characters are decoded, %20 before splitting and the others in each
+                    // key and value after it; FormUrlEncodedContent encodes them again when sending.
                     parameters = parameters.Replace("%20", " ");
                     dictionnary = new Dictionary<string, string>();
                     string[] parameterItems = parameters.Split('&');
@@ -125,8 +126,8 @@ namespace ExportNetwork
                         // Splits at the first '=' only, so "k=a=b" gives key "k" and value "a=b";
                         // "k" alone gives an empty value.
                         string[] vars = parameterItems[i].Split(new[] { '=' }, 2);
-                        string key = vars[0];
-                        string val = vars.Length > 1 ? vars[1] : "";
+                        string key = Uri.UnescapeDataString(vars[0]);
+                        string val = vars.Length > 1 ? Uri.UnescapeDataString(vars[1]) : "";
                         // A repeated key throws ArgumentException here, outside the try, so it
                         // reaches the caller.
                         dictionnary.Add(key, val);

@@ -28,14 +28,17 @@ namespace gtkNetworkCore
                 ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.SystemDefault;
             }
-            var response = await httpClient.SendAsync(request);
+            // The client and the response are disposed once read, which closes the connection.
+            using (httpClient)
+            using (var response = await httpClient.SendAsync(request))
+            {
+                HttpRequestContent hc = new HttpRequestContent();
+                hc.Content = await response.Content.ReadAsStringAsync();
+                hc.StatusCode = (int)response.StatusCode;
+                hc.IsSuccessStatusCode = response.IsSuccessStatusCode;
 
-            HttpRequestContent hc = new HttpRequestContent();
-            hc.Content = await response.Content.ReadAsStringAsync();
-            hc.StatusCode = (int)response.StatusCode;
-            hc.IsSuccessStatusCode = response.IsSuccessStatusCode;
-
-            return hc;
+                return hc;
+            }
         }
 
         /// <summary>
@@ -49,14 +52,17 @@ namespace gtkNetworkCore
                 httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(timeout);
             }
-            var response = await httpClient.SendAsync(request);
+            // The client and the response are disposed once read, which closes the connection.
+            using (httpClient)
+            using (var response = await httpClient.SendAsync(request))
+            {
+                HttpRequestContent hc = new HttpRequestContent();
+                hc.Content = await response.Content.ReadAsStringAsync();
+                hc.StatusCode = (int)response.StatusCode;
+                hc.IsSuccessStatusCode = response.IsSuccessStatusCode;
 
-            HttpRequestContent hc = new HttpRequestContent();
-            hc.Content = await response.Content.ReadAsStringAsync();
-            hc.StatusCode = (int)response.StatusCode;
-            hc.IsSuccessStatusCode = response.IsSuccessStatusCode;
-
-            return hc;
+                return hc;
+            }
         }
 
         /// <summary>
@@ -131,9 +137,10 @@ namespace gtkNetworkCore
             // With a Content of length 0 or 1, no body is attached and the POST goes out empty.
             if (Content.Length > 1)
             {
-                // Turns encoded spaces back into spaces before splitting, because
-                // FormUrlEncodedContent encodes the values again. This overwrites the Content
-                // field itself. Example: "a=1&b=x%20y" gives a="1" and b="x y".
+                // Turns encoded spaces back into spaces before splitting, and every other encoded
+                // character in each key and value after it, because FormUrlEncodedContent encodes
+                // them again. The first overwrites the Content field itself. Example:
+                // "a=1&b=x%20y%2Fz" gives a="1" and b="x y/z".
                 Content = Content.Replace("%20", " ");
                 keyValues = new Dictionary<string, string>();
                 string[] parms = Content.Split('&');
@@ -143,8 +150,8 @@ namespace gtkNetworkCore
                     // itself contains '=' keeps only the text up to its second '='.
                     string[] val = s.Split('=');
                     System.Console.WriteLine("Values " + val[0] + " = " + val[1]);
-                    string s1 = val[0];
-                    string s2 = val[1];
+                    string s1 = Uri.UnescapeDataString(val[0]);
+                    string s2 = Uri.UnescapeDataString(val[1]);
                     // A repeated key throws ArgumentException from Dictionary.Add.
                     keyValues.Add(s1, s2);
                 }
