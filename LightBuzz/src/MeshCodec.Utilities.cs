@@ -925,7 +925,7 @@ public static partial class MeshCodec
                 index1 = vertexIndices[key];
                 index2 = vertexIndices[key2];
                 index3 = vertexIndices[key3];
-                // Both branches of this method store faces as third, second, first.
+                // Reversed for the axis change, as in the pointer reader.
                 faceList.Add(index3);
                 faceList.Add(index2);
                 faceList.Add(index1);
@@ -980,9 +980,10 @@ public static partial class MeshCodec
                 index1 = vertexIndices[key];
                 index2 = vertexIndices[key2];
                 index3 = vertexIndices[key3];
-                faceList.Add(index3);
-                faceList.Add(index2);
+                // Kept in file order, as in the pointer reader's branch.
                 faceList.Add(index1);
+                faceList.Add(index2);
+                faceList.Add(index3);
             }
         }
         faces = faceList.ToArray();
