@@ -1889,15 +1889,16 @@ namespace cyveTra
                 //Lire une texture
                 if (Path.GetDirectoryName(nomsEntries[si]).ToLowerInvariant().Contains("texture"))
                 {
+                    // Keys are normalised to forward slashes, a singular "texture/" folder, no
+                    // leading slash and lower case, so they can match the names Read3MFModelFile returns
+                    // in noms_textures.
+                    nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
+                    if (nomsEntries[si].Length > 1 && nomsEntries[si][0] == '/')
+                        nomsEntries[si] = nomsEntries[si].Substring(1);
+                    nomsEntries[si] = nomsEntries[si].ToLowerInvariant();
+
                     if (extension == ".jpeg" || extension == ".jpg")
                     {
-                        // Keys are normalised to forward slashes, a singular "texture/" folder, no
-                        // leading slash and lower case, so they can match the names Read3MFModelFile returns
-                        // in noms_textures; the BMP and PNG branches do the same.
-                        nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
-                        if (nomsEntries[si].Length > 1 && nomsEntries[si][0] == '/')
-                            nomsEntries[si] = nomsEntries[si].Substring(1);
-                        nomsEntries[si] = nomsEntries[si].ToLowerInvariant();
 
 
                         JpegDecoder jpegDecoder = new JpegDecoder();
@@ -1954,11 +1955,6 @@ namespace cyveTra
                     }
                     else if (extension == ".bmp")
                     {
-                        nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
-                        if (nomsEntries[si].Length > 1 && nomsEntries[si][0] == '/')
-                            nomsEntries[si] = nomsEntries[si].Substring(1);
-                        nomsEntries[si] = nomsEntries[si].ToLowerInvariant();
-
                         byte[] jpegBytes = null;
                         UnityEngine.Color32[] uids;
                         ImageLoader.BMP.BMPLoader loader = new ImageLoader.BMP.BMPLoader();
@@ -1991,13 +1987,6 @@ namespace cyveTra
                     }
                     else if (extension == ".png")
                     {
-                        nomsEntries[si] = nomsEntries[si].Replace('\\', '/').Replace("textures/", "texture/");
-                        // Unlike the JPEG branch, the length is not checked first, so an empty entry
-                        // name would throw here.
-                        if (nomsEntries[si][0] == '/')
-                            nomsEntries[si] = nomsEntries[si].Substring(1);
-                        nomsEntries[si] = nomsEntries[si].ToLowerInvariant();
-
                         byte[] jpegBytes = null;
                         int width = -1, height = -1;
 
